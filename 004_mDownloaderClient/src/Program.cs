@@ -1,0 +1,109 @@
+namespace mDownloaderClient
+{
+    /// <summary>
+    /// Test client: each typed line goes to a local TCP server and the reply is printed, until
+    /// "quit" or "exit" is typed.
+    /// </summary>
+    internal class Program
+    {
+        private static void Main(string[] args)
+        {
+            try
+            {
+                var c = new System.Net.Sockets.TcpClient();
+
+                var endPoint = default(System.Net.IPEndPoint);
+                var ipAddress = "127.0.0.1";
+                var port = 1234;
+                var keepAlive = true;
+
+                endPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ipAddress), port);
+
+                System.Console.WriteLine("Connecting to " + endPoint.Address.ToString() + ":" + endPoint.Port + "...");
+
+                if (!keepAlive)
+                {
+                    c.Connect(endPoint);
+                    System.Console.WriteLine("Connection established (blocking: {0})", c.Client.Blocking.ToString());
+                }
+
+                while (true)
+                {
+                    // A TcpClient cannot reconnect once closed, so with keepAlive each message
+                    // gets a fresh client, which the cleanup below creates.
+                    if (keepAlive)
+                    {
+                        c.Connect(endPoint);
+                        System.Console.WriteLine("Connection established (blocking: {0})", c.Client.Blocking.ToString());
+                    }
+
+                    var s = c.GetStream();
+
+                    var input = default(string);
+
+                    do
+                    {
+                        System.Console.Write("> ");
+                        input = System.Console.ReadLine();
+                    } while (input.Length == 0);
+
+                    // Quitting skips the per-message cleanup, so the open connection is left
+                    // unclosed when keepAlive is true.
+                    if ("quit" == input || "exit" == input)
+                        break;
+
+                    // ASCII turns any non-ASCII character into '?', so such input is not sent as
+                    // typed.
+                    var bytesToSend = System.Text.Encoding.ASCII.GetBytes(input);
+
+                    System.Console.WriteLine("Sending {0} byte{1}: [{2}]", bytesToSend.Length, bytesToSend.Length > 1 ? "s" : string.Empty, System.Text.Encoding.ASCII.GetString(bytesToSend));
+
+                    s.Write(bytesToSend, 0, bytesToSend.Length);
+
+                    var stream = new System.IO.MemoryStream();
+
+                    var size = 4096;
+                    var bytesToReceive = new byte[size];
+
+                    // Read blocks until at least one byte arrives or the server closes the stream,
+                    // which returns 0. The loop stops when no bytes are buffered yet, so a reply
+                    // arriving in separate segments may be cut short.
+                    do
+                    {
+                        System.Console.WriteLine("READ");
+                        int bytesReceived = s.Read(bytesToReceive, 0, bytesToReceive.Length);
+                        System.Console.WriteLine("Bytes: " + bytesReceived);
+                        System.Console.WriteLine("More?: " + s.DataAvailable.ToString());
+                        stream.Write(bytesToReceive, 0, bytesReceived);
+                    }
+                    while (s.DataAvailable);
+
+                    var output = System.Text.Encoding.ASCII.GetString(stream.ToArray());
+
+                    System.Console.WriteLine("Received {0} byte{1}: [{2}]", stream.Length, stream.Length > 1 ? "s" : string.Empty, output);
+
+                    // Cleanup
+                    if (keepAlive)
+                    {
+                        System.Console.WriteLine("Disconnecting...");
+                        c.Close();
+                        c = new System.Net.Sockets.TcpClient();
+                    }
+                }
+
+                // Cleanup
+                if (!keepAlive)
+                {
+                    System.Console.WriteLine("Disconnecting...");
+                    c.Close();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                // Message, inner exception and stack trace are all printed because any failure
+                // ends the session, whether connecting, reading or a parse error.
+                System.Console.WriteLine("Exception: " + ex.Message.ToString() + System.Environment.NewLine + (ex.InnerException != null ? ex.InnerException.ToString() : string.Empty) + System.Environment.NewLine + ex.StackTrace);
+            }
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.IO.Pipes;
+using System.Runtime.Serialization.Formatters.Binary;
+
+namespace mDownloaderStatus
+{
+    class Program
+    {
+        /// <summary>
+        /// Minimal client to run and connect to the debug named pipe
+        /// </summary>
+        /// <param name="args"></param>
+        static void Main(string[] args)
+        {
+            BinaryFormatter bf = new BinaryFormatter();
+
+            // create pipe
+            NamedPipeServerStream pipe = new NamedPipeServerStream("mDownloaderService", PipeDirection.In);
+            try
+            {
+                while (true)
+                {
+                    Console.WriteLine("Awaiting connection...");
+                    Console.Clear();
+                    pipe.WaitForConnection();
+
+                    Console.WriteLine("Client connected...");
+                    try
+                    {
+                        int leftTop = 0;
+                        int widthTop = 0;
+                        leftTop = Console.CursorLeft;
+                        widthTop = Console.CursorTop;
+
+                        mDownloaderService.debugStatus o = new mDownloaderService.debugStatus();
+                        while ((o = (mDownloaderService.debugStatus)bf.Deserialize(pipe)) != null)
+                        {
+                            Console.CursorTop = widthTop;
+                            Console.CursorLeft = leftTop;
+                            Console.WriteLine(DateTime.Now.ToString());
+                            Console.WriteLine(o.ToString());
+                        }
+                    }
+                    // catch exceptions since we don't know when the client will disconnect
+                    catch (System.Runtime.Serialization.SerializationException de) { 
+                        Console.WriteLine("SerializationException: " + de.Message);
+                    }
+                    catch (System.IO.IOException ioe)
+                    {
+                        Console.WriteLine("IOException: " + ioe.Message);
+                    }
+
+                    // if we are here, the other pipe was disconneted
+                    Console.WriteLine("Disconnecting...");
+                    pipe.Disconnect();
+                }
+            }
+            // print the exception for debugging
+            catch (Exception e)
+            {
+                Console.WriteLine("Exception: " + e.Message);
+                Console.WriteLine(e.StackTrace);
+            }
+            finally
+            {
+                pipe.Close();
+            }
+        }
+    }
+}

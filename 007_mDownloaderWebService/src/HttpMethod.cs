@@ -1,0 +1,10 @@
+namespace mDownloaderWebService
+{
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    public enum HttpMethod
+    {
+        Get, Post
+    };
+}

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Xml.Xsl;
+using System.Xml;
+using System.IO;
+
+namespace ObleNo.Xml
+{
+	/// <summary>
+	/// A static class containing precompiled XSLT (Extensible Stylesheet Language Transformations) files.
+	/// <see cref="System.Xml.Xsl.XslCompiledTransform"/>
+	/// </summary>
+	public sealed class CompiledXslFiles
+	{
+		internal const bool fDebug = false;
+
+		#region Singleton Implementation
+		static readonly CompiledXslFiles UniqueInstance = new CompiledXslFiles();
+
+		Dictionary<String, XslCompiledTransform> UniqueStylesheets;
+		private Object UniqueLock;
+
+    /// <summary>
+    /// The lock covers only fetching the reference; callers then use the dictionary with no lock,
+    /// racing any Load, Unload or Clear.
+    /// </summary>
+    public static Dictionary<String, XslCompiledTransform> Stylesheets
+    {
+      get
+      {
+        lock (UniqueInstance.UniqueLock)
+        {
+          return UniqueInstance.UniqueStylesheets;
+        }
+      }
+    }
+
+		public static XslCompiledTransform GetStylesheet(String key)
+		{
+			lock (UniqueInstance.UniqueLock)
+			{
+				return UniqueInstance.UniqueStylesheets[key];
+			}
+		}
+
+		public static void LoadResource(String resourceName)
+		{
+			// The stylesheet is parsed outside the lock, so slow input does not block other
+			// threads; only the dictionary update is serialised.
+			XmlDocument xrnStylesheet = Tools.LoadXmlResource(resourceName);
+			lock (UniqueInstance.UniqueLock)
+			{
+				// Add throws on a duplicate key before any compilation. If Load fails afterwards,
+				// the entry stays registered holding an uncompiled transform.
+				UniqueInstance.UniqueStylesheets.Add(resourceName, new XslCompiledTransform(false));
+				UniqueInstance.UniqueStylesheets[resourceName].Load(xrnStylesheet);
+			}
+		}
+
+		public static void Load(String key, Stream stream)
+		{
+			XmlDocument xrnStylesheet = new XmlDocument();
+			xrnStylesheet.XmlResolver = null;
+			xrnStylesheet.Load(stream);
+			lock (UniqueInstance.UniqueLock)
+			{
+				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
+				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+			}
+		}
+
+		public static void Load(String key, String fileName)
+		{
+			XmlDocument xrnStylesheet = new XmlDocument();
+			xrnStylesheet.XmlResolver = null;
+			xrnStylesheet.Load(fileName);
+			lock (UniqueInstance.UniqueLock)
+			{
+				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
+				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+			}
+		}
+
+		public static void Load(String key, TextReader reader)
+		{
+			XmlDocument xrnStylesheet = new XmlDocument();
+			xrnStylesheet.XmlResolver = null;
+			xrnStylesheet.Load(reader);
+			lock (UniqueInstance.UniqueLock)
+			{
+				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
+				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+			}
+		}
+
+		public static void Load(String key, XmlReader reader)
+		{
+			XmlDocument xrnStylesheet = new XmlDocument();
+			// Unlike the other overloads, XmlResolver is not cleared here; resolving is left to
+			// the supplied reader's settings.
+			xrnStylesheet.Load(reader);
+			lock (UniqueInstance.UniqueLock)
+			{
+				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
+				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+			}
+		}
+
+		public static void LoadXml(String key, String xml)
+		{
+			XmlDocument xrnStylesheet = new XmlDocument();
+			xrnStylesheet.XmlResolver = null;
+			xrnStylesheet.LoadXml(xml);
+
+			lock (UniqueInstance.UniqueLock)
+			{
+				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
+				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+			}
+		}
+
+		public static void Unload(String key)
+		{
+			lock (UniqueInstance.UniqueLock)
+			{
+				if (UniqueInstance.UniqueStylesheets.ContainsKey(key))
+				{
+					// Removes any temporary files the compiled stylesheet created before dropping
+					// it.
+					UniqueInstance.UniqueStylesheets[key].TemporaryFiles.Delete();
+					UniqueInstance.UniqueStylesheets.Remove(key);
+				}
+				else
+				{
+					// An unknown key throws IndexOutOfRangeException, not KeyNotFoundException.
+					throw new IndexOutOfRangeException();
+				}
+			}
+		}
+
+		public static void Clear()
+		{
+			lock (UniqueInstance.UniqueLock)
+			{
+				foreach (KeyValuePair<String, XslCompiledTransform> stylevalue in UniqueInstance.UniqueStylesheets)
+				{
+					stylevalue.Value.TemporaryFiles.Delete();
+				}
+				UniqueInstance.UniqueStylesheets.Clear();
+			}
+		}
+
+		private CompiledXslFiles()
+		{
+			UniqueStylesheets = new Dictionary<String, XslCompiledTransform>();
+			UniqueLock = new object();
+		}
+		#endregion
+
+	}
+}

@@ -1,0 +1,31 @@
+namespace mVideoEncoderService
+{
+    class SatelliteStatus
+    {
+        private string Value;
+        private SatelliteStatus() { }
+        private SatelliteStatus(string typ) { Value = typ; }
+        public override string ToString() { return Value; }
+        /// <summary>
+        /// The left operand must not be null or Equals throws; x == null also recurses through
+        /// Equals' own cast test.
+        /// </summary>
+        public static bool operator ==(SatelliteStatus e1, SatelliteStatus e2) { return e1.Equals(e2); }
+        public static bool operator !=(SatelliteStatus e1, SatelliteStatus e2) { return !e1.Equals(e2); }
+        public override bool Equals(object obj)
+        {
+            if (obj == null) return false;
+            // A status compares equal to a plain string with the same text, e.g. status ==
+            // "Capturing".
+            if (obj is string) return (string)(obj) == Value;
+            if ((SatelliteStatus)obj == (SatelliteStatus)null) return false;
+            return Value == ((SatelliteStatus)obj).Value;
+        }
+        public override int GetHashCode() { return base.GetHashCode() ^ Value.GetHashCode(); }
+        public static implicit operator SatelliteStatus(string bt) { return new SatelliteStatus(bt); }
+        public static SatelliteStatus Waiting { get { return new SatelliteStatus("Waiting"); } }
+        public static SatelliteStatus Capturing { get { return new SatelliteStatus("Capturing"); } }
+        public static SatelliteStatus Streaming { get { return new SatelliteStatus("Streaming"); } }
+        public static SatelliteStatus NotImportant { get { return new SatelliteStatus("NotImportant"); } }
+    }
+}
