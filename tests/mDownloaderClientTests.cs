@@ -1,0 +1,44 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace Tests
+{
+    public class mDownloaderClientTests
+    {
+        [Fact]
+        public void TypedLineReachesTheServerAndTheReplyIsPrinted()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 1234);
+            listener.Start();
+            try
+            {
+                using (MonoProcess client = new MonoProcess(MonoProcess.Exe("004_mDownloaderClient", "mDownloaderClient")))
+                {
+                    Assert.True(client.WaitFor("> "), client.Output);
+                    client.WriteLine("");
+                    Assert.True(client.WaitFor(o => o.IndexOf("> ") != o.LastIndexOf("> ")), client.Output);
+                    client.WriteLine("PENDING 7");
+                    using (TcpClient connection = listener.AcceptTcpClient())
+                    {
+                        NetworkStream stream = connection.GetStream();
+                        byte[] buffer = new byte[100];
+                        int n = stream.Read(buffer, 0, buffer.Length);
+                        Assert.Equal("PENDING 7", Encoding.ASCII.GetString(buffer, 0, n));
+                        byte[] reply = Encoding.ASCII.GetBytes("3");
+                        stream.Write(reply, 0, reply.Length);
+                        Assert.True(client.WaitFor("Received 1 byte: [3]"), client.Output);
+                    }
+                    listener.AcceptTcpClient().Close();
+                    client.WriteLine("quit");
+                    Assert.True(client.WaitForExit(), client.Output);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+    }
+}
