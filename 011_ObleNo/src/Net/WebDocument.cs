@@ -380,7 +380,9 @@ namespace ObleNo.Net
 				wb._Cookies = rsp.Cookies;
 				wb._Headers = rsp.Headers;
 				wb._IsFromCache = rsp.IsFromCache;
-				wb._IsMutuallyAuthenticated = rsp.IsMutuallyAuthenticated;
+				// Mono does not implement IsMutuallyAuthenticated; it stays false there.
+				try { wb._IsMutuallyAuthenticated = rsp.IsMutuallyAuthenticated; }
+				catch (NotImplementedException) { }
 				wb._LastModified = rsp.LastModified;
 				wb._Method = rsp.Method;
 				wb._ProtocolVersion = rsp.ProtocolVersion;
