@@ -125,9 +125,10 @@ namespace ObleNo.Crestron
                 }
                 else
                 {
-                    // remaining is decremented but the same buffer is passed every time, so each
-                    // loop pass reparses from its start.
-                    var parsed = OnMessage(response);
+                    // Each pass gets what is left after the bytes already consumed.
+                    var rest = new Byte[remaining];
+                    Array.Copy(response, total, rest, 0, remaining);
+                    var parsed = OnMessage(rest);
 
                     if(parsed == 0) return total;
                     remaining -= parsed;

@@ -156,7 +156,7 @@ namespace ObleNo.Crestron
                     cnxId = System.Convert.ToInt32(data[4]);
                     
                     // Number
-                    number = System.Convert.ToInt32(data[7]);
+                    number = System.Convert.ToInt32(data[7]) + 1;
                     
                     // Value
                     value = System.Convert.ToInt32(System.Convert.ToUInt32(data[8]) << 8 | System.Convert.ToUInt32(data[9]));
@@ -172,14 +172,14 @@ namespace ObleNo.Crestron
                     data[1] == 0x00 && 
                     data[2] == 0x08 && 
                     data[3] == 0x00 &&
-                    data[5] == 0x04 && 
+                    data[5] == 0x05 && 
                     data[6] == 0x14)
                 {
                     // Parse CnxID
                     cnxId = System.Convert.ToInt32(data[4]);
                     
                     // Number
-                    number = System.Convert.ToInt32(System.Convert.ToUInt32(data[7]) << 8 | System.Convert.ToUInt32(data[8]));
+                    number = System.Convert.ToInt32(System.Convert.ToUInt32(data[7]) << 8 | System.Convert.ToUInt32(data[8])) + 1;
                     
                     // Value
                     value = System.Convert.ToInt32(System.Convert.ToUInt32(data[9]) << 8 | System.Convert.ToUInt32(data[10]));

@@ -90,12 +90,9 @@ namespace ObleNo.Crestron
             if(data.Length < LoginRequest.packetSize) return false;
             if (data[0] == 0x01 && data[1] == 0x00 && data[2] == 0x07 && data[7] == 0x00 && data[9] == 0x40)
             {
-                // This reads the constant 0x40 trailer, not the IP ID at byte 8, so ipId is always
-                // 64 after a successful parse.
-                ipId = System.Convert.ToInt32(data[9]);
+                ipId = System.Convert.ToInt32(data[8]);
                 clientIp = new Byte[4];
-                // Copies bytes 4-7, although ToArray writes the address into bytes 3-6.
-                Array.Copy(data, 4, clientIp, 0, 4);
+                Array.Copy(data, 3, clientIp, 0, 4);
 
                 return true;
             }

@@ -164,14 +164,13 @@ namespace ObleNo.Crestron
 
             if (data.Length >= 9 && data[6] == 0x12 && data[7] == 0x00)
             {
-                number = System.Convert.ToInt32(data[8]);
+                number = System.Convert.ToInt32(data[8]) + 1;
                 offset = 9;
             }
             else if (data.Length >= 10 && data[6] == 0x15 && data[9] == 0x01)
             {
-                // Unlike ToArray, no +1 is added back here, so parsed numbers are the raw wire
-                // values.
-                number = System.Convert.ToInt32(System.Convert.ToUInt32(data[7]) << 8 | System.Convert.ToUInt32(data[8]));
+                // The wire holds number - 1, as ToArray writes it.
+                number = System.Convert.ToInt32(System.Convert.ToUInt32(data[7]) << 8 | System.Convert.ToUInt32(data[8])) + 1;
                 offset = 10;
             }
             else return false;
