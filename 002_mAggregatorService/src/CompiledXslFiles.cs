@@ -1,6 +1,7 @@
 using System.Xml;
 using System.Xml.Xsl;
 using System.Xml.XPath;
+using mXslTools = ObleNo.Xml.Tools;
 
 namespace mAggregatorService
 {

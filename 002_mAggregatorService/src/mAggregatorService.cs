@@ -17,6 +17,9 @@ using System.Net;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using MySql.Data.MySqlClient;
+using mCounterSet = ObleNo.Diagnostics.CounterSet;
+using mWebDocumentRequestSettings = ObleNo.Net.WebDocumentRequestSettings;
+using mXslTools = ObleNo.Xml.Tools;
 
 namespace mAggregatorService {
     public class mThreadParam
@@ -603,7 +606,10 @@ namespace mAggregatorService {
             intranetSettings.MaximumAutomaticRedirections = cfgHttpMaxRedirects;
             intranetSettings.Timeout = cfgHttpRequestTimeout;
 
-            this.internetSettings = intranetSettings;
+            this.internetSettings = new mWebDocumentRequestSettings();
+            internetSettings.AllowAutoRedirect = intranetSettings.AllowAutoRedirect;
+            internetSettings.MaximumAutomaticRedirections = intranetSettings.MaximumAutomaticRedirections;
+            internetSettings.Timeout = intranetSettings.Timeout;
             if (cfgUseProxy) {
                 internetSettings.Proxy = new WebProxy();
                 // proxyHost must be an absolute URI, or the Uri constructor throws during startup.

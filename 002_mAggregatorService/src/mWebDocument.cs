@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Net;
 using System.IO;
+using mWebDocumentRequestSettings = ObleNo.Net.WebDocumentRequestSettings;
 
 namespace mAggregatorService
 {
@@ -498,7 +499,9 @@ namespace mAggregatorService
                 resultDocument._Cookies = response.Cookies;
                 resultDocument._Headers = response.Headers;
                 resultDocument._IsFromCache = response.IsFromCache;
-                resultDocument._IsMutuallyAuthenticated = response.IsMutuallyAuthenticated;
+                // Mono does not implement IsMutuallyAuthenticated; it stays false there.
+                try { resultDocument._IsMutuallyAuthenticated = response.IsMutuallyAuthenticated; }
+                catch (NotImplementedException) { }
                 resultDocument._LastModified = response.LastModified;
                 resultDocument._Method = response.Method;
                 resultDocument._ProtocolVersion = response.ProtocolVersion;
