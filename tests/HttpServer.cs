@@ -11,7 +11,7 @@ namespace Tests
     /// <summary>
     /// Serves documents on 127.0.0.1 for the tests and records what each request carried.
     /// </summary>
-    internal sealed class HttpServer : IDisposable
+    public sealed class HttpServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, Tuple<int, string, byte[]>> documents = new Dictionary<string, Tuple<int, string, byte[]>>();

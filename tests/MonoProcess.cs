@@ -11,7 +11,7 @@ namespace Tests
     /// <summary>
     /// A program of the solution started under mono as a user would, with its output gathered.
     /// </summary>
-    internal sealed class MonoProcess : IDisposable
+    public sealed class MonoProcess : IDisposable
     {
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();

@@ -9,7 +9,7 @@ namespace Tests
     /// A service of the solution hosted by mono-service, as the README starts it, with its event
     /// log kept as files.
     /// </summary>
-    internal sealed class MonoService : IDisposable
+    public sealed class MonoService : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "svc" + Guid.NewGuid().ToString("N"));
         private readonly string lockFile;

@@ -28,6 +28,7 @@ namespace mDownloaderService
         public string Content;
         public string ContentType;
         public Int64 ContentLength;
+        [System.Xml.Serialization.XmlIgnore]
         public Encoding CharacterSet;
 
         public Int64 Length; /*!< Of the result. In bytes */
@@ -437,7 +438,9 @@ namespace mDownloaderService
                 doc._Cookies = httpResponse.Cookies;
                 doc._Headers = httpResponse.Headers;
                 doc._IsFromCache = httpResponse.IsFromCache; // not reliable
-                doc._IsMutuallyAuthenticated = httpResponse.IsMutuallyAuthenticated;
+                // Mono does not implement IsMutuallyAuthenticated; it stays false there.
+                try { doc._IsMutuallyAuthenticated = httpResponse.IsMutuallyAuthenticated; }
+                catch (NotImplementedException) { }
                 doc._LastModified = httpResponse.LastModified;
                 doc._Method = httpResponse.Method;
                 doc._ProtocolVersion = httpResponse.ProtocolVersion;

@@ -164,6 +164,9 @@ namespace mDownloaderService
             this.LoadConfiguration();
 
             stopService = new ManualResetEvent(false);
+            startTime = DateTime.Now;
+            busyDownloaders = new bool[cfgRequestHandlerCount];
+            busySavers = new bool[cfgResponseWriterCount];
 
             //ThreadPoolSize
             int wt, cp;
@@ -197,6 +200,12 @@ namespace mDownloaderService
             thMainThread = new Thread(thMainThreadStart);
             thMainThread.Start();
 
+            if (cfgReportStatus)
+            {
+                thStatusThread = new Thread(threadStatus);
+                thStatusThread.Start();
+            }
+
             if (webServiceHost != null)
             {
                 webServiceHost.Close();
@@ -221,6 +230,10 @@ namespace mDownloaderService
             {
                 thMainThread.Join(5000); // Wait up to 5 seconds for threads to terminate
             }
+            if (thStatusThread != null && thStatusThread.IsAlive)
+            {
+                thStatusThread.Join(1000);
+            }
         }
  
         #region Main (listener) thread members
@@ -243,6 +256,7 @@ namespace mDownloaderService
                     else if (tcpListener.Pending())
                     {
                         thparamClient thparam = new thparamClient(tcpListener.AcceptTcpClient());
+                        receivedRequests++;
                         ThreadPool.QueueUserWorkItem(new WaitCallback(threadClient), thparam);
                     }
                 }

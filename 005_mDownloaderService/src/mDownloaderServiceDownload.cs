@@ -44,9 +44,11 @@ namespace mDownloaderService
                     ClientRequest request = dequeueClientRequest();
                     if (request != null)
                     {
+                        busyDownloaders[thparam.instanceNumber % busyDownloaders.Length] = true;
                         mWebDocument response = Download(request); // Get back document + response code
 
                         enqueueSaveRequest(new SaveRequest(request, response));
+                        busyDownloaders[thparam.instanceNumber % busyDownloaders.Length] = false;
                     }
                 }
             }
@@ -102,6 +104,7 @@ namespace mDownloaderService
             lock (lockDownloadQueue)
             {
                 downloadQueue.Enqueue(request);
+                initiatedDownloads++;
             }
         }
 

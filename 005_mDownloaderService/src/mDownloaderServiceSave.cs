@@ -42,7 +42,9 @@ namespace mDownloaderService
                         SaveRequest request = dequeueSaveRequest();
                         if (request != null)
                         {
+                            busySavers[thparam.instanceNumber % busySavers.Length] = true;
                             db.SaveRequestResponse(request.request, request.response);
+                            busySavers[thparam.instanceNumber % busySavers.Length] = false;
                         }
                     }
                 }
@@ -66,6 +68,7 @@ namespace mDownloaderService
             lock (lockSaveQueue)
             {
                 saveQueue.Enqueue(request);
+                initiatedSaves++;
             }
         }
 
