@@ -11,6 +11,7 @@ namespace Tests
         public void TypedLineReachesTheServerAndTheReplyIsPrinted()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 1234);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             try
             {
@@ -29,10 +30,15 @@ namespace Tests
                         byte[] reply = Encoding.ASCII.GetBytes("3");
                         stream.Write(reply, 0, reply.Length);
                         Assert.True(client.WaitFor("Received 1 byte: [3]"), client.Output);
+                        // The client closes first, so port 1234 is left free for the service.
+                        Assert.Equal(0, stream.Read(buffer, 0, buffer.Length));
                     }
-                    listener.AcceptTcpClient().Close();
-                    client.WriteLine("quit");
-                    Assert.True(client.WaitForExit(), client.Output);
+                    using (TcpClient next = listener.AcceptTcpClient())
+                    {
+                        client.WriteLine("quit");
+                        Assert.True(client.WaitForExit(), client.Output);
+                        Assert.Equal(0, next.GetStream().Read(new byte[1], 0, 1));
+                    }
                 }
             }
             finally

@@ -124,6 +124,36 @@ namespace Tests
         }
 
         [Fact]
+        public void WebServiceClientCommandsPrintTheServicesAnswers()
+        {
+            using (MonoProcess client = new MonoProcess(MonoProcess.Exe("008_mDownloaderWebServiceClient", "mDownloaderWebServiceClient")))
+            {
+                Assert.True(client.WaitFor("Command arguments:"), client.Output);
+                client.WriteLine("get " + fixture.Server.Url("/latin.xml") + " intranet");
+                Assert.True(client.WaitFor("RequestId: "), client.Output);
+                string id = client.Output.Substring(client.Output.IndexOf("RequestId: ") + 11).Split('\n')[0].Trim();
+                Assert.True(Done(id), fixture.Service.EventLog);
+                client.WriteLine("pending " + id);
+                Assert.True(client.WaitFor("Pending: 0"), client.Output);
+                client.WriteLine("result " + id + " 0");
+                Assert.True(client.WaitFor("<Content>&lt;?xml version='1.0' encoding='iso-8859-1'?&gt;&lt;a&gt;caf"), client.Output);
+                client.WriteLine("multiple get " + fixture.Server.Url("/latin.xml") + " 0 no-proxy post " + fixture.Server.Url("/form") + " a=1 no-proxy");
+                Assert.True(client.WaitFor(o => o.Split(new[] { "RequestId: " }, StringSplitOptions.None).Length == 3), client.Output);
+                client.WriteLine("reset " + id);
+                Assert.True(client.WaitFor("Affected rows: 1"), client.Output);
+                client.WriteLine("process " + id);
+                Assert.True(client.WaitFor("RequestId: " + id + "\n"), client.Output);
+                Assert.True(Done(id), fixture.Service.EventLog);
+                client.WriteLine("delete " + id);
+                Assert.True(client.WaitFor("Affected rows: 2"), client.Output);
+                client.WriteLine("pending");
+                Assert.True(client.WaitFor("Pending: -1"), client.Output);
+                client.WriteLine("quit");
+                Assert.True(client.WaitForExit(), client.Output);
+            }
+        }
+
+        [Fact]
         public void StatusIsShownByMDownloaderStatus()
         {
             using (MonoProcess status = new MonoProcess(MonoProcess.Exe("006_mDownloaderStatus", "mDownloaderStatus")))

@@ -5,6 +5,7 @@ namespace mDownloaderWebService
     [DataContract]
     public enum HttpMethod
     {
-        Get, Post
+        [EnumMember] Get,
+        [EnumMember] Post
     };
 }

@@ -7,7 +7,7 @@ namespace mDownloaderWebServiceClient.mDownloaderWebService {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
     [System.Runtime.Serialization.DataContractAttribute(Name="DownloadRequest", Namespace="http://schemas.datacontract.org/2004/07/mDownloaderWebService")]
     [System.SerializableAttribute()]
-    public partial class DownloadRequest : object, System.Runtime.Serialization.IExtensibleDataObject {
+    public partial class DownloadRequest : object, System.Runtime.Serialization.IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         
         [System.NonSerializedAttribute()]
         private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
@@ -85,6 +85,15 @@ namespace mDownloaderWebServiceClient.mDownloaderWebService {
                 }
             }
         }
+        
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        
+        protected void RaisePropertyChanged(string propertyName) {
+            System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
+            if ((propertyChanged != null)) {
+                propertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+            }
+        }
     }
     
     
@@ -118,5 +127,53 @@ namespace mDownloaderWebServiceClient.mDownloaderWebService {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/ImDownloaderWebService/DeleteRequest", ReplyAction="http://tempuri.org/ImDownloaderWebService/DeleteRequestResponse")]
         int DeleteRequest(int requestId);
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
+    public interface ImDownloaderWebServiceChannel : mDownloaderWebServiceClient.mDownloaderWebService.ImDownloaderWebService, System.ServiceModel.IClientChannel {
+    }
+    
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
+    public partial class ImDownloaderWebServiceClient : System.ServiceModel.ClientBase<mDownloaderWebServiceClient.mDownloaderWebService.ImDownloaderWebService>, mDownloaderWebServiceClient.mDownloaderWebService.ImDownloaderWebService {
+        
+        public ImDownloaderWebServiceClient() {
+        }
+        
+        public int SendGetRequest(string url, bool intranet) {
+            return base.Channel.SendGetRequest(url, intranet);
+        }
+        
+        public int SendPostRequest(string url, string postData, bool intranet) {
+            return base.Channel.SendPostRequest(url, postData, intranet);
+        }
+        
+        public int SendMultipleRequests(mDownloaderWebServiceClient.mDownloaderWebService.DownloadRequest[] requests) {
+            return base.Channel.SendMultipleRequests(requests);
+        }
+        
+        public int ProcessExistingMultipleRequest(int requestId) {
+            return base.Channel.ProcessExistingMultipleRequest(requestId);
+        }
+        
+        public int PendingResponses(int requestId) {
+            return base.Channel.PendingResponses(requestId);
+        }
+        
+        public string GetResults(int requestId) {
+            return base.Channel.GetResults(requestId);
+        }
+        
+        public string GetResultsFiltered(int requestId, int[] urlIds) {
+            return base.Channel.GetResultsFiltered(requestId, urlIds);
+        }
+        
+        public int ResetRequest(int requestId) {
+            return base.Channel.ResetRequest(requestId);
+        }
+        
+        public int DeleteRequest(int requestId) {
+            return base.Channel.DeleteRequest(requestId);
+        }
     }
 }

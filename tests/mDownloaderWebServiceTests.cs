@@ -1,0 +1,77 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text;
+using System.Threading.Tasks;
+using mDownloaderWebServiceClient.mDownloaderWebService;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// mDownloaderWebService as WCF hosts it, called through the client class EntryPoint uses,
+    /// with a listener in the test standing in for mDownloaderService's command server.
+    /// </summary>
+    public class mDownloaderWebServiceTests
+    {
+        private static void Expect(TcpListener commandServer, Func<object> call, string words, string reply, object result)
+        {
+            Task<object> pending = Task.Run(call);
+            using (TcpClient connection = commandServer.AcceptTcpClient())
+            {
+                NetworkStream stream = connection.GetStream();
+                byte[] buffer = new byte[4096];
+                int n = stream.Read(buffer, 0, buffer.Length);
+                Assert.Equal(words, Encoding.UTF8.GetString(buffer, 0, n));
+                byte[] answer = Encoding.UTF8.GetBytes(reply);
+                stream.Write(answer, 0, answer.Length);
+                // The service closes first, so port 1234 is left free for the next listener.
+                stream.Read(buffer, 0, buffer.Length);
+            }
+            Assert.Equal(result, pending.Result);
+        }
+
+        [Fact]
+        public void EachOperationSendsItsCommandAndReturnsTheAnswer()
+        {
+            TcpListener commandServer = new TcpListener(IPAddress.Loopback, 1234);
+            commandServer.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            commandServer.Start();
+            ServiceHost host = new ServiceHost(typeof(mDownloaderWebService.mDownloaderWebService));
+            host.Open();
+            ImDownloaderWebServiceClient client = new ImDownloaderWebServiceClient();
+            try
+            {
+                client.Open();
+                Expect(commandServer, () => client.SendGetRequest("http://x/a", false), "get http://x/a proxy", "7", 7);
+                Expect(commandServer, () => client.SendGetRequest("http://x/a", true), "get http://x/a no-proxy", "8", 8);
+                Expect(commandServer, () => client.SendPostRequest("http://x/p", "a=1", false), "post http://x/p a=1 with-proxy", "9", 9);
+                Expect(commandServer, () => client.SendPostRequest("http://x/p", "a=1", true), "post http://x/p a=1 no-proxy", "9", 9);
+                DownloadRequest[] requests =
+                {
+                    new DownloadRequest { Method = "Post", Url = "http://x/p", PostData = "b=2", Intranet = true },
+                    new DownloadRequest { Method = "Get", Url = "http://x/g", PostData = "ignored", Intranet = false }
+                };
+                Expect(commandServer, () => client.SendMultipleRequests(requests), "makemulti post http://x/p b=2 no-proxy get http://x/g  proxy", "10", 10);
+                Expect(commandServer, () => client.ProcessExistingMultipleRequest(10), "multi 10", "10", 10);
+                Expect(commandServer, () => client.PendingResponses(10), "pending 10", "2", 2);
+                Expect(commandServer, () => client.GetResults(10), "result 10", "H4sI", "H4sI");
+                Expect(commandServer, () => client.GetResultsFiltered(10, new[] { 0, 1 }), "result 10 0 1", "H4sJ", "H4sJ");
+                Expect(commandServer, () => client.ResetRequest(10), "reset 10", "2", 2);
+                Expect(commandServer, () => client.DeleteRequest(10), "delete 10", "3", 3);
+
+                commandServer.Stop();
+                // On its own thread: Mono's failed call leaves a completed TransactionScope behind.
+                Exception fault = Task.Run(() => Record.Exception(() => client.PendingResponses(10))).Result;
+                Assert.IsAssignableFrom<CommunicationException>(fault);
+                client.Abort();
+            }
+            finally
+            {
+                commandServer.Stop();
+                host.Close();
+            }
+        }
+    }
+}
