@@ -15,12 +15,15 @@ namespace Tests
         private readonly string lockFile;
         private readonly string eventLog;
 
-        public MonoService(string part, string name)
+        public MonoService(string part, string name) : this(MonoProcess.Exe(part, name))
+        {
+        }
+
+        public MonoService(string exe)
         {
             Directory.CreateDirectory(folder);
             lockFile = Path.Combine(folder, "lock");
             eventLog = Path.Combine(folder, "eventlog");
-            string exe = MonoProcess.Exe(part, name);
             ProcessStartInfo info = new ProcessStartInfo("mono-service",
                 "-l:" + lockFile + " -d:" + Path.GetDirectoryName(exe) + " " + exe);
             info.UseShellExecute = false;
@@ -44,7 +47,7 @@ namespace Tests
 
         public bool Running
         {
-            get { return File.Exists(lockFile) && Pid() > 0 && !Process.GetProcessById(Pid()).HasExited; }
+            get { return Pid() > 0 && Directory.Exists("/proc/" + Pid()); }
         }
 
         private int Pid()
@@ -61,14 +64,9 @@ namespace Tests
             int pid = Pid();
             if (pid == 0) return;
             Process.Start("kill", "-TERM " + pid).WaitForExit();
-            try
-            {
-                Process process = Process.GetProcessById(pid);
-                if (!process.WaitForExit(30000)) process.Kill();
-            }
-            catch (ArgumentException)
-            {
-            }
+            // Not a child of this process, so its end is watched in /proc.
+            if (!MonoProcess.Wait(() => !Directory.Exists("/proc/" + pid), 30000))
+                Process.Start("kill", "-KILL " + pid).WaitForExit();
         }
 
         public void Dispose()

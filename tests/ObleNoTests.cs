@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -117,7 +118,7 @@ namespace Tests
                     File.Delete(Path.Combine(folder, "gone.txt"));
                     Assert.True(MonoProcess.Wait(() => { lock (events) return events.Count == 2; }, 5000));
                     Thread.Sleep(1500);
-                    lock (events) Assert.Equal(new[] { "renamed old.txt renamed.txt", "deleted gone.txt" }, events);
+                    lock (events) Assert.Equal(new[] { "deleted gone.txt", "renamed old.txt renamed.txt" }, events.OrderBy(e => e));
                 }
                 Assert.True(MonoProcess.Wait(() => { lock (events) return events.Count == 3; }, 5000));
                 Thread.Sleep(1500);

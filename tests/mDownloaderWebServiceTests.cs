@@ -24,12 +24,33 @@ namespace Tests
                 byte[] buffer = new byte[4096];
                 int n = stream.Read(buffer, 0, buffer.Length);
                 Assert.Equal(words, Encoding.UTF8.GetString(buffer, 0, n));
-                byte[] answer = Encoding.UTF8.GetBytes(reply);
-                stream.Write(answer, 0, answer.Length);
+                byte[] bytes = Encoding.UTF8.GetBytes(reply);
+                stream.Write(bytes, 0, bytes.Length);
                 // The service closes first, so port 1234 is left free for the next listener.
                 stream.Read(buffer, 0, buffer.Length);
             }
             Assert.Equal(result, pending.Result);
+        }
+
+        /// <summary>
+        /// The web service hosted as mDownloaderService hosts it, in an application domain of its
+        /// own: a fault leaves a completed TransactionScope on Mono's dispatch thread, which would
+        /// break MySql.Data in later tests on that pool thread.
+        /// </summary>
+        public sealed class Host : MarshalByRefObject
+        {
+            private ServiceHost host;
+
+            public void Open()
+            {
+                host = new ServiceHost(typeof(mDownloaderWebService.mDownloaderWebService));
+                host.Open();
+            }
+
+            public void Close()
+            {
+                host.Close();
+            }
         }
 
         [Fact]
@@ -38,7 +59,8 @@ namespace Tests
             TcpListener commandServer = new TcpListener(IPAddress.Loopback, 1234);
             commandServer.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             commandServer.Start();
-            ServiceHost host = new ServiceHost(typeof(mDownloaderWebService.mDownloaderWebService));
+            AppDomain domain = AppDomain.CreateDomain("mDownloaderWebService", null, AppDomain.CurrentDomain.SetupInformation);
+            Host host = (Host)domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
             host.Open();
             ImDownloaderWebServiceClient client = new ImDownloaderWebServiceClient();
             try
@@ -61,16 +83,20 @@ namespace Tests
                 Expect(commandServer, () => client.ResetRequest(10), "reset 10", "2", 2);
                 Expect(commandServer, () => client.DeleteRequest(10), "delete 10", "3", 3);
 
+                client.Close();
                 commandServer.Stop();
-                // On its own thread: Mono's failed call leaves a completed TransactionScope behind.
-                Exception fault = Task.Run(() => Record.Exception(() => client.PendingResponses(10))).Result;
-                Assert.IsAssignableFrom<CommunicationException>(fault);
-                client.Abort();
+                // The client program sees the fault of an unreachable command server.
+                using (MonoProcess program = new MonoProcess(MonoProcess.Exe("008_mDownloaderWebServiceClient", "mDownloaderWebServiceClient")))
+                {
+                    program.WriteLine("pending 10");
+                    Assert.True(program.WaitFor("FaultException"), program.Output);
+                }
             }
             finally
             {
                 commandServer.Stop();
                 host.Close();
+                AppDomain.Unload(domain);
             }
         }
     }

@@ -59,10 +59,10 @@ namespace mFileMonitorService {
 
       return subject.Replace("%input-path%", FullPath)
                     .Replace("%input-relative-path%", RelativePath)
-                    .Replace("%input-directory%", Path.GetDirectoryName(FullPath))
-                    .Replace("%input-file%", Path.GetFileName(FullPath))
-                    .Replace("%input-file-no-ext%", Path.GetFileNameWithoutExtension(FullPath))
-                    .Replace("%input-extension%", Path.GetExtension(FullPath))
+                    .Replace("%input-directory%", System.IO.Path.GetDirectoryName(FullPath))
+                    .Replace("%input-file%", System.IO.Path.GetFileName(FullPath))
+                    .Replace("%input-file-no-ext%", System.IO.Path.GetFileNameWithoutExtension(FullPath))
+                    .Replace("%input-extension%", System.IO.Path.GetExtension(FullPath))
                     .Replace("%input-date%", string.Format("{0:0000}", cd.Year) + string.Format("{0:00}", cd.Month) + string.Format("{0:00}", cd.Day))
                     .Replace("%date%", string.Format("{0:0000}", DateTime.Now.Year) + string.Format("{0:00}", DateTime.Now.Month) + string.Format("{0:00}", DateTime.Now.Day))
                     .Replace("%input-time%", string.Format("{0:00}", cd.Hour) + string.Format("{0:00}", cd.Minute) + string.Format("{0:00}", cd.Second))
@@ -70,7 +70,7 @@ namespace mFileMonitorService {
     }
 
     private void OnFileCreatedHandler (string FullPath) {
-      string dir = Path.GetDirectoryName(FullPath);
+      string dir = System.IO.Path.GetDirectoryName(FullPath);
 
       if (!dir.StartsWith(input.Path)) {
         if (OnFilesystemError != null)
@@ -79,9 +79,9 @@ namespace mFileMonitorService {
         return;
       }
 
-      string RelativePath = Path.GetFileName(FullPath);
+      string RelativePath = System.IO.Path.GetFileName(FullPath);
       if (input.Path != dir)
-        RelativePath = Path.Combine(dir.Substring(input.Path.Length+1), Path.GetFileName(FullPath));
+        RelativePath = System.IO.Path.Combine(dir.Substring(input.Path.Length+1), System.IO.Path.GetFileName(FullPath));
 
       foreach (Output output in outputs.Where((output) => output.InputNames.Contains<string>(input.Name) || output.InputNames.Contains<string>("*")).ToArray<Output>()) {
 
@@ -141,7 +141,7 @@ namespace mFileMonitorService {
             pr.Close();
 
             if (output.Path.StartsWith("process-output-to-file://") || output.Path.StartsWith("process-error-to-file://")) {
-              Directory.CreateDirectory(Path.GetDirectoryName(ProcessOutputFilePath));
+              Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ProcessOutputFilePath));
               using (FileStream outFile = File.Create(ProcessOutputFilePath))
                 using (StreamWriter sw = new StreamWriter(outFile)) {
                   if (output.Path.StartsWith("process-output-to-file://"))
@@ -164,11 +164,11 @@ namespace mFileMonitorService {
             string path = string.Empty;
 
             if (output.CopyTree)
-              path = Path.Combine(output.Path, RelativePath);
+              path = System.IO.Path.Combine(output.Path, RelativePath);
             else
-              path = Path.Combine(output.Path, Path.GetFileName(FullPath));
+              path = System.IO.Path.Combine(output.Path, System.IO.Path.GetFileName(FullPath));
 
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
 
             if (this.OnInputFileCopied != null)
               this.OnInputFileCopied(FullPath);
