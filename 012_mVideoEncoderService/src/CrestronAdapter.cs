@@ -31,7 +31,7 @@ namespace mVideoEncoderService
 
             // Connects at construction time, so OnWarning has no subscribers yet and a failed
             // first connect is reported to nobody.
-            crestron = new ActiveCNX("203.0.113.17", 41794, 8);
+            crestron = new ActiveCNX(System.Configuration.ConfigurationManager.AppSettings["crestron_host"], 41794, 8);
             crestron.OnCnxError += new ActiveCNX.CnxErrorHandler(crestron_OnCnxError);
 
             eCrestronConn = new AutoResetEvent(false);
