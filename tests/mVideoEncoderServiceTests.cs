@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using mVideoEncoderService;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace Tests
+{
+    public class mVideoEncoderServiceTests
+    {
+        private const string ConnectionString = "server=127.0.0.1;port=3306;database=mVideoEncoderService;user=guest;password=;";
+
+        private static long Execute(string sql)
+        {
+            using (MySqlConnection connection = new MySqlConnection(ConnectionString))
+            {
+                connection.Open();
+                MySqlCommand command = new MySqlCommand(sql, connection);
+                command.ExecuteNonQuery();
+                return command.LastInsertedId;
+            }
+        }
+
+        private static long Row(string start, string length, int channel, int group, int type, string file)
+        {
+            return Execute("INSERT INTO schedule (date, length, title, channel_number, channel_group_id, channel_type_id, capture_filename) VALUES (" +
+                start + ", '" + length + "', 'test', " + channel + ", " + group + ", " + type + ", '" + file + "')");
+        }
+
+        private static string Status(long id)
+        {
+            using (MySqlConnection connection = new MySqlConnection(ConnectionString))
+            {
+                connection.Open();
+                return (string)new MySqlCommand("SELECT capture_status FROM schedule WHERE schedule_id = " + id, connection).ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void StatusClassesCompareByValueWithStringsAndNull()
+        {
+            ScheduleStatus waiting = "Waiting";
+            Assert.True(waiting == ScheduleStatus.Waiting);
+            Assert.True(waiting != ScheduleStatus.Done);
+            Assert.True(waiting.Equals("Waiting"));
+            Assert.False(waiting == null);
+            Assert.False(waiting.Equals(null));
+            Assert.Equal("Aborted", ScheduleStatus.Aborted.ToString());
+            Assert.True((ChannelType)2 == ChannelType.Radio);
+            Assert.True(ChannelType.TV.Equals(1));
+            Assert.True(ChannelType.TV != ChannelType.Radio);
+            Assert.True(CaptureCardStatus.Waiting == "Waiting");
+            Assert.True(CaptureCardStatus.Waiting != CaptureCardStatus.Capturing);
+            Assert.True(SatelliteStatus.Capturing.Equals("Capturing"));
+            Assert.False(SatelliteStatus.Waiting.Equals(null));
+            Assert.True(ErrorCodes.DatabaseError == "DatabaseError");
+            Assert.True(ErrorCodes.DatabaseError != ErrorCodes.MailError);
+        }
+
+        [Fact]
+        public void ScheduleMonitorTakesFreeCardsAndSatellitesByGroupNamedSessionsDelaysAndStops()
+        {
+            Func<int, int, int, int, Scheduler> line = (id, session, group, seconds) => new Scheduler
+            {
+                scheduleId = id, session = session, channelGroup = group, date = DateTime.Now.AddSeconds(seconds), length = TimeSpan.FromMinutes(1)
+            };
+            Scheduler groupTwo = line(1, -1, 2, -1), named = line(2, 2, 1, -1), delayed = line(3, -1, 1, 2), noCard = line(4, -1, 2, 30);
+            List<Satellite> satellites = new List<Satellite>
+            {
+                new Satellite { number = 1, group_id = 1, status = SatelliteStatus.Waiting },
+                new Satellite { number = 2, group_id = 1, status = SatelliteStatus.Waiting },
+                new Satellite { number = 3, group_id = 2, status = SatelliteStatus.Waiting }
+            };
+            List<string> events = new List<string>();
+            Action<string> add = e => { lock (events) events.Add(e); };
+            int passes = 0;
+            bool stopSent = false;
+            ScheduleMonitor monitor = new ScheduleMonitor();
+            monitor.OnStartStreaming += output => add("stream " + output);
+            monitor.OnStopStreaming += output => add("stop stream " + output);
+            monitor.OnFinishLoading += () => add("loaded");
+            monitor.OnFinishStopping += () => add("stopped");
+            monitor.OnError += (message, code, e) => add("error " + message);
+            monitor.OnWarning += (message, code, trace) => add("warning " + message);
+            monitor.OnChangeChannel += schedule => add("channel " + schedule.scheduleId + " sat " + schedule.satelliteNumber);
+            monitor.OnStartCapturing += (input, output, schedule) => add("capture " + schedule.scheduleId + " sat " + input + " card " + output);
+            monitor.OnStopCapturing += (input, output) => add("stop sat " + input + " card " + output);
+            monitor.OnShouldStartCapturing += () => ++passes == 1 ? new List<Scheduler> { groupTwo, named, delayed, noCard } : passes < 4 ? new List<Scheduler> { noCard } : new List<Scheduler>();
+            monitor.OnShouldStopCapturing += () =>
+            {
+                lock (events)
+                    if (stopSent || !events.Contains("capture 3 sat 1 card 3")) return new List<Scheduler>();
+                stopSent = true;
+                return new List<Scheduler> { groupTwo };
+            };
+            monitor.Open(ConnectionString, satellites);
+            Assert.True(MonoProcess.Wait(() => { lock (events) return events.Contains("stop sat 3 card 1") && passes > 4; }, 15000), string.Join("\n", events));
+            monitor.Close();
+            lock (events)
+            {
+                Assert.Equal(new[] { "stream 1", "stream 2", "stream 3", "loaded" }, events.Take(4));
+                Assert.Equal(new[] { "channel 1 sat 3", "capture 1 sat 3 card 1", "channel 2 sat 2", "capture 2 sat 2 card 2", "channel 3 sat 1" }, events.Skip(4).Take(5));
+                Assert.Single(events, e => e.StartsWith("warning") && e.Contains("schedule 4") && e.Contains("free card"));
+                Assert.True(events.IndexOf("capture 3 sat 1 card 3") > events.IndexOf("channel 3 sat 1"));
+                Assert.Equal("stopped", events.Last());
+                Assert.DoesNotContain(events, e => e.StartsWith("error"));
+            }
+        }
+
+        [Fact]
+        public void ScheduleTableAdapterCachesWaitingRowsAndHandsOverStartedOnesToStop()
+        {
+            long soon = Row("NOW() - INTERVAL 3 SECOND", "00:00:05", 1, 1, 1, "soon");
+            long later = Row("NOW() + INTERVAL 1 HOUR", "00:10:00", 1, 1, 1, "later");
+            long done = Row("NOW()", "00:10:00", 1, 1, 1, "done");
+            Execute("UPDATE schedule SET capture_status = 'Done' WHERE schedule_id = " + done);
+            ScheduleTableAdapter adapter = new ScheduleTableAdapter();
+            List<string> warnings = new List<string>();
+            adapter.OnWarning += (message, code, trace) => warnings.Add(message);
+            try
+            {
+                adapter.Open();
+                Assert.True(MonoProcess.Wait(() => adapter.size() > 0, 5000));
+                List<Scheduler> start = adapter.ShouldStartCapturing();
+                Scheduler row = start.Single(s => s.scheduleId == soon);
+                Assert.Equal(new object[] { "soon", TimeSpan.FromSeconds(5), 1, "Waiting" }, new object[] { row.captureFileName, row.length, row.channelNumber, row.captureStatus.ToString() });
+                Assert.DoesNotContain(start, s => s.scheduleId == later || s.scheduleId == done);
+                Assert.Empty(adapter.ShouldStopCapturing());
+
+                adapter.StartCapture((int)soon);
+                Assert.DoesNotContain(adapter.ShouldStartCapturing(), s => s.scheduleId == soon);
+                Assert.True(MonoProcess.Wait(() => adapter.ShouldStopCapturing().Any(s => s.scheduleId == soon), 5000));
+                Assert.Empty(adapter.ShouldStopCapturing());
+                Assert.Empty(warnings);
+            }
+            finally
+            {
+                adapter.Close();
+                Execute("DELETE FROM schedule WHERE schedule_id IN (" + soon + ", " + later + ", " + done + ")");
+            }
+        }
+
+        [Fact]
+        public void TheServiceStreamsCapturesTvAndRadioThroughTheControlSystemWarnsOnceAndAbortsOnStop()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "venc" + Guid.NewGuid().ToString("N"));
+            string captures = Path.Combine(root, "captures");
+            Directory.CreateDirectory(captures);
+            string bin = Path.GetDirectoryName(MonoProcess.Exe("012_mVideoEncoderService", "mVideoEncoderService"));
+            foreach (string file in Directory.GetFiles(bin))
+                File.Copy(file, Path.Combine(root, Path.GetFileName(file)));
+            // sendMail reads the port as a short, so it stays below 32768.
+            int mailPort = 18090;
+            string config = Path.Combine(root, "mVideoEncoderService.exe.config");
+            string text = File.ReadAllText(config);
+            text = text.Replace("\"cacheSize\" value=\"30\"", "\"cacheSize\" value=\"2\"").Replace("\"changeChannelBeforeCapture\" value=\"10\"", "\"changeChannelBeforeCapture\" value=\"3\"")
+                .Replace("\"8090\"", "\"" + mailPort + "\"").Replace("/tmp/mVideoEncoder/captures", captures).Replace("/tmp/mVideoEncoder/sessions", root);
+            File.WriteAllText(config, text);
+
+            Execute("INSERT IGNORE INTO satellites (number, group_id) VALUES (1, 1), (2, 1), (3, 2)");
+            long tv = Row("NOW() + INTERVAL 5 SECOND", "00:00:03", 27, 1, 1, "tv");
+            long radio = Row("NOW() + INTERVAL 5 SECOND", "00:00:03", 5, 1, 2, "radio");
+            long unplaceable = Row("NOW() + INTERVAL 12 SECOND", "00:00:03", 4, 9, 1, "nosatellite");
+            long aborted = 0;
+            try
+            {
+                using (MonoProcess controlSystem = new MonoProcess(MonoProcess.Exe("stubs/CrestronControlSystem", "CrestronControlSystem"), "41794"))
+                using (MonoProcess mail = new MonoProcess(MonoProcess.Exe("stubs/MailScript", "MailScript"), mailPort.ToString()))
+                {
+                    Assert.True(controlSystem.WaitFor("listening") && mail.WaitFor("listening"));
+                    using (MonoService service = new MonoService(Path.Combine(root, "mVideoEncoderService.exe")))
+                    {
+                        Assert.True(MonoProcess.Wait(() => Regex.Matches(service.EventLog, "has started streaming").Count == 2), service.EventLog);
+                        Assert.True(MonoProcess.Wait(() => Status(tv) == "Capturing" && Status(radio) == "Capturing"), service.EventLog);
+                        Assert.True(MonoProcess.Wait(() => Status(tv) == "Done" && Status(radio) == "Done", 30000), service.EventLog);
+                        Assert.True(mail.WaitFor("Subject: mVideoEncoderService TV Switch"), mail.Output + service.EventLog);
+                        Assert.Contains("To: operator@example.org", mail.Output);
+                        Assert.Equal(2, Directory.GetFiles(captures, "*.wmv").Length);
+                        string warning = "schedule " + unplaceable + "\\. The service could not find a free (card|satellite)";
+                        Assert.True(MonoProcess.Wait(() => Status(unplaceable) == "Waiting" && Regex.IsMatch(service.EventLog, warning)), service.EventLog);
+                        System.Threading.Thread.Sleep(3000);
+                        Assert.Equal(1, Regex.Matches(service.EventLog, warning).Count);
+
+                        // The touch screen lock, input, digits, unlock, IR lock, routing and its
+                        // pulses for the TV row (Sat1); the TV/Radio key before the radio row's
+                        // digits (Sat2); the IR unlocks and the switch back after the captures.
+                        string[] received = controlSystem.Output.Split('\n').Select(l => l.Trim()).Where(l => l.EndsWith("True") || l.StartsWith("analog")).ToArray();
+                        string[] tvSequence = { "digital 99 = True", "digital 31 = True", "digital 12 = True", "digital 17 = True", "digital 100 = True", "digital 111 = True",
+                            "analog 1 = 1", "analog 2 = 1", "analog 3 = 1", "analog 4 = 1", "digital 101 = True", "digital 102 = True" };
+                        Assert.Equal(tvSequence, received.Take(tvSequence.Length));
+                        string[] radioSequence = { "digital 99 = True", "digital 32 = True", "digital 8 = True", "digital 100 = True", "digital 99 = True", "digital 32 = True", "digital 15 = True", "digital 100 = True", "digital 112 = True" };
+                        Assert.Equal(radioSequence, received.Skip(tvSequence.Length).Take(radioSequence.Length));
+                        Assert.Contains("digital 131 = True", received);
+                        Assert.Contains("digital 132 = True", received);
+
+                        aborted = Row("NOW()", "00:10:00", 3, 2, 1, "aborted");
+                        Assert.True(MonoProcess.Wait(() => Status(aborted) == "Capturing" && Directory.GetFiles(captures, "aborted*.wmv").Length == 1), service.EventLog);
+                        service.Stop();
+                        Assert.True("Aborted" == Status(aborted), service.EventLog);
+                        string capture = Directory.GetFiles(captures, "aborted*.wmv").Single();
+                        Assert.Contains("capture stopped", File.ReadAllText(capture));
+                    }
+                }
+            }
+            finally
+            {
+                Execute("DELETE FROM schedule WHERE schedule_id IN (" + tv + ", " + radio + ", " + unplaceable + ", " + aborted + ")");
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
