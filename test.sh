@@ -24,6 +24,7 @@ dotnet build mProjects.sln -nologo -v q || { echo "0 passed, 1 failed"; exit 1; 
 
 runner=$(find "$(dotnet nuget locals global-packages -l | sed 's/^[^/]*//')" -path '*xunit.runner.console/2.9.3/tools/net472/xunit.console.exe' | head -1)
 export MONO_IOMAP=all
+rm -f tests/bin/results.xml
 mono "$runner" tests/bin/Debug/Tests.dll -noshadow -xml tests/bin/results.xml "$@"
 rc=$?
 passed=$(grep -o '<assembly [^>]*' tests/bin/results.xml 2>/dev/null | grep -o ' passed="[0-9]*"' | grep -o '[0-9]*')
