@@ -606,10 +606,7 @@ namespace mAggregatorService {
             intranetSettings.MaximumAutomaticRedirections = cfgHttpMaxRedirects;
             intranetSettings.Timeout = cfgHttpRequestTimeout;
 
-            this.internetSettings = new mWebDocumentRequestSettings();
-            internetSettings.AllowAutoRedirect = intranetSettings.AllowAutoRedirect;
-            internetSettings.MaximumAutomaticRedirections = intranetSettings.MaximumAutomaticRedirections;
-            internetSettings.Timeout = intranetSettings.Timeout;
+            this.internetSettings = new mWebDocumentRequestSettings(intranetSettings.AllowAutoRedirect, intranetSettings.MaximumAutomaticRedirections, intranetSettings.Timeout);
             if (cfgUseProxy) {
                 internetSettings.Proxy = new WebProxy();
                 // proxyHost must be an absolute URI, or the Uri constructor throws during startup.
