@@ -103,8 +103,8 @@ namespace Tests
                 Assert.Equal(new byte[] { 0x05, 0x00, 0x06, 0x00, 7, 0x03, 0x00, 11, 0x00 }, cs.Read(9));
                 cs.Cnx.Signal(300, false);
                 Assert.Equal(new byte[] { 0x05, 0x00, 0x06, 0x00, 7, 0x03, 0x00, 0x2B, 0x81 }, cs.Read(9));
-                cs.Cnx.Signal(5, 1000);
-                Assert.Equal(new byte[] { 0x05, 0x00, 0x07, 0x00, 7, 0x04, 0x01, 4, 0x03, 0xE8 }, cs.Read(10));
+                cs.Cnx.Signal(5, 40000);
+                Assert.Equal(new byte[] { 0x05, 0x00, 0x07, 0x00, 7, 0x04, 0x01, 4, 0x9C, 0x40 }, cs.Read(10));
                 cs.Cnx.Signal(300, 1000);
                 Assert.Equal(new byte[] { 0x05, 0x00, 0x08, 0x00, 7, 0x05, 0x14, 0x01, 0x2B, 0x03, 0xE8 }, cs.Read(11));
                 cs.Cnx.Signal(200, "ab");
@@ -158,13 +158,14 @@ namespace Tests
                 Assert.True(cnx.connected);
                 cnx.RequestSignalState();
                 cnx.Signal(10, true);
-                cnx.Signal(300, 1000);
+                cnx.Signal(300, 40000);
+                cnx.Signal(5, 65535);
                 cnx.Signal(129, "hello");
                 cnx.pollSignals = true;
-                Assert.True(MonoProcess.Wait(() => { lock (received) return received.Count >= 3; }, 5000));
+                Assert.True(MonoProcess.Wait(() => { lock (received) return received.Count >= 4; }, 5000));
                 cnx.pollSignals = false;
                 cnx.Close();
-                lock (received) Assert.Equal(new[] { "d10=True", "a300=1000", "s129=hello" }, received.Take(3));
+                lock (received) Assert.Equal(new[] { "d10=True", "a5=65535", "a300=40000", "s129=hello" }, received.Take(4));
                 Assert.True(standIn.WaitFor("logout connection id " + cnx.cnxId), standIn.Output);
             }
         }

@@ -408,9 +408,7 @@ namespace ObleNo.Crestron
         {
             if (!_connected) throw new System.InvalidOperationException("Signal() should be called while the connection is active");
 
-            // The value is truncated to 16 bits and sign-extended, so values of 32768 or more
-            // become negative and then fail in ToArray.
-            client.Respond(new AnalogSignal(cnxId, number, (Int32)((Int16)value)));
+            client.Respond(new AnalogSignal(cnxId, number, (Int32)((UInt16)value)));
         }
         
         /// <summary>
