@@ -147,13 +147,7 @@ namespace mDownloaderWebServiceClient
                 MemoryStream ms = new MemoryStream(bytes);
                 using (GZipStream decompressedStream = new GZipStream(ms, CompressionMode.Decompress))
                 {
-                    int num;
-                    // Each decompressed byte becomes one char, so this only reproduces single-byte
-                    // text; a multi-byte UTF-8 sequence turns into several separate characters.
-                    while (-1 != (num = decompressedStream.ReadByte()))
-                    {
-                        result += (Char)num;
-                    }
+                    result = new StreamReader(decompressedStream, System.Text.Encoding.UTF8).ReadToEnd();
                 }
                 ms.Close();
             }
