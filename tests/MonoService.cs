@@ -24,6 +24,8 @@ namespace Tests
             Directory.CreateDirectory(folder);
             lockFile = Path.Combine(folder, "lock");
             eventLog = Path.Combine(folder, "eventlog");
+            // The event source is registered before the start, as the README does.
+            Directory.CreateDirectory(Path.Combine(eventLog, "Application", Path.GetFileNameWithoutExtension(exe)));
             ProcessStartInfo info = new ProcessStartInfo("mono-service",
                 "-l:" + lockFile + " -d:" + Path.GetDirectoryName(exe) + " " + exe);
             info.UseShellExecute = false;
