@@ -140,6 +140,8 @@ namespace Tests
                 WebDocument text = WebDocument.httpGet(server.Url("/latin"));
                 Assert.True(text.Success);
                 Assert.Equal("café crème", text.ContentString);
+                server.Add("/feed", "application/rss+xml; charset=utf-8", "<rss>caf\u00e9</rss>");
+                Assert.Equal("<rss>caf\u00e9</rss>", WebDocument.httpGet(server.Url("/feed")).ContentString);
 
                 WebDocument bytes = WebDocument.httpPost(server.Url("/binary"), Encoding.ASCII.GetBytes("a=1"), new WebDocumentRequestSettings());
                 Assert.Equal(binary, bytes.ContentBytes);

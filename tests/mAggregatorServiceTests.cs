@@ -11,7 +11,7 @@ namespace Tests
 {
     public class mAggregatorServiceTests
     {
-        private const string ConnectionString = "server=127.0.0.1;port=3306;database=mAggregatorService;user=guest;password=;charset=utf8;";
+        private const string ConnectionString = "server=127.0.0.1;port=3306;database=mAggregatorService;user=guest;password=;charset=utf8mb4;";
 
         private const string Rss2 = "<?xml version='1.0' encoding='utf-8'?><rss version='2.0'><channel><title>Rss Two</title><description>Second</description>" +
             "<image><url>http://127.0.0.1/pic.png</url><link>http://127.0.0.1/</link></image>" +
@@ -140,8 +140,12 @@ namespace Tests
             using (HttpServer server = new HttpServer())
             {
                 server.Add("/feed", "application/rss+xml", Rss2);
+                server.Add("/latin", "application/rss+xml; charset=iso-8859-1", Encoding.GetEncoding("iso-8859-1").GetBytes(Rss2.Replace("utf-8", "iso-8859-1").Replace("Rss Two", "\u00e9t\u00e9")));
+                server.Add("/emoji", "application/rss+xml; charset=utf-8", Rss2.Replace("Rss Two", "\U0001F600"));
                 long served = InsertFeed(server.Url("/feed"), "NULL");
                 long missing = InsertFeed(server.Url("/gone"), "NULL");
+                long latin = InsertFeed(server.Url("/latin"), "NULL");
+                long emoji = InsertFeed(server.Url("/emoji"), "NULL");
                 try
                 {
                     using (MonoProcess status = new MonoProcess(MonoProcess.Exe("001_mAggregatorStatus", "mAggregatorStatus")))
@@ -151,6 +155,8 @@ namespace Tests
                         Assert.True(status.WaitFor("ThreadDownload      :    20"), status.Output);
                         Assert.True(MonoProcess.Wait(() => Convert.ToInt64(Scalar("SELECT COUNT(*) FROM articles WHERE feed_id = @id", served)) == 1), service.EventLog);
                         Assert.Equal("Rss Two", Scalar("SELECT title FROM feeds WHERE feed_id = @id", served));
+                        Assert.True(MonoProcess.Wait(() => "\u00e9t\u00e9".Equals(Scalar("SELECT title FROM feeds WHERE feed_id = @id", latin))), service.EventLog);
+                        Assert.True(MonoProcess.Wait(() => "\U0001F600".Equals(Scalar("SELECT title FROM feeds WHERE feed_id = @id", emoji))), service.EventLog);
                         Assert.True(MonoProcess.Wait(() => Scalar("SELECT description FROM feeds WHERE feed_id = @id", missing) is string), service.EventLog);
                         Assert.StartsWith("[mAggregator::WebException", (string)Scalar("SELECT description FROM feeds WHERE feed_id = @id", missing));
                         Assert.True(MonoProcess.Wait(() => service.EventLog.Contains("Feed#" + missing)), service.EventLog);
@@ -158,7 +164,7 @@ namespace Tests
                 }
                 finally
                 {
-                    DeleteFeeds(served, missing);
+                    DeleteFeeds(served, missing, latin, emoji);
                 }
             }
         }

@@ -17,7 +17,7 @@ namespace Tests
     /// </summary>
     public sealed class DownloaderServiceFixture : IDisposable
     {
-        public const string ConnectionString = "server=127.0.0.1;port=3306;database=mDownloaderService;user=guest;password=;charset=utf8;";
+        public const string ConnectionString = "server=127.0.0.1;port=3306;database=mDownloaderService;user=guest;password=;charset=utf8mb4;";
         public readonly HttpServer Server = new HttpServer();
         public readonly MonoService Service;
 
@@ -25,6 +25,7 @@ namespace Tests
         {
             Server.Add("/latin.xml", "text/xml; charset=iso-8859-1", Encoding.GetEncoding("iso-8859-1").GetBytes("<?xml version='1.0' encoding='iso-8859-1'?><a>caf\u00e9</a>"));
             Server.Add("/form", "text/plain; charset=utf-8", "posted");
+            Server.Add("/utf8.html", "text/html; charset=utf-8", "caf\u00e9");
             Service = new MonoService("005_mDownloaderService", "mDownloaderService");
             Assert.True(MonoProcess.Wait(() =>
             {
@@ -89,6 +90,10 @@ namespace Tests
             Assert.Equal(DownloadRequest.HttpMethod.post, posted.request.method);
             Assert.True(posted.request.throughProxy);
             Assert.Equal("a=1&b=2", Encoding.UTF8.GetString(posted.request.data));
+
+            string emoji = DownloaderServiceFixture.Send("GET " + fixture.Server.Url("/latin.xml?q=\U0001F600") + " no-proxy");
+            Assert.True(Done(emoji), fixture.Service.EventLog);
+            Assert.Equal(fixture.Server.Url("/latin.xml?q=\U0001F600"), DownloaderServiceFixture.Result(DownloaderServiceFixture.Send("RESULT " + emoji)).urls.Single().request.url);
         }
 
         [Fact]
@@ -129,14 +134,14 @@ namespace Tests
             using (MonoProcess client = new MonoProcess(MonoProcess.Exe("008_mDownloaderWebServiceClient", "mDownloaderWebServiceClient")))
             {
                 Assert.True(client.WaitFor("Command arguments:"), client.Output);
-                client.WriteLine("get " + fixture.Server.Url("/latin.xml") + " intranet");
+                client.WriteLine("get " + fixture.Server.Url("/utf8.html") + " intranet");
                 Assert.True(client.WaitFor("RequestId: "), client.Output);
                 string id = client.Output.Substring(client.Output.IndexOf("RequestId: ") + 11).Split('\n')[0].Trim();
                 Assert.True(Done(id), fixture.Service.EventLog);
                 client.WriteLine("pending " + id);
                 Assert.True(client.WaitFor("Pending: 0"), client.Output);
                 client.WriteLine("result " + id + " 0");
-                Assert.True(client.WaitFor("<Content>&lt;?xml version='1.0' encoding='iso-8859-1'?&gt;&lt;a&gt;caf"), client.Output);
+                Assert.True(client.WaitFor("<Content>caf\u00e9</Content>"), client.Output);
                 client.WriteLine("multiple get " + fixture.Server.Url("/latin.xml") + " 0 no-proxy post " + fixture.Server.Url("/form") + " a=1 no-proxy");
                 Assert.True(client.WaitFor(o => o.Split(new[] { "RequestId: " }, StringSplitOptions.None).Length == 3), client.Output);
                 client.WriteLine("reset " + id);
@@ -158,9 +163,9 @@ namespace Tests
         {
             using (MonoProcess status = new MonoProcess(MonoProcess.Exe("006_mDownloaderStatus", "mDownloaderStatus")))
             {
-                Assert.True(status.WaitFor("Client count:"), status.Output);
-                Assert.True(status.WaitFor("Downloader Threads:"), status.Output);
-                Assert.Contains("Service's Up-time:", status.Output);
+                Assert.True(status.WaitFor(o => o.Split(new[] { "Service's Up-time:" }, StringSplitOptions.None).Length >= 3), status.Output);
+                Assert.Contains("Downloader Threads:", status.Output);
+                Assert.Single(status.Output.Split(new[] { "Client connected..." }, StringSplitOptions.None).Skip(1));
             }
         }
 

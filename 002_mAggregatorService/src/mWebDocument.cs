@@ -149,9 +149,8 @@ namespace mAggregatorService
                 // below.
                 if (this._ContentType.StartsWith("text/")) return true;
 
-                // Comparison uses the whole header, so a value carrying parameters such as ";
-                // charset=" does not match these cases.
-                switch (this._ContentType.ToLower())
+                // The media type alone is compared, without parameters such as "; charset=".
+                switch (this._ContentType.Split(';')[0].Trim().ToLower())
                 {
                     // fact: RSS documents are XML
 

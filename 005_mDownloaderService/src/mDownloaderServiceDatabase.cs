@@ -258,7 +258,7 @@ namespace mDownloaderService
                         "and `url_id` = @url_id" + Environment.NewLine;
                     command.Parameters.AddWithValue("@call_id", request.callId);
                     command.Parameters.AddWithValue("@url_id", request.urlId);
-                    command.Parameters.AddWithValue("@url", response.ResponseUri);
+                    command.Parameters.AddWithValue("@url", response.ResponseUri.ToString());
                     command.Parameters.AddWithValue("@http_code", (int)response.StatusCode);
                     command.Parameters.AddWithValue("@call_content", body);
                     command.Parameters.AddWithValue("@call_content_length", ((body == null) || (body.Length == 0)) ? 0 : body.Length);

@@ -63,9 +63,8 @@ namespace ObleNo.Net
 				if (_ContentType.StartsWith("text/"))
 					return true;
 
-				// The value is compared whole, so a type carrying parameters such as "; charset="
-				// does not match these cases.
-				switch (_ContentType.ToLower())
+				// The media type alone is compared, without parameters such as "; charset=".
+				switch (_ContentType.Split(';')[0].Trim().ToLower())
 				{
 					case "application/rss+xml":
 					case "application/rdf+xml":
