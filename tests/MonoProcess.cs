@@ -41,6 +41,9 @@ namespace Tests
             info.RedirectStandardError = true;
             info.WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(exe);
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // A terminal's locale: Mono's console writes UTF-8 under it, whatever the runner's.
+            info.EnvironmentVariables["LANG"] = "C.UTF-8";
+            info.StandardOutputEncoding = info.StandardErrorEncoding = Encoding.UTF8;
             process = Process.Start(info);
             Read(process.StandardOutput);
             Read(process.StandardError);
