@@ -90,8 +90,10 @@ namespace Tests
 
         public void WriteLine(string line)
         {
-            process.StandardInput.WriteLine(line);
-            process.StandardInput.Flush();
+            // As a UTF-8 terminal types it, whatever the runner's console encoding.
+            byte[] bytes = Encoding.UTF8.GetBytes(line + "\n");
+            process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+            process.StandardInput.BaseStream.Flush();
         }
 
         public bool WaitForExit(int milliseconds = 10000)

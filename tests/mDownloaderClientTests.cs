@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -20,13 +21,15 @@ namespace Tests
                     Assert.True(client.WaitFor("> "), client.Output);
                     client.WriteLine("");
                     Assert.True(client.WaitFor(o => o.IndexOf("> ") != o.LastIndexOf("> ")), client.Output);
-                    client.WriteLine("PENDING 7");
+                    string line = "POST http://127.0.0.1:8123/a.html name=Zoë no-proxy";
+                    client.WriteLine(line);
                     using (TcpClient connection = listener.AcceptTcpClient())
                     {
                         NetworkStream stream = connection.GetStream();
                         byte[] buffer = new byte[100];
                         int n = stream.Read(buffer, 0, buffer.Length);
-                        Assert.Equal("PENDING 7", Encoding.ASCII.GetString(buffer, 0, n));
+                        Assert.Equal(Encoding.UTF8.GetBytes(line), buffer.Take(n).ToArray());
+                        Assert.True(client.WaitFor("Sending 52 bytes: [" + line + "]"), client.Output);
                         byte[] reply = Encoding.ASCII.GetBytes("3");
                         stream.Write(reply, 0, reply.Length);
                         Assert.True(client.WaitFor("Received 1 byte: [3]"), client.Output);

@@ -152,8 +152,7 @@ namespace Tests
             string bin = Path.GetDirectoryName(MonoProcess.Exe("012_mVideoEncoderService", "mVideoEncoderService"));
             foreach (string file in Directory.GetFiles(bin))
                 File.Copy(file, Path.Combine(root, Path.GetFileName(file)));
-            // sendMail reads the port as a short, so it stays below 32768.
-            int mailPort = 18090;
+            int mailPort = 40090;
             string config = Path.Combine(root, "mVideoEncoderService.exe.config");
             string text = File.ReadAllText(config);
             text = text.Replace("\"cacheSize\" value=\"30\"", "\"cacheSize\" value=\"2\"").Replace("\"changeChannelBeforeCapture\" value=\"10\"", "\"changeChannelBeforeCapture\" value=\"3\"")

@@ -52,11 +52,9 @@ namespace mDownloaderClient
                     if ("quit" == input || "exit" == input)
                         break;
 
-                    // ASCII turns any non-ASCII character into '?', so such input is not sent as
-                    // typed.
-                    var bytesToSend = System.Text.Encoding.ASCII.GetBytes(input);
+                    var bytesToSend = System.Text.Encoding.UTF8.GetBytes(input);
 
-                    System.Console.WriteLine("Sending {0} byte{1}: [{2}]", bytesToSend.Length, bytesToSend.Length > 1 ? "s" : string.Empty, System.Text.Encoding.ASCII.GetString(bytesToSend));
+                    System.Console.WriteLine("Sending {0} byte{1}: [{2}]", bytesToSend.Length, bytesToSend.Length > 1 ? "s" : string.Empty, System.Text.Encoding.UTF8.GetString(bytesToSend));
 
                     s.Write(bytesToSend, 0, bytesToSend.Length);
 

@@ -21,11 +21,11 @@ namespace mVideoEncoderService
         public event OnWarningDelegate OnWarning;
 
         /// <summary>
-        /// Int16.Parse throws while the object is being constructed if the setting is missing or
-        /// not a number. Values above 32767 fail too, even though the field is an int.
+        /// Int32.Parse throws while the object is being constructed if the setting is missing or
+        /// not a number.
         /// </summary>
-        private int changeChannelBeforeCapture = Int16.Parse(ConfigurationManager.AppSettings["changeChannelBeforeCapture"]);
-        private int cacheSize = Int16.Parse(ConfigurationManager.AppSettings["cacheSize"]);
+        private int changeChannelBeforeCapture = Int32.Parse(ConfigurationManager.AppSettings["changeChannelBeforeCapture"]);
+        private int cacheSize = Int32.Parse(ConfigurationManager.AppSettings["cacheSize"]);
         private bool useCache = Convert.ToBoolean(ConfigurationManager.AppSettings["useCache"]);
         
         /// <summary>

@@ -286,8 +286,7 @@ namespace mVideoEncoderService
                 "Accept-Charset: ISO-8859-1,utf-8;q=0.7,*;q=0.3\n" +
                 "Content-Type: application/x-www-form-urlencoded\n" +
                 "Content-Length: " + recipientsString.Length + "\n\n" + recipientsString;
-            // The port is parsed as a short, so a configured value above 32767 throws.
-            TcpClient socket = new TcpClient(settings["mailScript_host"], short.Parse(settings["mailScript_port"]));
+            TcpClient socket = new TcpClient(settings["mailScript_host"], int.Parse(settings["mailScript_port"]));
             NetworkStream ns = socket.GetStream();
             StreamWriter sw = new StreamWriter(ns);
             StreamReader sr = new StreamReader(ns);
