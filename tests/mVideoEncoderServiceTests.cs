@@ -183,15 +183,25 @@ namespace Tests
                         System.Threading.Thread.Sleep(3000);
                         Assert.Equal(1, Regex.Matches(service.EventLog, warning).Count);
 
-                        // The touch screen lock, input, digits, unlock, IR lock, routing and its
-                        // pulses for the TV row (Sat1); the TV/Radio key before the radio row's
-                        // digits (Sat2); the IR unlocks and the switch back after the captures.
+                        // Each row's channel change (touch screen lock, input, digits, unlock, IR lock; the
+                        // TV/Radio key before the radio row's digits on Sat2) arrives as one unbroken run,
+                        // and its routing (four analog values, then pulses 101 and 102) as one unbroken run
+                        // after it, however the two rows interleave: the first pass may find them due or
+                        // still ahead. The IR unlocks and the switch back come after the captures.
                         string[] received = controlSystem.Output.Split('\n').Select(l => l.Trim()).Where(l => l.EndsWith("True") || l.StartsWith("analog")).ToArray();
-                        string[] tvSequence = { "digital 99 = True", "digital 31 = True", "digital 12 = True", "digital 17 = True", "digital 100 = True", "digital 111 = True",
-                            "analog 1 = 1", "analog 2 = 1", "analog 3 = 1", "analog 4 = 1", "digital 101 = True", "digital 102 = True" };
-                        Assert.Equal(tvSequence, received.Take(tvSequence.Length));
-                        string[] radioSequence = { "digital 99 = True", "digital 32 = True", "digital 8 = True", "digital 100 = True", "digital 99 = True", "digital 32 = True", "digital 15 = True", "digital 100 = True", "digital 112 = True" };
-                        Assert.Equal(radioSequence, received.Skip(tvSequence.Length).Take(radioSequence.Length));
+                        string[] tvChange = { "digital 99 = True", "digital 31 = True", "digital 12 = True", "digital 17 = True", "digital 100 = True", "digital 111 = True" };
+                        string[] tvRouting = { "analog 1 = 1", "analog 2 = 1", "analog 3 = 1", "analog 4 = 1", "digital 101 = True", "digital 102 = True" };
+                        string[] radioChange = { "digital 99 = True", "digital 32 = True", "digital 8 = True", "digital 100 = True", "digital 99 = True", "digital 32 = True", "digital 15 = True", "digital 100 = True", "digital 112 = True" };
+                        string[] radioRouting = { "analog 1 = 2", "analog 2 = 2", "analog 3 = 2", "analog 4 = 2", "digital 101 = True", "digital 102 = True" };
+                        List<string[]> left = new List<string[]> { tvChange, tvRouting, radioChange, radioRouting };
+                        for (int position = 0; left.Count > 0; )
+                        {
+                            string[] run = left.FirstOrDefault(r => !left.Contains(r == tvRouting ? tvChange : r == radioRouting ? radioChange : null)
+                                && received.Skip(position).Take(r.Length).SequenceEqual(r));
+                            Assert.True(run != null, "at " + position + ": " + string.Join(", ", received));
+                            left.Remove(run);
+                            position += run.Length;
+                        }
                         Assert.Contains("digital 131 = True", received);
                         Assert.Contains("digital 132 = True", received);
 
