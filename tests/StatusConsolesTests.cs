@@ -55,5 +55,26 @@ namespace Tests
                 Assert.DoesNotContain("Exception", status.Output);
             }
         }
+
+        [Fact]
+        public void MDownloaderStatusRefusesAnyTypeButItsStatusAndServesTheNextClient()
+        {
+            using (MonoProcess status = new MonoProcess(MonoProcess.Exe("006_mDownloaderStatus", "mDownloaderStatus")))
+            {
+                BinaryFormatter formatter = new BinaryFormatter();
+                using (NamedPipeClientStream client = Connect("mDownloaderService"))
+                {
+                    formatter.Serialize(client, new ArrayList { 1 });
+                    client.Flush();
+                }
+                Assert.True(status.WaitFor("Type not allowed: System.Collections.ArrayList"), status.Output);
+                using (NamedPipeClientStream client = Connect("mDownloaderService"))
+                {
+                    formatter.Serialize(client, new mDownloaderService.debugStatus(2, 1));
+                    client.Flush();
+                    Assert.True(status.WaitFor("Service's Up-time:"), status.Output);
+                }
+            }
+        }
     }
 }

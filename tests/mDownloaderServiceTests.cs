@@ -142,8 +142,11 @@ namespace Tests
                 Assert.True(client.WaitFor("Pending: 0"), client.Output);
                 client.WriteLine("result " + id + " 0");
                 Assert.True(client.WaitFor("<Content>caf\u00e9</Content>"), client.Output);
-                client.WriteLine("multiple get " + fixture.Server.Url("/latin.xml") + " 0 no-proxy post " + fixture.Server.Url("/form") + " a=1 no-proxy");
+                client.WriteLine("multiple get " + fixture.Server.Url("/latin.xml") + " 0 intranet post " + fixture.Server.Url("/form") + " a=1 no-proxy");
                 Assert.True(client.WaitFor(o => o.Split(new[] { "RequestId: " }, StringSplitOptions.None).Length == 3), client.Output);
+                string multiple = client.Output.Split(new[] { "RequestId: " }, StringSplitOptions.None)[2].Split('\n')[0].Trim();
+                Assert.True(Done(multiple), fixture.Service.EventLog);
+                Assert.All(DownloaderServiceFixture.Result(DownloaderServiceFixture.Send("RESULT " + multiple)).urls, u => Assert.False(u.request.throughProxy));
                 client.WriteLine("reset " + id);
                 Assert.True(client.WaitFor("Affected rows: 1"), client.Output);
                 client.WriteLine("process " + id);

@@ -45,11 +45,11 @@ namespace mDownloaderClient
                     {
                         System.Console.Write("> ");
                         input = System.Console.ReadLine();
-                    } while (input.Length == 0);
+                    } while (null != input && input.Length == 0);
 
-                    // Quitting skips the per-message cleanup, so the open connection is left
-                    // unclosed when keepAlive is true.
-                    if ("quit" == input || "exit" == input)
+                    // Quitting, or the end of the input, skips the per-message cleanup, so the open
+                    // connection is left unclosed when keepAlive is true.
+                    if (null == input || "quit" == input || "exit" == input)
                         break;
 
                     var bytesToSend = System.Text.Encoding.UTF8.GetBytes(input);

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Pipes;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace mDownloaderStatus
@@ -13,6 +14,7 @@ namespace mDownloaderStatus
         static void Main(string[] args)
         {
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new StatusBinder();
 
             // create pipe
             NamedPipeServerStream pipe = new NamedPipeServerStream("mDownloaderService", PipeDirection.In);
@@ -64,6 +66,31 @@ namespace mDownloaderStatus
             finally
             {
                 pipe.Close();
+            }
+        }
+
+        private sealed class StatusBinder : SerializationBinder
+        {
+            /// <summary>
+            /// Only the status and the types of its fields may be materialized from the pipe.
+            /// </summary>
+            private static readonly Type[] allowedTypes =
+            {
+                typeof(mDownloaderService.debugStatus), typeof(bool[]), typeof(int), typeof(TimeSpan)
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in allowedTypes)
+                {
+                    if (type.FullName == typeName)
+                    {
+                        return type;
+                    }
+                }
+                // Throwing aborts the current Deserialize call; the SerializationException handler
+                // ends that client's session and the server waits for the next one.
+                throw new SerializationException("Type not allowed: " + typeName);
             }
         }
     }

@@ -43,10 +43,9 @@ namespace mDownloaderWebServiceClient
                 bool done = false;
                 while (!done)
                 {
-                    // ReadLine returns null at end of input, so the Split that follows throws and
-                    // the session is aborted.
+                    // ReadLine returns null at end of input, which quits as "quit" does.
                     string input = Console.ReadLine();
-                    string[] inputs = input.Split(' ');
+                    string[] inputs = (input ?? "quit").Split(' ');
                     string command = string.Empty;
                     int requestId = -1;
 
@@ -106,13 +105,14 @@ namespace mDownloaderWebServiceClient
                     }
                 }
 
-                // Close runs only after "quit"; every other exit goes through Abort.
+                // Close runs only after "quit" or the end of input; every other exit goes through
+                // Abort.
                 client.Close();
             }
             catch (Exception)
             {
-                // Any failure, including a bad int.Parse on user input, aborts the channel instead
-                // of closing it and rethrows to Main.
+                // Any failure, such as a fault from the service, aborts the channel instead of
+                // closing it and rethrows to Main.
                 client.Abort();
                 throw;
             }
@@ -121,9 +121,10 @@ namespace mDownloaderWebServiceClient
 
         private string results(string[] arguments)
         {
-            // At least the request id is required; an empty string tells Run to print nothing
-            // more.
-            if (arguments.Length < 1)
+            // At least the request id is required, and every id must be a number; an empty string
+            // tells Run to print nothing more.
+            int requestId;
+            if (arguments.Length < 1 || !int.TryParse(arguments[0], out requestId))
             {
                 help();
                 return string.Empty;
@@ -134,10 +135,16 @@ namespace mDownloaderWebServiceClient
             // on; with no URL ids an empty array is sent.
             foreach (string x in arguments.Where((str, index) => 0 != index))
             {
-                arr.Add(int.Parse(x));
+                int urlId;
+                if (!int.TryParse(x, out urlId))
+                {
+                    help();
+                    return string.Empty;
+                }
+                arr.Add(urlId);
             }
 
-            string data = client.GetResultsFiltered(int.Parse(arguments[0]), arr.ToArray());
+            string data = client.GetResultsFiltered(requestId, arr.ToArray());
             string result = string.Empty;
 
             {
@@ -157,32 +164,35 @@ namespace mDownloaderWebServiceClient
 
         private int pending(string[] arguments)
         {
-            if (arguments.Length < 1)
+            int requestId;
+            if (arguments.Length < 1 || !int.TryParse(arguments[0], out requestId))
             {
                 return help();
             }
 
-            return client.PendingResponses(int.Parse(arguments[0]));
+            return client.PendingResponses(requestId);
         }
 
         private int delete(string[] arguments)
         {
-            if (arguments.Length < 1)
+            int requestId;
+            if (arguments.Length < 1 || !int.TryParse(arguments[0], out requestId))
             {
                 return help();
             }
 
-            return client.DeleteRequest(int.Parse(arguments[0]));
+            return client.DeleteRequest(requestId);
         }
 
         private int reset(string[] arguments)
         {
-            if (arguments.Length < 1)
+            int requestId;
+            if (arguments.Length < 1 || !int.TryParse(arguments[0], out requestId))
             {
                 return help();
             }
 
-            return client.ResetRequest(int.Parse(arguments[0]));
+            return client.ResetRequest(requestId);
         }
 
         private int get(string[] arguments)
@@ -212,12 +222,13 @@ namespace mDownloaderWebServiceClient
         private int processMultiple(string[] arguments)
         {
             // Exactly one argument, the id of a batch already stored with "multiple".
-            if (1 != arguments.Length)
+            int requestId;
+            if (1 != arguments.Length || !int.TryParse(arguments[0], out requestId))
             {
                 return help();
             }
 
-            return client.ProcessExistingMultipleRequest(int.Parse(arguments[0]));
+            return client.ProcessExistingMultipleRequest(requestId);
         }
 
         private int createMultiple(string[] arguments)
@@ -242,9 +253,9 @@ namespace mDownloaderWebServiceClient
                 // For a GET the third token is still consumed so the groups stay aligned, but it
                 // is never sent; PostData becomes empty.
                 dr.PostData = ("post" == arguments[i].ToLower() ? arguments[i + 2] : string.Empty);
-                // Only the exact word "no-proxy" sets Intranet; any other fourth token, including
-                // "intranet", leaves it false.
-                dr.Intranet = ("no-proxy" == arguments[i + 3].ToLower() ? 1 : 0) != 0;
+                // "intranet", as the help names it, or "no-proxy" sets Intranet; any other fourth
+                // token leaves it false.
+                dr.Intranet = ("intranet" == arguments[i + 3].ToLower() || "no-proxy" == arguments[i + 3].ToLower() ? 1 : 0) != 0;
                 requests.Add(dr);
             }
 
