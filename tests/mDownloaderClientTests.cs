@@ -30,10 +30,12 @@ namespace Tests
                         int n = stream.Read(buffer, 0, buffer.Length);
                         Assert.Equal(Encoding.UTF8.GetBytes(line), buffer.Take(n).ToArray());
                         Assert.True(client.WaitFor("Sending 52 bytes: [" + line + "]"), client.Output);
-                        byte[] reply = Encoding.ASCII.GetBytes("3");
-                        stream.Write(reply, 0, reply.Length);
-                        Assert.True(client.WaitFor("Received 1 byte: [3]"), client.Output);
-                        // The client closes first, so port 1234 is left free for the service.
+                        // The reply in two segments, ended by the close, as the service ends it.
+                        stream.Write(Encoding.ASCII.GetBytes("3"), 0, 1);
+                        System.Threading.Thread.Sleep(50);
+                        stream.Write(Encoding.ASCII.GetBytes("4"), 0, 1);
+                        connection.Client.Shutdown(SocketShutdown.Send);
+                        Assert.True(client.WaitFor("Received 2 bytes: [34]"), client.Output);
                         Assert.Equal(0, stream.Read(buffer, 0, buffer.Length));
                     }
                     using (TcpClient next = listener.AcceptTcpClient())

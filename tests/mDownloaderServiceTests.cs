@@ -120,6 +120,23 @@ namespace Tests
         }
 
         [Fact]
+        public void CommandsInPiecesOrEndedByANewlineAreWholeAndOnlyThisMachineIsServed()
+        {
+            string call = DownloaderServiceFixture.Send("GET " + fixture.Server.Url("/form") + " no-proxy\r\n");
+            Assert.True(Done(call + "\n"), fixture.Service.EventLog);
+            using (TcpClient client = new TcpClient("127.0.0.1", 1234))
+            {
+                NetworkStream stream = client.GetStream();
+                stream.Write(Encoding.UTF8.GetBytes("RESULT "), 0, 7);
+                System.Threading.Thread.Sleep(30);
+                byte[] rest = Encoding.UTF8.GetBytes(call + " 0");
+                stream.Write(rest, 0, rest.Length);
+                Assert.Equal("posted", DownloaderServiceFixture.Result(new StreamReader(stream, Encoding.UTF8).ReadToEnd()).urls.Single().response.Content);
+            }
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.2", 1234));
+        }
+
+        [Fact]
         public void AFailedUrlSavesItsError()
         {
             string call = DownloaderServiceFixture.Send("GET http://127.0.0.1:1/ no-proxy");
@@ -164,10 +181,13 @@ namespace Tests
         [Fact]
         public void StatusIsShownByMDownloaderStatus()
         {
+            // Clients served side by side all leave the count of active clients.
+            System.Threading.Tasks.Parallel.For(0, 40, i => DownloaderServiceFixture.Send("HELP"));
             using (MonoProcess status = new MonoProcess(MonoProcess.Exe("006_mDownloaderStatus", "mDownloaderStatus")))
             {
                 Assert.True(status.WaitFor(o => o.Split(new[] { "Service's Up-time:" }, StringSplitOptions.None).Length >= 3), status.Output);
                 Assert.Contains("Downloader Threads:", status.Output);
+                Assert.Contains("Client Threads:  0  ", status.Output);
                 Assert.Single(status.Output.Split(new[] { "Client connected..." }, StringSplitOptions.None).Skip(1));
             }
         }

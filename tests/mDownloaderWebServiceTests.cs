@@ -25,8 +25,12 @@ namespace Tests
                 int n = stream.Read(buffer, 0, buffer.Length);
                 Assert.Equal(words, Encoding.UTF8.GetString(buffer, 0, n));
                 byte[] bytes = Encoding.UTF8.GetBytes(reply);
-                stream.Write(bytes, 0, bytes.Length);
-                // The service closes first, so port 1234 is left free for the next listener.
+                // The reply in two segments, ended by the close, as the command server ends it.
+                stream.Write(bytes, 0, bytes.Length / 2);
+                stream.Flush();
+                System.Threading.Thread.Sleep(50);
+                stream.Write(bytes, bytes.Length / 2, bytes.Length - bytes.Length / 2);
+                connection.Client.Shutdown(SocketShutdown.Send);
                 stream.Read(buffer, 0, buffer.Length);
             }
             Assert.Equal(result, pending.Result);

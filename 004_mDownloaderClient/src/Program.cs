@@ -64,17 +64,18 @@ namespace mDownloaderClient
                     var bytesToReceive = new byte[size];
 
                     // Read blocks until at least one byte arrives or the server closes the stream,
-                    // which returns 0. The loop stops when no bytes are buffered yet, so a reply
-                    // arriving in separate segments may be cut short.
+                    // which returns 0. The server closes after its reply, so the loop reads until
+                    // then, however many segments the reply takes.
+                    int bytesReceived;
                     do
                     {
                         System.Console.WriteLine("READ");
-                        int bytesReceived = s.Read(bytesToReceive, 0, bytesToReceive.Length);
+                        bytesReceived = s.Read(bytesToReceive, 0, bytesToReceive.Length);
                         System.Console.WriteLine("Bytes: " + bytesReceived);
                         System.Console.WriteLine("More?: " + s.DataAvailable.ToString());
                         stream.Write(bytesToReceive, 0, bytesReceived);
                     }
-                    while (s.DataAvailable);
+                    while (bytesReceived > 0);
 
                     var output = System.Text.Encoding.ASCII.GetString(stream.ToArray());
 

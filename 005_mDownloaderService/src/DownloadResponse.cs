@@ -524,6 +524,7 @@ namespace mDownloaderService
                 {
                     doc._StatusCode = ((HttpWebResponse)ex.Response).StatusCode; // not reliable
                     doc._StatusDescription = ((HttpWebResponse)ex.Response).StatusDescription; // not reliable
+                    ex.Response.Close();
                 }
             }
             catch (Exception ex)

@@ -243,7 +243,8 @@ namespace mDownloaderService
             bool fatalError = false;
             try
             {
-                tcpListener = new TcpListener(IPAddress.Any, cfgPort);
+                // Commands come from this machine only (mDownloaderClient, mDownloaderWebService).
+                tcpListener = new TcpListener(IPAddress.Loopback, cfgPort);
                 tcpListener.Start();
 
                 while (!stopService.WaitOne((int)threadYieldTime))
@@ -263,12 +264,15 @@ namespace mDownloaderService
             }
             catch (Exception ex)
             {
-                eventLog.WriteEntry("MainThread: An exception has occured (" + tcpListener.LocalEndpoint.ToString() + "): " + ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
+                eventLog.WriteEntry("MainThread: An exception has occured (" + ((null != tcpListener) ? tcpListener.LocalEndpoint.ToString() : cfgPort.ToString()) + "): " + ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
                 fatalError = true;
             }
             finally
             {
-                tcpListener.Stop();
+                if (null != tcpListener)
+                {
+                    tcpListener.Stop();
+                }
                 stopService.Set();
                 while (activeClients > 0)
                 {
@@ -301,7 +305,10 @@ namespace mDownloaderService
         /// <param name="threadParam">thparamClient structure.</param>
         private void threadClient(Object threadParam)
         {
-            activeClients++;
+            lock (lockActiveClients)
+            {
+                _activeClients++;
+            }
 
             string thLogHeader = "ClientThread";
             thparamClient thparam = null;
@@ -315,7 +322,7 @@ namespace mDownloaderService
                     NetworkStream clientStream = thparam.client.GetStream();
 
                     // Receive and treat client commands
-                    string[] clientInput = GetClientCommand(clientStream);
+                    string[] clientInput = GetClientCommand(clientStream, thparam.client.Client);
                     string serverOutput = GetClientHelp();
 
                     if ((clientInput != null) && (clientInput.Length >= 1))
@@ -488,7 +495,10 @@ namespace mDownloaderService
                 {
                     thparam.client.Close();
                 }
-                activeClients--;
+                lock (lockActiveClients)
+                {
+                    _activeClients--;
+                }
             }
         }
 
@@ -496,8 +506,9 @@ namespace mDownloaderService
         /// Wait for a command from a connected client.
         /// </summary>
         /// <param name="stream">Client's network stream.</param>
+        /// <param name="socket">Client's socket, polled for the rest of a command sent in pieces.</param>
         /// <returns>Input received from client.</returns>
-        private string[] GetClientCommand(NetworkStream stream)
+        private string[] GetClientCommand(NetworkStream stream, Socket socket)
         {
             MemoryStream clientInput = new MemoryStream();
             int bytesToRead = cfgBytesToReadAtOnce;
@@ -506,14 +517,21 @@ namespace mDownloaderService
             {
                 int readCount = stream.Read(bytes, 0, bytes.Length);
                 clientInput.Write(bytes, 0, readCount);
+                if (0 == readCount)
+                {
+                    break;
+                }
             }
-            while (stream.DataAvailable);
+            // A command may arrive in several segments: it ends when nothing more comes within
+            // commandGap milliseconds, or when the client closes its side.
+            while (stream.DataAvailable || socket.Poll(commandGap * 1000, SelectMode.SelectRead));
 
             if (0 == clientInput.Length)
             {
                 return null;
             }
-            return Encoding.UTF8.GetString(clientInput.ToArray()).Split(new char[] { ' ', '\t', '\n' });
+            // A line-based client ends its command with a newline, which is not a word.
+            return Encoding.UTF8.GetString(clientInput.ToArray()).TrimEnd('\r', '\n').Split(new char[] { ' ', '\t', '\n' });
         }
 
         /// <summary>

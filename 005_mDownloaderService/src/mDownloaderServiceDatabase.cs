@@ -52,9 +52,12 @@ namespace mDownloaderService
             /// <returns>ClientRequest[] with the records found; empty if none.</returns>
             public ClientRequest[] FetchRequests(long CallId)
             {
-                if (!db.Ping())
+                lock (lockDataReader)
                 {
-                    db.Open();
+                    if (!db.Ping())
+                    {
+                        db.Open();
+                    }
                 }
 
                 List<ClientRequest> requests = new List<ClientRequest>();
@@ -123,9 +126,12 @@ namespace mDownloaderService
                     return null;
                 }
 
-                if (!db.Ping())
+                lock (lockDataReader)
                 {
-                    db.Open();
+                    if (!db.Ping())
+                    {
+                        db.Open();
+                    }
                 }
 
                 List<ClientRequest> resultClient = new List<ClientRequest>();
@@ -220,9 +226,12 @@ namespace mDownloaderService
             /// <returns>Number of database rows updated.</returns>
             public int SaveRequestResponse(ClientRequest request, mWebDocument response)
             {
-                if (!db.Ping())
+                lock (lockDataReader)
                 {
-                    db.Open();
+                    if (!db.Ping())
+                    {
+                        db.Open();
+                    }
                 }
 
                 int recordsUpdated = 0;
@@ -307,9 +316,12 @@ namespace mDownloaderService
             /// <returns>Number of pending webpages.</returns>
             public long FetchPendingDownloads(long CallId)
             {
-                if (!db.Ping())
+                lock (lockDataReader)
                 {
-                    db.Open();
+                    if (!db.Ping())
+                    {
+                        db.Open();
+                    }
                 }
 
                 long returnValue = 0;
@@ -347,9 +359,12 @@ namespace mDownloaderService
             /// <returns>SavedCallResult holding the records found.</returns>
             public SavedCallResult FetchResults(long CallId, int[] UrlIdList)
             {
-                if (!db.Ping())
+                lock (lockDataReader)
                 {
-                    db.Open();
+                    if (!db.Ping())
+                    {
+                        db.Open();
+                    }
                 }
 
                 SavedCallResult resultSavedResult = new SavedCallResult(CallId);
@@ -423,9 +438,12 @@ namespace mDownloaderService
             /// <returns>Number of database rows updated.</returns>
             public int ResetResponses(long CallId)
             {
-                if (!db.Ping())
+                lock (lockDataReader)
                 {
-                    db.Open();
+                    if (!db.Ping())
+                    {
+                        db.Open();
+                    }
                 }
 
                 using (MySqlCommand command = db.CreateCommand())
@@ -450,9 +468,12 @@ namespace mDownloaderService
             /// <returns>Number of database rows deleted.</returns>
             public int DeleteRequest(long CallId)
             {
-                if (!db.Ping())
+                lock (lockDataReader)
                 {
-                    db.Open();
+                    if (!db.Ping())
+                    {
+                        db.Open();
+                    }
                 }
 
                 using (MySqlCommand command = db.CreateCommand())

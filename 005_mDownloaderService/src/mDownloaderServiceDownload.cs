@@ -20,6 +20,7 @@ namespace mDownloaderService
 
         private Thread[] downloaderThreads;
         internal int threadYieldTime = 10; // Threads wait this many milliseconds until requesting the stopService mutex
+        internal const int commandGap = 100; // A client command's pieces arrive at most this many milliseconds apart
 
         // thparamDownload::_staticInstanceNumber
         private static object lockThparamDownload = new object();
@@ -30,7 +31,10 @@ namespace mDownloaderService
         /// <param name="threadParam">thparamDownload structure.</param>
         private void threadDownload(Object threadParam)
         {
-            activeDownloads++;
+            lock (lockActiveDownloads)
+            {
+                _activeDownloads++;
+            }
 
             string thLogHeader = "DownloadThread";
 
@@ -58,7 +62,10 @@ namespace mDownloaderService
             }
             finally
             {
-                activeDownloads--;
+                lock (lockActiveDownloads)
+                {
+                    _activeDownloads--;
+                }
             }
         }
 

@@ -26,7 +26,10 @@ namespace mDownloaderService
         /// <param name="threadParam">thparamSave structure.</param>
         private void threadSave(Object threadParam)
         {
-            activeSaves++;
+            lock (lockActiveSaves)
+            {
+                _activeSaves++;
+            }
 
             string thLogHeader = "SaveThread";
 
@@ -55,7 +58,10 @@ namespace mDownloaderService
             }
             finally
             {
-                activeSaves--;
+                lock (lockActiveSaves)
+                {
+                    _activeSaves--;
+                }
             }
         }
 

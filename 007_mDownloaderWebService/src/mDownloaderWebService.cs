@@ -136,12 +136,14 @@ namespace mDownloaderWebService
                     int bufferSize = 4096;
                     byte[] bytes = new byte[bufferSize];
                     int loadContentLength;
+                    // The command server closes the connection after its reply, which may come in
+                    // several segments: everything up to the close is the reply.
                     do
                     {
                         loadContentLength = stream.Read(bytes, 0, bytes.Length);
                         stm.Write(bytes, 0, loadContentLength);
                     }
-                    while (stream.DataAvailable);
+                    while (loadContentLength > 0);
                     result = Encoding.UTF8.GetString(stm.ToArray());
                 }
             }
