@@ -142,6 +142,12 @@ namespace Tests
                 Assert.Equal("café crème", text.ContentString);
                 server.Add("/feed", "application/rss+xml; charset=utf-8", "<rss>caf\u00e9</rss>");
                 Assert.Equal("<rss>caf\u00e9</rss>", WebDocument.httpGet(server.Url("/feed")).ContentString);
+                server.Add("/upper", "TEXT/PLAIN; charset=iso-8859-1", Encoding.GetEncoding("iso-8859-1").GetBytes("caf\u00e9"));
+#pragma warning disable 618
+                // Any IWebProxy, not only a WebProxy, makes settings.
+                WebDocumentRequestSettings direct = new WebDocumentRequestSettings(GlobalProxySelection.GetEmptyWebProxy(), true, 3);
+#pragma warning restore 618
+                Assert.Equal("caf\u00e9", WebDocument.httpGet(server.Url("/upper"), direct).ContentString);
 
                 WebDocument bytes = WebDocument.httpPost(server.Url("/binary"), Encoding.ASCII.GetBytes("a=1"), new WebDocumentRequestSettings());
                 Assert.Equal(binary, bytes.ContentBytes);
@@ -169,6 +175,9 @@ namespace Tests
                 Assert.Equal("<a><b>x</b></a>", Tools.LinqTransformXml(CompiledXslFiles.GetStylesheet("identity.xsl"), input).ToString(SaveOptions.DisableFormatting));
                 Assert.Equal("<a><b>x</b></a>", Tools.LinqTransformXml(CompiledXslFiles.Stylesheets["identity-string"], input).ToString(SaveOptions.DisableFormatting));
                 Assert.Throws<ArgumentException>(() => CompiledXslFiles.LoadXml("identity.xsl", identity));
+                // A stylesheet that does not compile leaves its key free.
+                Assert.ThrowsAny<System.Xml.Xsl.XsltException>(() => CompiledXslFiles.LoadXml("identity-string2", identity.Replace("xsl:template", "xsl:bogus")));
+                Assert.False(CompiledXslFiles.Stylesheets.ContainsKey("identity-string2"));
             }
             finally
             {

@@ -608,15 +608,16 @@ namespace mAggregatorService {
 
             this.internetSettings = new mWebDocumentRequestSettings(intranetSettings.AllowAutoRedirect, intranetSettings.MaximumAutomaticRedirections, intranetSettings.Timeout);
             if (cfgUseProxy) {
-                internetSettings.Proxy = new WebProxy();
+                WebProxy proxy = new WebProxy();
+                internetSettings.Proxy = proxy;
                 // proxyHost must be an absolute URI, or the Uri constructor throws during startup.
-                internetSettings.Proxy.Address = new Uri(System.Configuration.ConfigurationSettings.AppSettings["proxyHost"]);
+                proxy.Address = new Uri(System.Configuration.ConfigurationSettings.AppSettings["proxyHost"]);
                 if (null != System.Configuration.ConfigurationSettings.AppSettings["proxyUser"]) {
-                    internetSettings.Proxy.Credentials = new NetworkCredential(System.Configuration.ConfigurationSettings.AppSettings["proxyUser"], System.Configuration.ConfigurationSettings.AppSettings["proxyPassword"]);
+                    proxy.Credentials = new NetworkCredential(System.Configuration.ConfigurationSettings.AppSettings["proxyUser"], System.Configuration.ConfigurationSettings.AppSettings["proxyPassword"]);
                 }
                 if (null != System.Configuration.ConfigurationSettings.AppSettings["proxyBypass"]) {
                     // The bypass entries are separated by semicolons.
-                    internetSettings.Proxy.BypassList = System.Configuration.ConfigurationSettings.AppSettings["proxyBypass"].Split(';');
+                    proxy.BypassList = System.Configuration.ConfigurationSettings.AppSettings["proxyBypass"].Split(';');
                 }
             }
         }

@@ -55,12 +55,11 @@ namespace ObleNo.Net
 		{
 			get
 			{
-				// The text/ prefix check is case-sensitive, while the list of XML types below is
-				// matched case-insensitively.
+				// Media types are matched case-insensitively.
 				if (String.IsNullOrEmpty(_ContentType))
 					return false;
 
-				if (_ContentType.StartsWith("text/"))
+				if (_ContentType.StartsWith("text/", StringComparison.OrdinalIgnoreCase))
 					return true;
 
 				// The media type alone is compared, without parameters such as "; charset=".
@@ -341,9 +340,10 @@ namespace ObleNo.Net
 				if (null != requestData)
 				{
 					req.ContentLength = requestData.Length;
-					Stream requestStream = req.GetRequestStream();
-					requestStream.Write(requestData, 0, requestData.Length);
-					requestStream.Close();
+					using (Stream requestStream = req.GetRequestStream())
+					{
+						requestStream.Write(requestData, 0, requestData.Length);
+					}
 				}
 
         // This is set after the request stream is written but before GetResponse, so cookies set
@@ -352,7 +352,10 @@ namespace ObleNo.Net
 			}
 			catch (Exception err)
 			{
-				// Setup failures return at once with only ResponseUri set and Success false.
+				// Setup failures abort the request and return at once with only ResponseUri set and
+				// Success false.
+				if (null != req)
+					req.Abort();
 				wb._LastException = err;
 				return wb;
 			}
@@ -472,6 +475,7 @@ namespace ObleNo.Net
 				{
 					wb._StatusCode = ((HttpWebResponse)(we.Response)).StatusCode;
 					wb._StatusDescription = ((HttpWebResponse)(we.Response)).StatusDescription;
+					we.Response.Close();
 				}
 			}
 			catch (Exception err)

@@ -54,7 +54,7 @@ namespace ObleNo.Net
     /// <summary>
     /// A null Proxy leaves the request's default proxy in place.
     /// </summary>
-    public WebProxy Proxy;
+    public IWebProxy Proxy;
 
     /// <summary>
     /// Whether or not to automatically redirect files that are mirrored in other locations. (default: true)
@@ -79,9 +79,7 @@ namespace ObleNo.Net
     /// <param name="timeout"></param>
     protected void init(IWebProxy proxy, Boolean allowAutoRedirect, Int32 maxRedirects, Int32 timeout)
     {
-      // The cast throws InvalidCastException for an IWebProxy that is not a WebProxy, so only
-      // WebProxy instances can be passed.
-      this.Proxy = (WebProxy)proxy;
+      this.Proxy = proxy;
       this.AllowAutoRedirect = allowAutoRedirect;
       this.MaximumAutomaticRedirections = maxRedirects;
       this.Timeout = timeout;

@@ -50,10 +50,11 @@ namespace ObleNo.Xml
 			XmlDocument xrnStylesheet = Tools.LoadXmlResource(resourceName);
 			lock (UniqueInstance.UniqueLock)
 			{
-				// Add throws on a duplicate key before any compilation. If Load fails afterwards,
-				// the entry stays registered holding an uncompiled transform.
-				UniqueInstance.UniqueStylesheets.Add(resourceName, new XslCompiledTransform(false));
-				UniqueInstance.UniqueStylesheets[resourceName].Load(xrnStylesheet);
+				// The stylesheet is compiled before it is registered, so one that fails to compile
+				// leaves its key free.
+				XslCompiledTransform transform = new XslCompiledTransform(false);
+				transform.Load(xrnStylesheet);
+				UniqueInstance.UniqueStylesheets.Add(resourceName, transform);
 			}
 		}
 
@@ -64,8 +65,9 @@ namespace ObleNo.Xml
 			xrnStylesheet.Load(stream);
 			lock (UniqueInstance.UniqueLock)
 			{
-				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
-				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+				XslCompiledTransform transform = new XslCompiledTransform(false);
+				transform.Load(xrnStylesheet);
+				UniqueInstance.UniqueStylesheets.Add(key, transform);
 			}
 		}
 
@@ -76,8 +78,9 @@ namespace ObleNo.Xml
 			xrnStylesheet.Load(fileName);
 			lock (UniqueInstance.UniqueLock)
 			{
-				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
-				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+				XslCompiledTransform transform = new XslCompiledTransform(false);
+				transform.Load(xrnStylesheet);
+				UniqueInstance.UniqueStylesheets.Add(key, transform);
 			}
 		}
 
@@ -88,8 +91,9 @@ namespace ObleNo.Xml
 			xrnStylesheet.Load(reader);
 			lock (UniqueInstance.UniqueLock)
 			{
-				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
-				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+				XslCompiledTransform transform = new XslCompiledTransform(false);
+				transform.Load(xrnStylesheet);
+				UniqueInstance.UniqueStylesheets.Add(key, transform);
 			}
 		}
 
@@ -101,8 +105,9 @@ namespace ObleNo.Xml
 			xrnStylesheet.Load(reader);
 			lock (UniqueInstance.UniqueLock)
 			{
-				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
-				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+				XslCompiledTransform transform = new XslCompiledTransform(false);
+				transform.Load(xrnStylesheet);
+				UniqueInstance.UniqueStylesheets.Add(key, transform);
 			}
 		}
 
@@ -114,8 +119,9 @@ namespace ObleNo.Xml
 
 			lock (UniqueInstance.UniqueLock)
 			{
-				UniqueInstance.UniqueStylesheets.Add(key, new XslCompiledTransform(false));
-				UniqueInstance.UniqueStylesheets[key].Load(xrnStylesheet);
+				XslCompiledTransform transform = new XslCompiledTransform(false);
+				transform.Load(xrnStylesheet);
+				UniqueInstance.UniqueStylesheets.Add(key, transform);
 			}
 		}
 
