@@ -60,6 +60,11 @@ namespace Tests
                 Assert.Equal(new[] { "S1", "C2" }, atom.Articles.Select(a => a.Description));
                 Assert.Equal(new DateTime(2003, 12, 13, 17, 30, 2), atom.Articles[0].Date);
 
+                server.Add("/upper", "TEXT/XML; charset=iso-8859-1", Encoding.GetEncoding("iso-8859-1").GetBytes(Rss2.Replace("utf-8", "iso-8859-1")));
+                Feed upper = new Feed();
+                upper.ParseFeed(mWebDocument.httpGet(server.Url("/upper")));
+                Assert.Equal("One \u00e9", upper.Articles[0].Description);
+
                 Assert.Throws<WebException>(() => new Feed().ParseFeed(mWebDocument.httpGet(server.Url("/missing"))));
             }
         }

@@ -145,9 +145,8 @@ namespace mAggregatorService
                 // separately through HasContentType.
                 if (string.IsNullOrEmpty(this._ContentType)) return false;
 
-                // This prefix check is case-sensitive, unlike the lowercased XML types matched
-                // below.
-                if (this._ContentType.StartsWith("text/")) return true;
+                // Media types are matched in any letter case.
+                if (this._ContentType.StartsWith("text/", StringComparison.OrdinalIgnoreCase)) return true;
 
                 // The media type alone is compared, without parameters such as "; charset=".
                 switch (this._ContentType.Split(';')[0].Trim().ToLower())
@@ -444,9 +443,10 @@ namespace mAggregatorService
                     // Request data is sent whenever it is non-null, even for GET.
                     request.ContentLength = requestData.Length;
 
-                    System.IO.Stream outStream = request.GetRequestStream();
-                    outStream.Write(requestData, 0, requestData.Length);
-                    outStream.Close();
+                    using (System.IO.Stream outStream = request.GetRequestStream())
+                    {
+                        outStream.Write(requestData, 0, requestData.Length);
+                    }
                 }
 
                 // cookie container so that responses with cookies wont throw 
@@ -607,6 +607,7 @@ namespace mAggregatorService
                 {
                     resultDocument._StatusCode = ((HttpWebResponse)ex.Response).StatusCode;
                     resultDocument._StatusDescription = ((HttpWebResponse)ex.Response).StatusDescription;
+                    ex.Response.Close();
                 }
             }
             catch (Exception ex)
