@@ -120,6 +120,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedOutputKeepsTheOriginalAndAProcessFillingStandardErrorEnds()
+        {
+            File.WriteAllText(P("blocker"), "a file where a folder should be");
+            InputsOutputs section = Section("<add name='one' path='" + P("in") + "' />",
+                "<add path='process:///bin/sh -c \"head -c 300000 /dev/zero &gt;&amp;2; echo done\"' />" +
+                "<add path='" + P("blocker/out") + "' />");
+            Run(section, () => File.WriteAllText(P("in/e.txt"), "e"),
+                events => events.Any(e => e.StartsWith("processed /bin/sh ") && e.EndsWith(" 0")) && events.Any(e => e.StartsWith("error ")));
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal("e", File.ReadAllText(P("in/e.txt")));
+        }
+
+        [Fact]
         public void AFileOutsideTheInputPathIsAnError()
         {
             InputsOutputs section = Section("<add name='one' path='" + P("in") + "/' />", "<add path='" + P("flat") + "' />");

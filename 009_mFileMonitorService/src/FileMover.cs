@@ -83,6 +83,8 @@ namespace mFileMonitorService {
       if (input.Path != dir)
         RelativePath = System.IO.Path.Combine(dir.Substring(input.Path.Length+1), System.IO.Path.GetFileName(FullPath));
 
+      // The original is deleted only when every output took it.
+      bool failed = false;
       foreach (Output output in outputs.Where((output) => output.InputNames.Contains<string>(input.Name) || output.InputNames.Contains<string>("*")).ToArray<Output>()) {
 
         if (output.Path.StartsWith("process://") || output.Path.StartsWith("process-output-to-file://") || output.Path.StartsWith("process-error-to-file://")) {
@@ -118,7 +120,7 @@ namespace mFileMonitorService {
             }
 
             if (OnInputFileProcessing != null)
-              OnInputFileProcessing(input.Path, ProcessPath, ProcessArguments);
+              OnInputFileProcessing(FullPath, ProcessPath, ProcessArguments);
 
             Process pr = new Process();
 
@@ -131,8 +133,10 @@ namespace mFileMonitorService {
 
             pr.Start();
 
+            // Standard error is read alongside, so a process filling either pipe never waits on us.
+            System.Threading.Tasks.Task<string> errorRead = pr.StandardError.ReadToEndAsync();
             string outputProcess = pr.StandardOutput.ReadToEnd();
-            string errorProcess = pr.StandardError.ReadToEnd();
+            string errorProcess = errorRead.Result;
 
             pr.WaitForExit();
 
@@ -154,8 +158,9 @@ namespace mFileMonitorService {
             }
 
             if (OnInputFileProcessed != null)
-              OnInputFileProcessed(input.Path, ProcessPath, ProcessArguments, exitCode, outputProcess, errorProcess);
+              OnInputFileProcessed(FullPath, ProcessPath, ProcessArguments, exitCode, outputProcess, errorProcess);
           } catch (Exception ex) {
+            failed = true;
             if (this.OnProcessingError != null)
               this.OnProcessingError(ex);
           }
@@ -170,18 +175,19 @@ namespace mFileMonitorService {
 
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
 
+            System.IO.File.Copy(FullPath, path, true);
+
             if (this.OnInputFileCopied != null)
               this.OnInputFileCopied(FullPath);
-
-            System.IO.File.Copy(FullPath, path, true);
           } catch (Exception ex) {
+            failed = true;
             if (this.OnFilesystemError != null)
               this.OnFilesystemError(ex);
           }
         }
       }
 
-      if (!input.KeepOriginal) {
+      if (!input.KeepOriginal && !failed) {
         try {
           if (File.Exists(FullPath)) {
             File.Delete(FullPath);
