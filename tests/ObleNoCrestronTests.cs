@@ -171,6 +171,33 @@ namespace Tests
         }
 
         [Fact]
+        public void RequestsFromTwoThreadsDispatchEachReplyOnceAndADroppedConnectionEndsPolling()
+        {
+            using (FakeControlSystem cs = new FakeControlSystem(new LoginResponse(7).ToArray()))
+            {
+                int dispatched = 0;
+                cs.Cnx.OnDigitalSignal += (n, v) => { Interlocked.Increment(ref dispatched); Thread.Sleep(2); };
+                byte[] reply = new DigitalSignal(7, 10, true).ToArray();
+                Task answers = Task.Run(() =>
+                {
+                    for (int i = 0; i < 100; i++)
+                    {
+                        cs.Read(new SignalStateRequest(7).ToArray().Length);
+                        cs.Stream.Write(reply, 0, reply.Length);
+                    }
+                });
+                Parallel.For(0, 2, t => { for (int i = 0; i < 50; i++) cs.Cnx.RequestSignalState(); });
+                Assert.True(answers.Wait(5000));
+                Assert.Equal(100, dispatched);
+
+                cs.Cnx.pollSignals = true;
+                cs.Read(new SignalStateRequest(7).ToArray().Length);
+                cs.Client.Close();
+                Assert.True(MonoProcess.Wait(() => !cs.Cnx.pollSignals, 10000));
+            }
+        }
+
+        [Fact]
         public void EachPacketParsesWhatItsToArrayWritesAndRefusesOthers()
         {
             int size;
@@ -186,6 +213,11 @@ namespace Tests
                 Assert.True(digital.Parse(new DigitalSignal(4, number, false).ToArray(), out size));
                 Assert.Equal(new object[] { 4, number, false }, new object[] { digital.cnxId, digital.number, digital.value });
             }
+            byte[] longAnalog = new AnalogSignal(4, 40000, 7).ToArray();
+            AnalogSignal high = new AnalogSignal();
+            Assert.True(high.Parse(longAnalog, out size));
+            Assert.Equal(new[] { 4, 40000, 7 }, new[] { high.cnxId, high.number, high.value });
+            Assert.False(new AnalogSignal().Parse(longAnalog.Take(10).ToArray(), out size));
             LoginRequest login = new LoginRequest();
             LoginRequest sent = new LoginRequest(33);
             Assert.True(login.Parse(sent.ToArray(), out size));

@@ -214,18 +214,26 @@ namespace ObleNo.Crestron
                 this.polling = true;
             }
 
-            while (!eStopPollingSignals.WaitOne(0))
+            try
             {
-                // RequestSignalState throws once disconnected, and that exception ends this pool
-                // thread.
-                RequestSignalState();
+                while (!eStopPollingSignals.WaitOne(0))
+                {
+                    RequestSignalState();
 
-                System.Threading.Thread.Sleep(500);
+                    System.Threading.Thread.Sleep(500);
+                }
             }
-
-            lock (pollingLock)
+            catch (Exception e)
             {
-                this.polling = false;
+                // A dropped connection ends polling; anything else is not ours to hide.
+                if (!(e is System.IO.IOException || e is ObjectDisposedException || e is InvalidOperationException)) throw;
+            }
+            finally
+            {
+                lock (pollingLock)
+                {
+                    this.polling = false;
+                }
             }
         }
 

@@ -88,7 +88,7 @@ namespace ObleNo.Crestron
             if (-1 == number) throw new System.ArgumentException("number is not set");
             
             // Number negative offset, all values are stored as *ARG*
-            var analog_number = System.Convert.ToInt16(number - 1);
+            var analog_number = System.Convert.ToUInt16(number - 1);
 
             var cnx   = System.Convert.ToByte(cnxId);
             // The value goes out big-endian. Example: 1000 becomes 0x03 0xE8.
@@ -167,8 +167,9 @@ namespace ObleNo.Crestron
             else
             {
                 // Any length other than 10 is tried as the long form, so a length of 8 is needed
-                // to match.
-                if (data[0] == 0x05 && 
+                // to match, and all 11 bytes must be there.
+                if (data.Length >= AnalogSignal.maxPacketSize &&
+                    data[0] == 0x05 && 
                     data[1] == 0x00 && 
                     data[2] == 0x08 && 
                     data[3] == 0x00 &&

@@ -97,7 +97,7 @@ namespace ObleNo.Crestron
             var cnx  = System.Convert.ToByte(cnxId);
 
             // Number negative offset, all values are stored as *ARG*
-            var digital_number = System.Convert.ToInt16(number - 1);
+            var digital_number = System.Convert.ToUInt16(number - 1);
 
             // Non-ASCII characters become '?', so the byte count always equals value.Length.
             var data = System.Text.Encoding.ASCII.GetBytes(value);

@@ -23,26 +23,26 @@ namespace ObleNo.Network
         Object socketLocker;
 
         /// <summary>
-        /// Holds the lock only for the write and read, so the handler runs unlocked. The return
-        /// value is the number of bytes the handler left unconsumed.
+        /// Holds the lock for the write, the read and the handler, so no other request or poll
+        /// reads or trims the shared buffer meanwhile. The return value is the number of bytes the
+        /// handler left unconsumed.
         /// </summary>
         public int Request(IPacket request)
         {
-            byte[] readData;
             lock (socketLocker)
             {
                 Send(request.ToArray());
                 ReadAll();
-                readData = readBuffer.ToArray();
+                byte[] readData = readBuffer.ToArray();
+                // The handler returns how many bytes of the reply it consumed. Those bytes are
+                // dropped from the front of the shared buffer, capped at its current length.
+                int delta = OnResponse(request, readData);
+                if (delta > 0)
+                {
+                    readBuffer.RemoveRange(0, Math.Min(readBuffer.Count, delta));
+                }
+                return readData.Length - delta;
             }
-            // The handler returns how many bytes of the reply it consumed. Those bytes are dropped
-            // from the front of the shared buffer, capped at its current length.
-            int delta = OnResponse(request, readData);
-            if (delta > 0)
-            {
-                readBuffer.RemoveRange(0, Math.Min(readBuffer.Count, delta));
-            }
-            return readData.Length - delta;
         }
         public void Respond(IPacket response)
         {
@@ -68,23 +68,23 @@ namespace ObleNo.Network
                 {
                     return -1;
                 }
-            }
 
-            byte[] data = readBuffer.ToArray();
-            if (data.Length > 0)
-            {
-                // Unlike Request, delta is not capped here, so it must not exceed the buffer
-                // length.
-                int delta = OnMessage(data);
-                if (delta > 0)
+                byte[] data = readBuffer.ToArray();
+                if (data.Length > 0)
                 {
-                    readBuffer.RemoveRange(0, delta);
+                    // Unlike Request, delta is not capped here, so it must not exceed the buffer
+                    // length.
+                    int delta = OnMessage(data);
+                    if (delta > 0)
+                    {
+                        readBuffer.RemoveRange(0, delta);
+                    }
+                    return data.Length - delta;
                 }
-                return data.Length - delta;
-            }
-            else
-            {
-                return -1;
+                else
+                {
+                    return -1;
+                }
             }
         }
         public delegate void ConnectionEstablishedHandler(EndPoint server);
