@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using mVideoEncoderService;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -58,6 +62,107 @@ namespace Tests
             Assert.False(SatelliteStatus.Waiting.Equals(null));
             Assert.True(ErrorCodes.DatabaseError == "DatabaseError");
             Assert.True(ErrorCodes.DatabaseError != ErrorCodes.MailError);
+
+            // A null on the left compares without throwing.
+            ScheduleStatus none = null;
+            CaptureCardStatus unassigned = null;
+            ChannelType noType = null;
+            Assert.False(none != null);
+            Assert.True(none != ScheduleStatus.Done);
+            Assert.False(unassigned == CaptureCardStatus.Waiting);
+            Assert.False(noType == ChannelType.TV);
+            // Equal values are equal keys.
+            Assert.Contains(ScheduleStatus.Waiting, new HashSet<ScheduleStatus> { ScheduleStatus.Waiting });
+            Assert.Contains(CaptureCardStatus.Waiting, new HashSet<CaptureCardStatus> { CaptureCardStatus.Waiting });
+            Assert.Contains(SatelliteStatus.Waiting, new HashSet<SatelliteStatus> { SatelliteStatus.Waiting });
+            Assert.Contains(ChannelType.Radio, new HashSet<ChannelType> { ChannelType.Radio });
+            Assert.Contains(ErrorCodes.MailError, new HashSet<ErrorCodes> { ErrorCodes.MailError });
+        }
+
+        [Fact]
+        public void ASessionRefusesASecondCaptureAndAFailedLoadStaysInsideItsConstructor()
+        {
+            new WMESession(null);
+            string folder = Path.Combine(Path.GetTempPath(), "wme" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                WMESession session = new WMESession(new StreamConfigElement { fileName = "S.wme", outputPath = folder, outputNumber = 1 });
+                List<string> errors = new List<string>();
+                session.OnError += (message, code, e) => { lock (errors) errors.Add(message); };
+                session.OnWarning += (message, code, trace) => { };
+                Scheduler first = new Scheduler { captureFileName = "first" };
+                session.startCapture(first);
+                session.startCapture(new Scheduler { captureFileName = "second" });
+                Assert.Same(first, session.scheduleLine);
+                Assert.StartsWith("first", Path.GetFileName(Directory.GetFiles(folder).Single()));
+                lock (errors) Assert.Contains("The session is allready capturing.", errors);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AStopAfterAFailedStartAndAMailScriptThatHangsUpEndWithoutThrowingOrHanging()
+        {
+            mVideoEncoder service = new mVideoEncoder();
+            typeof(mVideoEncoder).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+
+            TcpListener script = new TcpListener(IPAddress.Loopback, 0);
+            script.Start();
+            try
+            {
+                typeof(mVideoEncoder).GetField("settings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service,
+                    new System.Collections.Specialized.NameValueCollection { { "mailScript_host", "127.0.0.1" }, { "mailScript_port", ((IPEndPoint)script.LocalEndpoint).Port.ToString() } });
+                MethodInfo sendMail = typeof(mVideoEncoder).GetMethod("sendMail", BindingFlags.NonPublic | BindingFlags.Instance);
+                Task mail = Task.Run(() => sendMail.Invoke(service, new object[] { "S", "B", new List<string> { "a@example.org" } }));
+                using (TcpClient connection = script.AcceptTcpClient())
+                {
+                    connection.GetStream().Read(new byte[4096], 0, 4096);
+                    byte[] status = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 500 Oops\r\n");
+                    connection.GetStream().Write(status, 0, status.Length);
+                }
+                Assert.True(mail.Wait(5000));
+            }
+            finally
+            {
+                script.Stop();
+            }
+        }
+
+        [Fact]
+        public void ADelayedCaptureThatFailsToStartIsNotRetriedAndStopsGoOn()
+        {
+            Scheduler delayed = new Scheduler { scheduleId = 9, session = -1, channelGroup = 1, date = DateTime.Now.AddSeconds(4), length = TimeSpan.FromMinutes(1) };
+            int starts = 0, stopPasses = 0, passes = 0;
+            ScheduleMonitor monitor = new ScheduleMonitor();
+            monitor.OnStartStreaming += output => { };
+            monitor.OnStopStreaming += output => { };
+            monitor.OnFinishLoading += () => { };
+            monitor.OnFinishStopping += () => { };
+            monitor.OnError += (message, code, e) => { };
+            monitor.OnWarning += (message, code, trace) => { };
+            monitor.OnChangeChannel += schedule => { };
+            monitor.OnStartCapturing += (input, output, schedule) => { System.Threading.Interlocked.Increment(ref starts); throw new InvalidOperationException("no encoder"); };
+            monitor.OnStopCapturing += (input, output) => { };
+            monitor.OnShouldStartCapturing += () => ++passes == 1 ? new List<Scheduler> { delayed } : new List<Scheduler>();
+            monitor.OnShouldStopCapturing += () =>
+            {
+                if (System.Threading.Volatile.Read(ref starts) > 0) System.Threading.Interlocked.Increment(ref stopPasses);
+                return new List<Scheduler>();
+            };
+            monitor.Open(ConnectionString, new List<Satellite> { new Satellite { number = 1, group_id = 1, status = SatelliteStatus.Waiting } });
+            try
+            {
+                Assert.True(MonoProcess.Wait(() => System.Threading.Volatile.Read(ref stopPasses) >= 2, 10000));
+                Assert.Equal(1, System.Threading.Volatile.Read(ref starts));
+            }
+            finally
+            {
+                monitor.Close();
+            }
         }
 
         [Fact]
@@ -144,6 +249,30 @@ namespace Tests
         }
 
         [Fact]
+        public void WithoutTheCacheTheScheduleTableGivesWholeRowsToStartAndStop()
+        {
+            long soon = Row("NOW() - INTERVAL 3 SECOND", "00:00:05", 5, 2, 2, "nocache");
+            ScheduleTableAdapter adapter = new ScheduleTableAdapter();
+            typeof(ScheduleTableAdapter).GetField("useCache", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(adapter, false);
+            List<string> warnings = new List<string>();
+            adapter.OnWarning += (message, code, trace) => warnings.Add(message);
+            try
+            {
+                Scheduler row = adapter.ShouldStartCapturing().Single(s => s.scheduleId == soon);
+                Assert.Equal(new object[] { "nocache", TimeSpan.FromSeconds(5), 5, 2, 2, -1 },
+                    new object[] { row.captureFileName, row.length, row.channelNumber, row.channelGroup, row.channelTypeId, row.session });
+                Execute("UPDATE schedule SET capture_status = 'Capturing', date = date - INTERVAL 10 SECOND WHERE schedule_id = " + soon);
+                Scheduler stop = adapter.ShouldStopCapturing().Single(s => s.scheduleId == soon);
+                Assert.Equal(new object[] { row.date.AddSeconds(-10), TimeSpan.FromSeconds(5), "nocache", 2 }, new object[] { stop.date, stop.length, stop.captureFileName, stop.channelTypeId });
+                Assert.Empty(warnings);
+            }
+            finally
+            {
+                Execute("DELETE FROM schedule WHERE schedule_id = " + soon);
+            }
+        }
+
+        [Fact]
         public void TheServiceStreamsCapturesTvAndRadioThroughTheControlSystemWarnsOnceAndAbortsOnStop()
         {
             string root = Path.Combine(Path.GetTempPath(), "venc" + Guid.NewGuid().ToString("N"));
@@ -205,8 +334,11 @@ namespace Tests
                         Assert.Contains("digital 131 = True", received);
                         Assert.Contains("digital 132 = True", received);
 
-                        aborted = Row("NOW()", "00:10:00", 3, 2, 1, "aborted");
+                        // A radio capture running at the stop, with the mail script gone: the stop
+                        // goes on without its mail.
+                        aborted = Row("NOW()", "00:10:00", 3, 2, 2, "aborted");
                         Assert.True(MonoProcess.Wait(() => Status(aborted) == "Capturing" && Directory.GetFiles(captures, "aborted*.wmv").Length == 1), service.EventLog);
+                        mail.Dispose();
                         service.Stop();
                         Assert.True("Aborted" == Status(aborted), service.EventLog);
                         string capture = Directory.GetFiles(captures, "aborted*.wmv").Single();

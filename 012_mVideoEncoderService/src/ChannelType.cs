@@ -9,8 +9,8 @@ namespace mVideoEncoderService
         private ChannelType() { }
         private ChannelType(int typ) { Value = typ; }
         public override string ToString() { return Value.ToString(); }
-        public static bool operator ==(ChannelType e1, ChannelType e2) { return e1.Equals(e2); }
-        public static bool operator !=(ChannelType e1, ChannelType e2) { return !e1.Equals(e2); }
+        public static bool operator ==(ChannelType e1, ChannelType e2) { return object.ReferenceEquals(e1, null) ? object.ReferenceEquals(e2, null) : e1.Equals(e2); }
+        public static bool operator !=(ChannelType e1, ChannelType e2) { return !(e1 == e2); }
         public override bool Equals(object obj)
         {
             if (obj == null) return false;
@@ -19,7 +19,7 @@ namespace mVideoEncoderService
             if ((ChannelType)obj == (ChannelType)null) return false;
             return Value == ((ChannelType)obj).Value;
         }
-        public override int GetHashCode() { return base.GetHashCode() ^ Value.GetHashCode(); }
+        public override int GetHashCode() { return Value.GetHashCode(); }
         /// <summary>
         /// Any int converts implicitly, including values other than 1 and 2.
         /// </summary>

@@ -47,27 +47,27 @@ namespace mVideoEncoderService
 
             // Open must have been called first, or db is null and this throws.
             MySqlCommand cmd = new MySqlCommand(qry, this.db);
-            MySqlDataReader reader = cmd.ExecuteReader();
 
             Satellite sat;
 
             List<Satellite> satellites = new List<Satellite>();
 
-            // An empty table yields an empty list, never null.
-            while (reader.Read())
+            // A MySqlConnection allows only one open reader at a time, so it is closed, even when a
+            // row fails, before the connection can run another command.
+            using (MySqlDataReader reader = cmd.ExecuteReader())
             {
-                sat = new Satellite();
-                // GetInt32 throws if either column holds NULL for a row.
-                sat.number = reader.GetInt32("number");
-                sat.group_id = reader.GetInt32("group_id");
-                // Every satellite starts as Waiting whatever was stored before.
-                sat.status = SatelliteStatus.Waiting;
-                satellites.Add(sat);
+                // An empty table yields an empty list, never null.
+                while (reader.Read())
+                {
+                    sat = new Satellite();
+                    // GetInt32 throws if either column holds NULL for a row.
+                    sat.number = reader.GetInt32("number");
+                    sat.group_id = reader.GetInt32("group_id");
+                    // Every satellite starts as Waiting whatever was stored before.
+                    sat.status = SatelliteStatus.Waiting;
+                    satellites.Add(sat);
+                }
             }
-
-            // A MySqlConnection allows only one open reader at a time, so it is closed before the
-            // connection can run another command.
-            reader.Close();
             
             return satellites;
 

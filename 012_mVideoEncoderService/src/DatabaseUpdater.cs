@@ -47,10 +47,12 @@ namespace mVideoEncoderService
                 // Status is stored as the enum member's name, and both values are bound as
                 // parameters rather than placed in the SQL text.
                 String sql = "update schedule set capture_status = @status where schedule_id = @scheduleId";
-                MySqlCommand command = new MySqlCommand(sql, db);
-                command.Parameters.AddWithValue("@status", status.ToString());
-                command.Parameters.AddWithValue("@scheduleId", scheduleId.ToString());
-                command.ExecuteNonQuery();
+                using (MySqlCommand command = new MySqlCommand(sql, db))
+                {
+                    command.Parameters.AddWithValue("@status", status.ToString());
+                    command.Parameters.AddWithValue("@scheduleId", scheduleId.ToString());
+                    command.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {
@@ -98,7 +100,8 @@ namespace mVideoEncoderService
 			// The flag makes repeated Dispose calls do nothing.
 			if (!fDisposed)
 			{
-				if(fDispose)
+				// db is null when Open was never called or failed early.
+				if(fDispose && db != null)
 				{
 					db.Dispose();
 				}

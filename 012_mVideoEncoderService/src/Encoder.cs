@@ -176,8 +176,9 @@ namespace mVideoEncoderService
         // OnWarning and OnError delegates
         public delegate void OnWarningDelegate(string message, ErrorCodes code, string stackTrace);
         /// <summary>
-        /// OnWarning and OnError are raised without a null check. Errors raised while the
-        /// constructor runs throw, because Encoder attaches its handlers only after construction.
+        /// Encoder attaches its handlers only after construction, so errors raised while the
+        /// constructor runs reach no one; a session left without an encoder reports its failure
+        /// on the first start.
         /// </summary>
         public event OnWarningDelegate OnWarning;
 
@@ -269,7 +270,7 @@ namespace mVideoEncoderService
             }
             catch (Exception e)
             {
-                OnError(e.Message, ErrorCodes.WMEncoderError, e);
+                if (OnError != null) OnError(e.Message, ErrorCodes.WMEncoderError, e);
             }
             
             // Load session file
@@ -288,7 +289,7 @@ namespace mVideoEncoderService
             }
             catch (Exception e)
             {
-                OnError("There was a problem loading the session file or staring the wmenc process.", ErrorCodes.WMEncoderError, e);
+                if (OnError != null) OnError("There was a problem loading the session file or staring the wmenc process.", ErrorCodes.WMEncoderError, e);
             }
         }
 
@@ -350,6 +351,7 @@ namespace mVideoEncoderService
                 if (streaming)
                 {
                     OnError("The session is allready streaming. ", ErrorCodes.WMEncoderError, null);
+                    return;
                 }
 
                 // prepare
@@ -424,6 +426,7 @@ namespace mVideoEncoderService
                 if (capturing)
                 {
                     OnError("The session is allready capturing.", ErrorCodes.WMEncoderError, null);
+                    return;
                 }
 
                 // The file name has to be set before archiving starts.

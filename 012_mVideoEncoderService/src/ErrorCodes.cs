@@ -9,8 +9,8 @@ namespace mVideoEncoderService
         private ErrorCodes() { }
         private ErrorCodes(string typ) { Value = typ; }
         public override string ToString() { return Value; }
-        public static bool operator ==(ErrorCodes e1, ErrorCodes e2) { return e1.Equals(e2); }
-        public static bool operator !=(ErrorCodes e1, ErrorCodes e2) { return !e1.Equals(e2); }
+        public static bool operator ==(ErrorCodes e1, ErrorCodes e2) { return object.ReferenceEquals(e1, null) ? object.ReferenceEquals(e2, null) : e1.Equals(e2); }
+        public static bool operator !=(ErrorCodes e1, ErrorCodes e2) { return !(e1 == e2); }
         public override bool Equals(object obj) 
         {
             if (obj == null) return false;
@@ -21,13 +21,12 @@ namespace mVideoEncoderService
             return Value.CompareTo(((ErrorCodes)obj).Value) == 0;
         }
         /// <summary>
-        /// base.GetHashCode is per instance, so two equal codes usually hash differently and cannot
-        /// be relied on as dictionary keys.
+        /// Equal codes hash alike, so they serve as dictionary keys.
         /// </summary>
-        public override int GetHashCode() { return base.GetHashCode() ^ Value.GetHashCode(); }
+        public override int GetHashCode() { return Value.GetHashCode(); }
         public static implicit operator ErrorCodes(string bt) { return new ErrorCodes(bt); }
         /// <summary>
-        /// The integer comes from GetHashCode, so it is not stable between instances or runs.
+        /// The integer comes from GetHashCode, so equal codes give the same integer.
         /// </summary>
         public static explicit operator int(ErrorCodes bt) { return bt.GetHashCode(); }
         public static ErrorCodes DatabaseError { get { return new ErrorCodes("DatabaseError"); } }

@@ -6,12 +6,8 @@ namespace mVideoEncoderService
         private SatelliteStatus() { }
         private SatelliteStatus(string typ) { Value = typ; }
         public override string ToString() { return Value; }
-        /// <summary>
-        /// The left operand must not be null or Equals throws; x == null also recurses through
-        /// Equals' own cast test.
-        /// </summary>
-        public static bool operator ==(SatelliteStatus e1, SatelliteStatus e2) { return e1.Equals(e2); }
-        public static bool operator !=(SatelliteStatus e1, SatelliteStatus e2) { return !e1.Equals(e2); }
+        public static bool operator ==(SatelliteStatus e1, SatelliteStatus e2) { return object.ReferenceEquals(e1, null) ? object.ReferenceEquals(e2, null) : e1.Equals(e2); }
+        public static bool operator !=(SatelliteStatus e1, SatelliteStatus e2) { return !(e1 == e2); }
         public override bool Equals(object obj)
         {
             if (obj == null) return false;
@@ -21,7 +17,7 @@ namespace mVideoEncoderService
             if ((SatelliteStatus)obj == (SatelliteStatus)null) return false;
             return Value == ((SatelliteStatus)obj).Value;
         }
-        public override int GetHashCode() { return base.GetHashCode() ^ Value.GetHashCode(); }
+        public override int GetHashCode() { return Value.GetHashCode(); }
         public static implicit operator SatelliteStatus(string bt) { return new SatelliteStatus(bt); }
         public static SatelliteStatus Waiting { get { return new SatelliteStatus("Waiting"); } }
         public static SatelliteStatus Capturing { get { return new SatelliteStatus("Capturing"); } }

@@ -249,8 +249,10 @@ namespace mVideoEncoderService
                             CaptureDelayed sl = capturesDelayed[index];
                             if (sl.date <= System.DateTime.Now)
                             {
-                                OnStartCapturing(sl.inputDevice, sl.outputDevice, sl.scheduleLine);
+                                // Removed first, so a start that throws is not tried again every
+                                // second.
                                 capturesDelayed.Remove(sl);
+                                OnStartCapturing(sl.inputDevice, sl.outputDevice, sl.scheduleLine);
                             }
                             else
                             {

@@ -10,7 +10,7 @@ namespace mVideoEncoderService
         private ScheduleStatus(string typ) { Value = typ; }
         public override string ToString() { return Value; }
         /// <summary>
-        /// Handles null on either side, so status == null is safe on this operator only.
+        /// Handles null on either side, so status == null and status != null are safe.
         /// </summary>
         public static bool operator ==(ScheduleStatus e1, ScheduleStatus e2) 
         {
@@ -24,10 +24,7 @@ namespace mVideoEncoderService
             }
              return e1.Equals(e2);
         }
-        /// <summary>
-        /// Unlike ==, this calls Equals directly and throws when the left operand is null.
-        /// </summary>
-        public static bool operator !=(ScheduleStatus e1, ScheduleStatus e2) { return !e1.Equals(e2); }
+        public static bool operator !=(ScheduleStatus e1, ScheduleStatus e2) { return !(e1 == e2); }
         public override bool Equals(object obj)
         {
             if (obj == null) return false;
@@ -35,7 +32,7 @@ namespace mVideoEncoderService
             if ((ScheduleStatus)obj == (ScheduleStatus)null) return false;
             return Value == ((ScheduleStatus)obj).Value;
         }
-        public override int GetHashCode() { return base.GetHashCode() ^ Value.GetHashCode(); }
+        public override int GetHashCode() { return Value.GetHashCode(); }
         public static implicit operator ScheduleStatus(string bt) { return new ScheduleStatus(bt); }
         public static ScheduleStatus Waiting { get { return new ScheduleStatus("Waiting"); } }
         public static ScheduleStatus Capturing { get { return new ScheduleStatus("Capturing"); } }

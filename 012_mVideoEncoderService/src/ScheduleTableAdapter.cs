@@ -61,9 +61,8 @@ namespace mVideoEncoderService
         }
 
         /// <summary>
-        /// Builds one row into a Scheduler, testing each column by position and reading it by name.
-        /// The queries that select only some columns put them in a different order, so a null test
-        /// at one position can guard a different column, and a missing column name throws.
+        /// Builds one row into a Scheduler, testing each column by position and reading it by name,
+        /// so every query selects all the columns of schedule. A row that cannot be read gives null.
         /// </summary>
         private Scheduler retrieveRow(MySqlDataReader row)
         {
@@ -87,9 +86,9 @@ namespace mVideoEncoderService
             }
             catch (Exception e)
             {
-                // On failure the fields already filled keep their values and the rest stay at
-                // their defaults. The half-filled object is still returned and added to the list.
+                // A half-filled row is not returned, so callers skip it.
                 OnWarning("147> There was a problem with the database.", ErrorCodes.DatabaseError, e.StackTrace);
+                return null;
             }
             return scheduleLine;
         }
@@ -124,7 +123,7 @@ namespace mVideoEncoderService
                     date2 = DateTime.Now.Add(new TimeSpan(0,0,this.changeChannelBeforeCapture)).ToString("yyyy-MM-dd HH:mm:ss");
                     // The date parameters are passed as local-time strings, so the database values
                     // are compared as local time.
-                    query = "select date, schedule_id, channel_number, channel_type_id, capture_filename from schedule where date <= @date2 and addtime(date, length) >= @date1 and capture_status = 'Waiting' order by date, schedule_id";
+                    query = "select * from schedule where date <= @date2 and addtime(date, length) >= @date1 and capture_status = 'Waiting' order by date, schedule_id";
 
                     // create new server connection and execute
                     using(MySqlConnection db = new MySqlConnection(dbConnectionString)) {
@@ -137,7 +136,8 @@ namespace mVideoEncoderService
 
                                 // get all the listing from database
                                 while (rows.Read()) {
-                                    result.Add(retrieveRow(rows));
+                                    Scheduler row = retrieveRow(rows);
+                                    if (row != null) result.Add(row);
                                 }
 
                                 // close reader
@@ -192,7 +192,7 @@ namespace mVideoEncoderService
                     string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     // Returns only rows with status 'Capturing' whose end time, date plus length,
                     // is already in the past.
-                    string query = "select schedule_id, channel_number, channel_type_id, capture_filename from schedule where addtime(date, length) < @date and capture_status = 'Capturing' order by date, schedule_id";
+                    string query = "select * from schedule where addtime(date, length) < @date and capture_status = 'Capturing' order by date, schedule_id";
 
                     // create new server connection and execute
                     using(MySqlConnection db = new MySqlConnection(dbConnectionString)) {
@@ -204,7 +204,8 @@ namespace mVideoEncoderService
 
                                 // get all the listing from database
                                 while (rows.Read()) {
-                                    result.Add(retrieveRow(rows));
+                                    Scheduler row = retrieveRow(rows);
+                                    if (row != null) result.Add(row);
                                 }
 
                                 // close reader
@@ -225,13 +226,13 @@ namespace mVideoEncoderService
             {
                 try
                 {
-                    // DateTime.Now is read separately in each of the two predicates. A row that
-                    // expires between the two calls can be removed from capturing without having
-                    // been returned.
+                    // One reading of the clock serves both predicates, so every row removed from
+                    // capturing is returned.
+                    DateTime now = DateTime.Now;
                     result = capturing.FindAll(
                         delegate(Scheduler sch)
                         {
-                            return (sch.date.Add(sch.length) < DateTime.Now);
+                            return (sch.date.Add(sch.length) < now);
                         });
 
                     // Removing the expired rows means each one is reported only once while the
@@ -239,7 +240,7 @@ namespace mVideoEncoderService
                     capturing.RemoveAll(
                         delegate(Scheduler sch)
                         {
-                            return (sch.date.Add(sch.length) < DateTime.Now);
+                            return (sch.date.Add(sch.length) < now);
                         });
                 }
                 catch (Exception e)
@@ -297,7 +298,8 @@ namespace mVideoEncoderService
                                 // get all the listing from database
                                 while (rows.Read())
                                 {
-                                    cache.Add(retrieveRow(rows));
+                                    Scheduler row = retrieveRow(rows);
+                                    if (row != null) cache.Add(row);
                                 }
 
 

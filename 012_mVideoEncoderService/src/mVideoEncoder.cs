@@ -286,27 +286,30 @@ namespace mVideoEncoderService
                 "Accept-Charset: ISO-8859-1,utf-8;q=0.7,*;q=0.3\n" +
                 "Content-Type: application/x-www-form-urlencoded\n" +
                 "Content-Length: " + recipientsString.Length + "\n\n" + recipientsString;
-            TcpClient socket = new TcpClient(settings["mailScript_host"], int.Parse(settings["mailScript_port"]));
-            NetworkStream ns = socket.GetStream();
-            StreamWriter sw = new StreamWriter(ns);
-            StreamReader sr = new StreamReader(ns);
-
-            sw.Write(spacket);
-            sw.Flush();
             string reply = "";
-            // Lines are read until the blank line that ends the HTTP headers. The next line is the
-            // first body line, which the mail script answers with "Mail sent".
-            do
+            using (TcpClient socket = new TcpClient(settings["mailScript_host"], int.Parse(settings["mailScript_port"])))
             {
-                reply = sr.ReadLine();
-            } while (reply != "");
+                NetworkStream ns = socket.GetStream();
+                StreamWriter sw = new StreamWriter(ns);
+                StreamReader sr = new StreamReader(ns);
 
-            reply += sr.ReadLine();
+                sw.Write(spacket);
+                sw.Flush();
+                // Lines are read until the blank line that ends the HTTP headers, or until the
+                // script closes the connection. The next line is the first body line, which the
+                // mail script answers with "Mail sent".
+                do
+                {
+                    reply = sr.ReadLine();
+                } while (reply != null && reply != "");
+
+                reply += sr.ReadLine();
 
 
-            sw.Close();
-            sr.Close();
-            ns.Close();
+                sw.Close();
+                sr.Close();
+                ns.Close();
+            }
             // Any reply other than exactly "Mail sent" is reported as a MailError, which is logged
             // but never mailed.
             if (reply != "Mail sent")
@@ -448,7 +451,15 @@ namespace mVideoEncoderService
                     // staff are emailed. Here the mail goes out before the switch.
                     if ((ChannelType)currentSession.scheduleLine.channelTypeId == ChannelType.Radio)
                     {
-                        sendMail("mVideoEncoder TV Switch", "The mVideoEncoder Service attempted to switch the <strong>Sat" + currentSession.scheduleLine.satelliteNumber + "</strong> from Radio to TV.", getMailRecipients());
+                        try
+                        {
+                            sendMail("mVideoEncoder TV Switch", "The mVideoEncoder Service attempted to switch the <strong>Sat" + currentSession.scheduleLine.satelliteNumber + "</strong> from Radio to TV.", getMailRecipients());
+                        }
+                        catch (Exception e)
+                        {
+                            // The stop goes on without the mail; the failure is logged.
+                            this.monitor_OnError("There was an error sending the TV switch mail.", ErrorCodes.MailError, e);
+                        }
                         crestron.CrestronTVRadio((Input)currentSession.scheduleLine.satelliteNumber);
                     }
                 }
@@ -464,14 +475,18 @@ namespace mVideoEncoderService
             {
                 this.stopping = true;
                 // Running captures are wound down before the monitor and schedule table close.
-                this.shutDownWME();
+                // After a failed start, only the parts that were made are closed.
+                if (this.encoder != null)
+                    this.shutDownWME();
 
                 // The event must exist before monitor.Close, because the monitor's
                 // OnFinishStopping handler sets it.
                 this.eStopping = new ManualResetEvent(false);
-                this.monitor.Close();
+                if (this.monitor != null)
+                    this.monitor.Close();
 
-                this.scheduleTable.Close();
+                if (this.scheduleTable != null)
+                    this.scheduleTable.Close();
                 // This releases the main thread's wait loop. The thread is given up to 30 seconds
                 // to end and is then aborted.
                 this.eClosing.Set();
