@@ -404,9 +404,10 @@ namespace mDownloaderService
                 if (null != requestData)
                 {
                     httpRequest.ContentLength = requestData.Length;
-                    Stream streamWriter = httpRequest.GetRequestStream();
-                    streamWriter.Write(requestData, 0, requestData.Length);
-                    streamWriter.Close();
+                    using (Stream streamWriter = httpRequest.GetRequestStream())
+                    {
+                        streamWriter.Write(requestData, 0, requestData.Length);
+                    }
                 }
 
                 // A fresh container per request so the response cookies can be read back into
