@@ -223,10 +223,9 @@ namespace ObleNo.Crestron
                     System.Threading.Thread.Sleep(500);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException || e is InvalidOperationException)
             {
                 // A dropped connection ends polling; anything else is not ours to hide.
-                if (!(e is System.IO.IOException || e is ObjectDisposedException || e is InvalidOperationException)) throw;
             }
             finally
             {

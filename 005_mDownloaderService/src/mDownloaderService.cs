@@ -503,6 +503,11 @@ namespace mDownloaderService
         }
 
         /// <summary>
+        /// A client command's pieces arrive at most this many milliseconds apart.
+        /// </summary>
+        private const int commandGap = 100;
+
+        /// <summary>
         /// Wait for a command from a connected client.
         /// </summary>
         /// <param name="stream">Client's network stream.</param>

@@ -46,11 +46,9 @@ namespace mDownloaderService
             }
 
             /// <summary>
-            /// Retrieve the request values for the multi if found in the database.
+            /// Opens the connection unless it answers, under the lock that serializes its use.
             /// </summary>
-            /// <param name="CallId">The Id of the multi to be retrieved.</param>
-            /// <returns>ClientRequest[] with the records found; empty if none.</returns>
-            public ClientRequest[] FetchRequests(long CallId)
+            private void OpenIfClosed()
             {
                 lock (lockDataReader)
                 {
@@ -59,6 +57,16 @@ namespace mDownloaderService
                         db.Open();
                     }
                 }
+            }
+
+            /// <summary>
+            /// Retrieve the request values for the multi if found in the database.
+            /// </summary>
+            /// <param name="CallId">The Id of the multi to be retrieved.</param>
+            /// <returns>ClientRequest[] with the records found; empty if none.</returns>
+            public ClientRequest[] FetchRequests(long CallId)
+            {
+                OpenIfClosed();
 
                 List<ClientRequest> requests = new List<ClientRequest>();
 
@@ -126,13 +134,7 @@ namespace mDownloaderService
                     return null;
                 }
 
-                lock (lockDataReader)
-                {
-                    if (!db.Ping())
-                    {
-                        db.Open();
-                    }
-                }
+                OpenIfClosed();
 
                 List<ClientRequest> resultClient = new List<ClientRequest>();
                 long headerId = 0;
@@ -226,13 +228,7 @@ namespace mDownloaderService
             /// <returns>Number of database rows updated.</returns>
             public int SaveRequestResponse(ClientRequest request, mWebDocument response)
             {
-                lock (lockDataReader)
-                {
-                    if (!db.Ping())
-                    {
-                        db.Open();
-                    }
-                }
+                OpenIfClosed();
 
                 int recordsUpdated = 0;
 
@@ -316,13 +312,7 @@ namespace mDownloaderService
             /// <returns>Number of pending webpages.</returns>
             public long FetchPendingDownloads(long CallId)
             {
-                lock (lockDataReader)
-                {
-                    if (!db.Ping())
-                    {
-                        db.Open();
-                    }
-                }
+                OpenIfClosed();
 
                 long returnValue = 0;
 
@@ -359,13 +349,7 @@ namespace mDownloaderService
             /// <returns>SavedCallResult holding the records found.</returns>
             public SavedCallResult FetchResults(long CallId, int[] UrlIdList)
             {
-                lock (lockDataReader)
-                {
-                    if (!db.Ping())
-                    {
-                        db.Open();
-                    }
-                }
+                OpenIfClosed();
 
                 SavedCallResult resultSavedResult = new SavedCallResult(CallId);
                 List<SavedDocument> resultSavedDocuments = new List<SavedDocument>();
@@ -438,13 +422,7 @@ namespace mDownloaderService
             /// <returns>Number of database rows updated.</returns>
             public int ResetResponses(long CallId)
             {
-                lock (lockDataReader)
-                {
-                    if (!db.Ping())
-                    {
-                        db.Open();
-                    }
-                }
+                OpenIfClosed();
 
                 using (MySqlCommand command = db.CreateCommand())
                 {
@@ -468,13 +446,7 @@ namespace mDownloaderService
             /// <returns>Number of database rows deleted.</returns>
             public int DeleteRequest(long CallId)
             {
-                lock (lockDataReader)
-                {
-                    if (!db.Ping())
-                    {
-                        db.Open();
-                    }
-                }
+                OpenIfClosed();
 
                 using (MySqlCommand command = db.CreateCommand())
                 {

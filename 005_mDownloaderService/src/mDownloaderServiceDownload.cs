@@ -20,7 +20,6 @@ namespace mDownloaderService
 
         private Thread[] downloaderThreads;
         internal int threadYieldTime = 10; // Threads wait this many milliseconds until requesting the stopService mutex
-        internal const int commandGap = 100; // A client command's pieces arrive at most this many milliseconds apart
 
         // thparamDownload::_staticInstanceNumber
         private static object lockThparamDownload = new object();

@@ -48,14 +48,7 @@ namespace ObleNo.Xml
 			// The stylesheet is parsed outside the lock, so slow input does not block other
 			// threads; only the dictionary update is serialised.
 			XmlDocument xrnStylesheet = Tools.LoadXmlResource(resourceName);
-			lock (UniqueInstance.UniqueLock)
-			{
-				// The stylesheet is compiled before it is registered, so one that fails to compile
-				// leaves its key free.
-				XslCompiledTransform transform = new XslCompiledTransform(false);
-				transform.Load(xrnStylesheet);
-				UniqueInstance.UniqueStylesheets.Add(resourceName, transform);
-			}
+			Register(resourceName, xrnStylesheet);
 		}
 
 		public static void Load(String key, Stream stream)
@@ -63,12 +56,7 @@ namespace ObleNo.Xml
 			XmlDocument xrnStylesheet = new XmlDocument();
 			xrnStylesheet.XmlResolver = null;
 			xrnStylesheet.Load(stream);
-			lock (UniqueInstance.UniqueLock)
-			{
-				XslCompiledTransform transform = new XslCompiledTransform(false);
-				transform.Load(xrnStylesheet);
-				UniqueInstance.UniqueStylesheets.Add(key, transform);
-			}
+			Register(key, xrnStylesheet);
 		}
 
 		public static void Load(String key, String fileName)
@@ -76,12 +64,7 @@ namespace ObleNo.Xml
 			XmlDocument xrnStylesheet = new XmlDocument();
 			xrnStylesheet.XmlResolver = null;
 			xrnStylesheet.Load(fileName);
-			lock (UniqueInstance.UniqueLock)
-			{
-				XslCompiledTransform transform = new XslCompiledTransform(false);
-				transform.Load(xrnStylesheet);
-				UniqueInstance.UniqueStylesheets.Add(key, transform);
-			}
+			Register(key, xrnStylesheet);
 		}
 
 		public static void Load(String key, TextReader reader)
@@ -89,12 +72,7 @@ namespace ObleNo.Xml
 			XmlDocument xrnStylesheet = new XmlDocument();
 			xrnStylesheet.XmlResolver = null;
 			xrnStylesheet.Load(reader);
-			lock (UniqueInstance.UniqueLock)
-			{
-				XslCompiledTransform transform = new XslCompiledTransform(false);
-				transform.Load(xrnStylesheet);
-				UniqueInstance.UniqueStylesheets.Add(key, transform);
-			}
+			Register(key, xrnStylesheet);
 		}
 
 		public static void Load(String key, XmlReader reader)
@@ -103,12 +81,7 @@ namespace ObleNo.Xml
 			// Unlike the other overloads, XmlResolver is not cleared here; resolving is left to
 			// the supplied reader's settings.
 			xrnStylesheet.Load(reader);
-			lock (UniqueInstance.UniqueLock)
-			{
-				XslCompiledTransform transform = new XslCompiledTransform(false);
-				transform.Load(xrnStylesheet);
-				UniqueInstance.UniqueStylesheets.Add(key, transform);
-			}
+			Register(key, xrnStylesheet);
 		}
 
 		public static void LoadXml(String key, String xml)
@@ -117,6 +90,15 @@ namespace ObleNo.Xml
 			xrnStylesheet.XmlResolver = null;
 			xrnStylesheet.LoadXml(xml);
 
+			Register(key, xrnStylesheet);
+		}
+
+		/// <summary>
+		/// The stylesheet is compiled before it is registered, so one that fails to compile leaves
+		/// its key free.
+		/// </summary>
+		private static void Register(String key, XmlDocument xrnStylesheet)
+		{
 			lock (UniqueInstance.UniqueLock)
 			{
 				XslCompiledTransform transform = new XslCompiledTransform(false);
