@@ -24,7 +24,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("001_mAggregatorStatus", "mAggregatorStatus", "mAggregatorService")]
+        [InlineData("mAggregatorStatus", "mAggregatorStatus", "mAggregatorService")]
         [InlineData("010_mFileMonitorStatus", "mFileMonitorStatus", "mFileMonitorService")]
         public void CountersSentOnThePipeArePrintedAndABadTypeEndsOnlyThatClient(string part, string program, string pipeName)
         {

@@ -153,7 +153,7 @@ namespace Tests
                 long emoji = InsertFeed(server.Url("/emoji"), "NULL");
                 try
                 {
-                    using (MonoProcess status = new MonoProcess(MonoProcess.Exe("001_mAggregatorStatus", "mAggregatorStatus")))
+                    using (MonoProcess status = new MonoProcess(MonoProcess.Exe("mAggregatorStatus", "mAggregatorStatus")))
                     using (MonoService service = new MonoService("002_mAggregatorService", "mAggregatorService"))
                     {
                         Assert.True(status.WaitFor("SavedArticles       :"), status.Output);
