@@ -34,12 +34,10 @@ namespace mAggregatorStatus
                     Console.Clear();
                     try
                     {
-                        int left = 0;
-                        int top = 0;
-                        left = Console.CursorLeft;
-                        top = Console.CursorTop;
+                        int left = Console.CursorLeft;
+                        int top = Console.CursorTop;
 
-                        Hashtable state = new Hashtable();
+                        Hashtable state;
                         // This reads snapshots one after another from the same connection. When
                         // the client closes the stream, Deserialize usually throws
                         // SerializationException rather than returning null.
