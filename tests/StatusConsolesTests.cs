@@ -25,7 +25,7 @@ namespace Tests
 
         [Theory]
         [InlineData("mAggregatorStatus", "mAggregatorStatus", "mAggregatorService")]
-        [InlineData("010_mFileMonitorStatus", "mFileMonitorStatus", "mFileMonitorService")]
+        [InlineData("mFileMonitorStatus", "mFileMonitorStatus", "mFileMonitorService")]
         public void CountersSentOnThePipeArePrintedAndABadTypeEndsOnlyThatClient(string part, string program, string pipeName)
         {
             using (MonoProcess status = new MonoProcess(MonoProcess.Exe(part, program)))

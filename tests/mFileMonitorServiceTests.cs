@@ -154,7 +154,7 @@ namespace Tests
                 "<add path='process:///bin/false' />",
                 "<add key='reportStatus' value='true' />"), Path.Combine(service, "mFileMonitorService.exe.config"), true);
 
-            using (MonoProcess status = new MonoProcess(MonoProcess.Exe("010_mFileMonitorStatus", "mFileMonitorStatus")))
+            using (MonoProcess status = new MonoProcess(MonoProcess.Exe("mFileMonitorStatus", "mFileMonitorStatus")))
             using (MonoService monitor = new MonoService(Path.Combine(service, "mFileMonitorService.exe")))
             {
                 Assert.True(status.WaitFor("ThreadMonitor       :     1"), status.Output + monitor.EventLog);
