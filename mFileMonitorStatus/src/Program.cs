@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System.IO.Pipes;
-using System.Security.Cryptography;
 
 namespace mFileMonitorStatus
 {
@@ -31,12 +30,10 @@ namespace mFileMonitorStatus
                     {
                         // The position is saved after the screen is cleared, so every table is
                         // drawn from the same origin for this connection.
-                        int curLeft = 0;
-                        int curTop = 0;
-                        curLeft = Console.CursorLeft;
-                        curTop = Console.CursorTop;
+                        int curLeft = Console.CursorLeft;
+                        int curTop = Console.CursorTop;
 
-                        Hashtable newStats = new Hashtable();
+                        Hashtable newStats;
                         // Blocks until the service sends the next table; one connection carries a
                         // series of tables until the client closes or the stream breaks.
                         while ((newStats = (Hashtable)binFormatter.Deserialize(pipe)) != null)
