@@ -59,7 +59,7 @@ namespace Tests
         [Fact]
         public void MDownloaderStatusRefusesAnyTypeButItsStatusAndServesTheNextClient()
         {
-            using (MonoProcess status = new MonoProcess(MonoProcess.Exe("006_mDownloaderStatus", "mDownloaderStatus")))
+            using (MonoProcess status = new MonoProcess(MonoProcess.Exe("mDownloaderStatus", "mDownloaderStatus")))
             {
                 BinaryFormatter formatter = new BinaryFormatter();
                 using (NamedPipeClientStream client = Connect("mDownloaderService"))

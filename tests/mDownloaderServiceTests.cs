@@ -181,7 +181,7 @@ namespace Tests
         [Fact]
         public void StatusIsShownByMDownloaderStatus()
         {
-            using (MonoProcess status = new MonoProcess(MonoProcess.Exe("006_mDownloaderStatus", "mDownloaderStatus")))
+            using (MonoProcess status = new MonoProcess(MonoProcess.Exe("mDownloaderStatus", "mDownloaderStatus")))
             {
                 Assert.True(status.WaitFor(o => o.Split(new[] { "Service's Up-time:" }, StringSplitOptions.None).Length >= 3), status.Output);
                 Assert.Contains("Downloader Threads:", status.Output);
