@@ -29,18 +29,16 @@ namespace mDownloaderStatus
                     Console.WriteLine("Client connected...");
                     try
                     {
-                        int leftTop = 0;
-                        int widthTop = 0;
-                        leftTop = Console.CursorLeft;
-                        widthTop = Console.CursorTop;
+                        int left = Console.CursorLeft;
+                        int top = Console.CursorTop;
 
-                        mDownloaderService.debugStatus o = new mDownloaderService.debugStatus();
-                        while ((o = (mDownloaderService.debugStatus)bf.Deserialize(pipe)) != null)
+                        mDownloaderService.debugStatus status;
+                        while ((status = (mDownloaderService.debugStatus)bf.Deserialize(pipe)) != null)
                         {
-                            Console.CursorTop = widthTop;
-                            Console.CursorLeft = leftTop;
+                            Console.CursorTop = top;
+                            Console.CursorLeft = left;
                             Console.WriteLine(DateTime.Now.ToString());
-                            Console.WriteLine(o.ToString());
+                            Console.WriteLine(status.ToString());
                         }
                     }
                     // catch exceptions since we don't know when the client will disconnect
