@@ -16,7 +16,7 @@ namespace Tests
             listener.Start();
             try
             {
-                using (MonoProcess client = new MonoProcess(MonoProcess.Exe("004_mDownloaderClient", "mDownloaderClient")))
+                using (MonoProcess client = new MonoProcess(MonoProcess.Exe("mDownloaderClient", "mDownloaderClient")))
                 {
                     Assert.True(client.WaitFor("> "), client.Output);
                     client.WriteLine("");
