@@ -10,21 +10,20 @@ namespace mDownloaderClient
         {
             try
             {
-                var c = new System.Net.Sockets.TcpClient();
+                var client = new System.Net.Sockets.TcpClient();
 
-                var endPoint = default(System.Net.IPEndPoint);
                 var ipAddress = "127.0.0.1";
                 var port = 1234;
                 var keepAlive = true;
 
-                endPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ipAddress), port);
+                var endPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ipAddress), port);
 
                 System.Console.WriteLine("Connecting to " + endPoint.Address.ToString() + ":" + endPoint.Port + "...");
 
                 if (!keepAlive)
                 {
-                    c.Connect(endPoint);
-                    System.Console.WriteLine("Connection established (blocking: {0})", c.Client.Blocking.ToString());
+                    client.Connect(endPoint);
+                    System.Console.WriteLine("Connection established (blocking: {0})", client.Client.Blocking.ToString());
                 }
 
                 while (true)
@@ -33,13 +32,13 @@ namespace mDownloaderClient
                     // gets a fresh client, which the cleanup below creates.
                     if (keepAlive)
                     {
-                        c.Connect(endPoint);
-                        System.Console.WriteLine("Connection established (blocking: {0})", c.Client.Blocking.ToString());
+                        client.Connect(endPoint);
+                        System.Console.WriteLine("Connection established (blocking: {0})", client.Client.Blocking.ToString());
                     }
 
-                    var s = c.GetStream();
+                    var networkStream = client.GetStream();
 
-                    var input = default(string);
+                    string input;
 
                     do
                     {
@@ -56,7 +55,7 @@ namespace mDownloaderClient
 
                     System.Console.WriteLine("Sending {0} byte{1}: [{2}]", bytesToSend.Length, bytesToSend.Length > 1 ? "s" : string.Empty, System.Text.Encoding.UTF8.GetString(bytesToSend));
 
-                    s.Write(bytesToSend, 0, bytesToSend.Length);
+                    networkStream.Write(bytesToSend, 0, bytesToSend.Length);
 
                     var stream = new System.IO.MemoryStream();
 
@@ -70,9 +69,9 @@ namespace mDownloaderClient
                     do
                     {
                         System.Console.WriteLine("READ");
-                        bytesReceived = s.Read(bytesToReceive, 0, bytesToReceive.Length);
+                        bytesReceived = networkStream.Read(bytesToReceive, 0, bytesToReceive.Length);
                         System.Console.WriteLine("Bytes: " + bytesReceived);
-                        System.Console.WriteLine("More?: " + s.DataAvailable.ToString());
+                        System.Console.WriteLine("More?: " + networkStream.DataAvailable.ToString());
                         stream.Write(bytesToReceive, 0, bytesReceived);
                     }
                     while (bytesReceived > 0);
@@ -85,8 +84,8 @@ namespace mDownloaderClient
                     if (keepAlive)
                     {
                         System.Console.WriteLine("Disconnecting...");
-                        c.Close();
-                        c = new System.Net.Sockets.TcpClient();
+                        client.Close();
+                        client = new System.Net.Sockets.TcpClient();
                     }
                 }
 
@@ -94,14 +93,14 @@ namespace mDownloaderClient
                 if (!keepAlive)
                 {
                     System.Console.WriteLine("Disconnecting...");
-                    c.Close();
+                    client.Close();
                 }
             }
             catch (System.Exception ex)
             {
                 // Message, inner exception and stack trace are all printed because any failure
                 // ends the session, whether connecting, reading or a parse error.
-                System.Console.WriteLine("Exception: " + ex.Message.ToString() + System.Environment.NewLine + (ex.InnerException != null ? ex.InnerException.ToString() : string.Empty) + System.Environment.NewLine + ex.StackTrace);
+                System.Console.WriteLine("Exception: " + ex.Message + System.Environment.NewLine + (ex.InnerException != null ? ex.InnerException.ToString() : string.Empty) + System.Environment.NewLine + ex.StackTrace);
             }
         }
     }
