@@ -132,19 +132,19 @@ namespace mDownloaderWebService
                     byte[] requestBytes = Encoding.UTF8.GetBytes(request);
                     stream.Write(requestBytes, 0, requestBytes.Length);
 
-                    MemoryStream stm = new MemoryStream();
+                    MemoryStream reply = new MemoryStream();
                     int bufferSize = 4096;
                     byte[] bytes = new byte[bufferSize];
-                    int loadContentLength;
+                    int bytesRead;
                     // The command server closes the connection after its reply, which may come in
                     // several segments: everything up to the close is the reply.
                     do
                     {
-                        loadContentLength = stream.Read(bytes, 0, bytes.Length);
-                        stm.Write(bytes, 0, loadContentLength);
+                        bytesRead = stream.Read(bytes, 0, bytes.Length);
+                        reply.Write(bytes, 0, bytesRead);
                     }
-                    while (loadContentLength > 0);
-                    result = Encoding.UTF8.GetString(stm.ToArray());
+                    while (bytesRead > 0);
+                    result = Encoding.UTF8.GetString(reply.ToArray());
                 }
             }
             catch (Exception exception)
