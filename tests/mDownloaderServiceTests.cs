@@ -148,7 +148,7 @@ namespace Tests
         [Fact]
         public void WebServiceClientCommandsPrintTheServicesAnswers()
         {
-            using (MonoProcess client = new MonoProcess(MonoProcess.Exe("008_mDownloaderWebServiceClient", "mDownloaderWebServiceClient")))
+            using (MonoProcess client = new MonoProcess(MonoProcess.Exe("mDownloaderWebServiceClient", "mDownloaderWebServiceClient")))
             {
                 Assert.True(client.WaitFor("Command arguments:"), client.Output);
                 client.WriteLine("get " + fixture.Server.Url("/utf8.html") + " intranet");

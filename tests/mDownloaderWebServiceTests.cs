@@ -90,7 +90,7 @@ namespace Tests
                 client.Close();
                 commandServer.Stop();
                 // The client program sees the fault of an unreachable command server.
-                using (MonoProcess program = new MonoProcess(MonoProcess.Exe("008_mDownloaderWebServiceClient", "mDownloaderWebServiceClient")))
+                using (MonoProcess program = new MonoProcess(MonoProcess.Exe("mDownloaderWebServiceClient", "mDownloaderWebServiceClient")))
                 {
                     program.WriteLine("pending 10");
                     Assert.True(program.WaitFor("FaultException"), program.Output);
