@@ -13,8 +13,8 @@ namespace mDownloaderWebServiceClient
         {
             try
             {
-                EntryPoint e = new EntryPoint();
-                e.Run();
+                EntryPoint entryPoint = new EntryPoint();
+                entryPoint.Run();
             }
             catch (Exception exception)
             {
@@ -130,22 +130,22 @@ namespace mDownloaderWebServiceClient
                 return string.Empty;
             }
 
-            List<int> arr = new List<int>();
+            List<int> urlIds = new List<int>();
             // The first argument is the request id and every following one is a URL id to filter
             // on; with no URL ids an empty array is sent.
-            foreach (string x in arguments.Where((str, index) => 0 != index))
+            foreach (string argument in arguments.Where((str, index) => 0 != index))
             {
                 int urlId;
-                if (!int.TryParse(x, out urlId))
+                if (!int.TryParse(argument, out urlId))
                 {
                     help();
                     return string.Empty;
                 }
-                arr.Add(urlId);
+                urlIds.Add(urlId);
             }
 
-            string data = client.GetResultsFiltered(requestId, arr.ToArray());
-            string result = string.Empty;
+            string data = client.GetResultsFiltered(requestId, urlIds.ToArray());
+            string result;
 
             {
                 // The service returns the results as base64 of a gzip stream; a non-base64 reply
@@ -233,7 +233,7 @@ namespace mDownloaderWebServiceClient
 
         private int createMultiple(string[] arguments)
         {
-            int rest = 0;
+            int rest;
             // Math.DivRem only supplies the remainder here: a batch must be whole groups of four
             // tokens (METHOD URL DATA OPT), so 8 tokens make two requests and 7 are rejected.
             Math.DivRem(arguments.Length, 4, out rest);
@@ -246,17 +246,17 @@ namespace mDownloaderWebServiceClient
             List<DownloadRequest> requests = new List<DownloadRequest>();
             for (int i = 0; i < arguments.Length; i+=4)
             {
-                DownloadRequest dr = new DownloadRequest();
+                DownloadRequest request = new DownloadRequest();
                 // Any method word other than "post" (case-insensitive) becomes "Get".
-                dr.Method = ("post" == arguments[i].ToLower() ? "Post" : "Get");
-                dr.Url = arguments[i + 1];
+                request.Method = ("post" == arguments[i].ToLower() ? "Post" : "Get");
+                request.Url = arguments[i + 1];
                 // For a GET the third token is still consumed so the groups stay aligned, but it
                 // is never sent; PostData becomes empty.
-                dr.PostData = ("post" == arguments[i].ToLower() ? arguments[i + 2] : string.Empty);
+                request.PostData = ("post" == arguments[i].ToLower() ? arguments[i + 2] : string.Empty);
                 // "intranet", as the help names it, or "no-proxy" sets Intranet; any other fourth
                 // token leaves it false.
-                dr.Intranet = ("intranet" == arguments[i + 3].ToLower() || "no-proxy" == arguments[i + 3].ToLower() ? 1 : 0) != 0;
-                requests.Add(dr);
+                request.Intranet = "intranet" == arguments[i + 3].ToLower() || "no-proxy" == arguments[i + 3].ToLower();
+                requests.Add(request);
             }
 
             return client.SendMultipleRequests(requests.ToArray());
