@@ -20,14 +20,8 @@ namespace ObleNo.Console
             // get back the colours they had, even though each block sets its own.
             lock (UniqueLock.Lock)
             {
-                ConsoleColor tmpFoC = ConsoleColor.Black;
-                ConsoleColor tmpBaC = ConsoleColor.Black;
-
-                tmpFoC = System.Console.ForegroundColor;
-                tmpBaC = System.Console.BackgroundColor;
-
-                System.Console.ForegroundColor = tmpFoC;
-                System.Console.BackgroundColor = tmpBaC;
+                ConsoleColor tmpFoC = System.Console.ForegroundColor;
+                ConsoleColor tmpBaC = System.Console.BackgroundColor;
 
                 // A null array throws here. An empty array writes nothing and leaves the colours
                 // unchanged.
@@ -86,11 +80,8 @@ namespace ObleNo.Console
         {
             lock (UniqueLock.Lock)
             {
-                ConsoleColor tmpFoC = ConsoleColor.Black;
-                ConsoleColor tmpBaC = ConsoleColor.Black;
-
-                tmpFoC = System.Console.ForegroundColor;
-                tmpBaC = System.Console.BackgroundColor;
+                ConsoleColor tmpFoC = System.Console.ForegroundColor;
+                ConsoleColor tmpBaC = System.Console.BackgroundColor;
 
                 foreach (MessageBlock block in blocks)
                 {

@@ -34,11 +34,8 @@ namespace ObleNo.Diagnostics
         {
             get
             {
-                Hashtable returnedValue;
                 lock (counterLock)
-                    returnedValue = _counters;
-
-                return returnedValue;
+                    return _counters;
             }
         }
 
@@ -123,32 +120,29 @@ namespace ObleNo.Diagnostics
         /// </summary>
         public Hashtable GetCountersCopy()
         {
-            Hashtable tmp;
-            Hashtable returnedValue;
+            Hashtable copy = new Hashtable();
 
             lock (counterLock)
             {
-                tmp = new Hashtable();
-                foreach (System.Collections.DictionaryEntry entry in _counters)
+                foreach (DictionaryEntry entry in _counters)
                 {
-                    tmp.Add(entry.Key, entry.Value);
+                    copy.Add(entry.Key, entry.Value);
                 }
-                returnedValue = tmp;
             }
 
-            return returnedValue;
+            return copy;
         }
 
         public override string ToString()
         {
-            StringBuilder SB = new StringBuilder();
+            StringBuilder builder = new StringBuilder();
             // This enumerates a copy, so concurrent updates cannot disturb the loop. Hashtable
             // gives no fixed order to the lines.
             foreach (DictionaryEntry entry in GetCountersCopy())
             {
-                SB.AppendLine(entry.Key + ": " + entry.Value);
+                builder.AppendLine(entry.Key + ": " + entry.Value);
             }
-            return SB.ToString();
+            return builder.ToString();
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography;
 using ObleNo.Console;
 
 namespace ObleNo.Diagnostics
@@ -18,7 +17,7 @@ namespace ObleNo.Diagnostics
 		public DateTime time;
 
 		/// <summary>
-		/// A user-supplied label or lable to identify where this trace is.
+		/// A user-supplied label to identify where this trace is.
 		/// </summary>
 		public String label;
 

@@ -1,9 +1,7 @@
 using System;
-using System.Security;
 using System.IO;
 using System.Threading;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using ObleNo.Threading;
 
 namespace ObleNo.IO
@@ -120,7 +118,6 @@ namespace ObleNo.IO
         {
             try
             {
-                ThreadParameter Param = (ThreadParameter)ThreadParam;
                 DateTime LastPoll = new DateTime(0);
                 // The short wait lets Dispose stop the loop within about 10 ms, while the polling
                 // itself runs at most once per _PollInterval.

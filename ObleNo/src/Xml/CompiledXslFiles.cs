@@ -47,62 +47,62 @@ namespace ObleNo.Xml
 		{
 			// The stylesheet is parsed outside the lock, so slow input does not block other
 			// threads; only the dictionary update is serialised.
-			XmlDocument xrnStylesheet = Tools.LoadXmlResource(resourceName);
-			Register(resourceName, xrnStylesheet);
+			XmlDocument stylesheetDocument = Tools.LoadXmlResource(resourceName);
+			Register(resourceName, stylesheetDocument);
 		}
 
 		public static void Load(String key, Stream stream)
 		{
-			XmlDocument xrnStylesheet = new XmlDocument();
-			xrnStylesheet.XmlResolver = null;
-			xrnStylesheet.Load(stream);
-			Register(key, xrnStylesheet);
+			XmlDocument stylesheetDocument = new XmlDocument();
+			stylesheetDocument.XmlResolver = null;
+			stylesheetDocument.Load(stream);
+			Register(key, stylesheetDocument);
 		}
 
 		public static void Load(String key, String fileName)
 		{
-			XmlDocument xrnStylesheet = new XmlDocument();
-			xrnStylesheet.XmlResolver = null;
-			xrnStylesheet.Load(fileName);
-			Register(key, xrnStylesheet);
+			XmlDocument stylesheetDocument = new XmlDocument();
+			stylesheetDocument.XmlResolver = null;
+			stylesheetDocument.Load(fileName);
+			Register(key, stylesheetDocument);
 		}
 
 		public static void Load(String key, TextReader reader)
 		{
-			XmlDocument xrnStylesheet = new XmlDocument();
-			xrnStylesheet.XmlResolver = null;
-			xrnStylesheet.Load(reader);
-			Register(key, xrnStylesheet);
+			XmlDocument stylesheetDocument = new XmlDocument();
+			stylesheetDocument.XmlResolver = null;
+			stylesheetDocument.Load(reader);
+			Register(key, stylesheetDocument);
 		}
 
 		public static void Load(String key, XmlReader reader)
 		{
-			XmlDocument xrnStylesheet = new XmlDocument();
+			XmlDocument stylesheetDocument = new XmlDocument();
 			// Unlike the other overloads, XmlResolver is not cleared here; resolving is left to
 			// the supplied reader's settings.
-			xrnStylesheet.Load(reader);
-			Register(key, xrnStylesheet);
+			stylesheetDocument.Load(reader);
+			Register(key, stylesheetDocument);
 		}
 
 		public static void LoadXml(String key, String xml)
 		{
-			XmlDocument xrnStylesheet = new XmlDocument();
-			xrnStylesheet.XmlResolver = null;
-			xrnStylesheet.LoadXml(xml);
+			XmlDocument stylesheetDocument = new XmlDocument();
+			stylesheetDocument.XmlResolver = null;
+			stylesheetDocument.LoadXml(xml);
 
-			Register(key, xrnStylesheet);
+			Register(key, stylesheetDocument);
 		}
 
 		/// <summary>
 		/// The stylesheet is compiled before it is registered, so one that fails to compile leaves
 		/// its key free.
 		/// </summary>
-		private static void Register(String key, XmlDocument xrnStylesheet)
+		private static void Register(String key, XmlDocument stylesheetDocument)
 		{
 			lock (UniqueInstance.UniqueLock)
 			{
 				XslCompiledTransform transform = new XslCompiledTransform(false);
-				transform.Load(xrnStylesheet);
+				transform.Load(stylesheetDocument);
 				UniqueInstance.UniqueStylesheets.Add(key, transform);
 			}
 		}
@@ -130,9 +130,9 @@ namespace ObleNo.Xml
 		{
 			lock (UniqueInstance.UniqueLock)
 			{
-				foreach (KeyValuePair<String, XslCompiledTransform> stylevalue in UniqueInstance.UniqueStylesheets)
+				foreach (KeyValuePair<String, XslCompiledTransform> stylesheet in UniqueInstance.UniqueStylesheets)
 				{
-					stylevalue.Value.TemporaryFiles.Delete();
+					stylesheet.Value.TemporaryFiles.Delete();
 				}
 				UniqueInstance.UniqueStylesheets.Clear();
 			}
