@@ -43,13 +43,13 @@ namespace ObleNo.Crestron
         /// </summary>
         private void InitializeLocalIp()
         {
-            var h = Dns.GetHostEntry(Dns.GetHostName());
+            var localHost = Dns.GetHostEntry(Dns.GetHostName());
 
-            foreach (var x in h.AddressList)
+            foreach (var address in localHost.AddressList)
             {
-                if (AddressFamily.InterNetwork == x.AddressFamily)
+                if (AddressFamily.InterNetwork == address.AddressFamily)
                 {
-                    this.clientIp = x.GetAddressBytes();
+                    this.clientIp = address.GetAddressBytes();
                     return;
                 }
             }

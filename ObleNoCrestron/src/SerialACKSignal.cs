@@ -35,20 +35,20 @@ namespace ObleNo.Crestron
         {
             size = SerialACKSignal.packetSize;
 
-            var test = new byte[] { 0x05, 0x00, 0x0B, 0x00, 0x00, 0x08, 0x08, 0x0E, 0x00, 0x00, 0x00, 0x05, 0x12, 0x10 };
+            var expected = new byte[] { 0x05, 0x00, 0x0B, 0x00, 0x00, 0x08, 0x08, 0x0E, 0x00, 0x00, 0x00, 0x05, 0x12, 0x10 };
 
             if(data.Length < SerialACKSignal.packetSize) return false;
 
             // Bytes 4 and 8-10 vary per packet, so they are copied from the input and the rest
             // must match exactly.
-            test[4] = data[4];
-            test[8] = data[8];
-            test[9] = data[9];
-            test[10] = data[10];
+            expected[4] = data[4];
+            expected[8] = data[8];
+            expected[9] = data[9];
+            expected[10] = data[10];
 
             // SequenceEqual also compares lengths, so this matches only when the buffer holds
             // exactly 14 bytes with no trailing data.
-            if (System.Linq.Enumerable.SequenceEqual(test, data))
+            if (System.Linq.Enumerable.SequenceEqual(expected, data))
                 return true;
 
             return false;

@@ -97,7 +97,7 @@ namespace ObleNo.Crestron
             var cnx  = System.Convert.ToByte(cnxId);
 
             // Number negative offset, all values are stored as *ARG*
-            var digital_number = System.Convert.ToUInt16(number - 1);
+            var serial_number = System.Convert.ToUInt16(number - 1);
 
             // Non-ASCII characters become '?', so the byte count always equals value.Length.
             var data = System.Text.Encoding.ASCII.GetBytes(value);
@@ -107,8 +107,8 @@ namespace ObleNo.Crestron
             // MSB 0x01 and LSB 0x2B.
             if (number > 127)
             {
-                byte num_msb = System.Convert.ToByte((digital_number & 0xff00) >> 8);
-                byte num_lsb = System.Convert.ToByte(digital_number & 0xff);
+                byte num_msb = System.Convert.ToByte((serial_number & 0xff00) >> 8);
+                byte num_lsb = System.Convert.ToByte(serial_number & 0xff);
                 
                 header = new byte[] { 0x05, 0x00, 0x00, 0x00, 0x00, 0x00, 0x15, 0x00, 0x00, 0x01 };
                 // Byte 2 counts the bytes after the first three: 7 header bytes plus the data.
@@ -122,7 +122,7 @@ namespace ObleNo.Crestron
             }
             else
             {
-                var num = System.Convert.ToByte(digital_number);
+                var num = System.Convert.ToByte(serial_number);
                 
                 header = new byte[] { 0x05, 0x00, 0x00, 0x00, 0x00, 0x00, 0x12, 0x00, 0x00 };
                 header[2] = System.Convert.ToByte(6 + data.Length);

@@ -158,11 +158,6 @@ namespace ObleNo.Network
         #region Send/Read
         void Send(byte[] data)
         {
-            string msg = "WRITE: ";
-            foreach (Byte x in data)
-            {
-                msg += x.ToString("x2") + " ";
-            }
             clientStream.Write(data, 0, data.Length);
         }
 
@@ -172,25 +167,20 @@ namespace ObleNo.Network
         /// </summary>
         int ReadAll()
         {
-            string msg = "READ: ";
             Int32 bytesRead = 0;
             do
             {
-                int int_ch = 0;
-                int_ch = clientStream.ReadByte();
+                int nextByte = clientStream.ReadByte();
                 // -1 means the remote side closed the stream. Bytes read so far stay in the
                 // buffer.
-                if (-1 == int_ch)
+                if (-1 == nextByte)
                 {
                     break;
                 }
-                msg += Convert.ToByte(int_ch).ToString("x2") + " ";
-                readBuffer.Add(Convert.ToByte(int_ch));
+                readBuffer.Add(Convert.ToByte(nextByte));
                 bytesRead++;
             } while (clientStream.DataAvailable);
-            // Returns the count before the increment, so the trailing ++ has no effect on the
-            // result.
-            return bytesRead++;
+            return bytesRead;
         }
         #endregion
 
