@@ -143,7 +143,7 @@ namespace Tests
         [Fact]
         public void TheServiceCopiesNewFilesRunsProcessesAndReportsItsCounters()
         {
-            string bin = Path.GetDirectoryName(MonoProcess.Exe("009_mFileMonitorService", "mFileMonitorService"));
+            string bin = Path.GetDirectoryName(MonoProcess.Exe("mFileMonitorService", "mFileMonitorService"));
             string service = P("service");
             Directory.CreateDirectory(service);
             foreach (string file in Directory.GetFiles(bin))
