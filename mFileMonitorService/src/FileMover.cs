@@ -55,7 +55,7 @@ namespace mFileMonitorService {
     }
 
     private static string PathReplacePlaceholders (string subject, string RelativePath, string FullPath) {
-      DateTime cd = File.GetCreationTime(FullPath);
+      DateTime created = File.GetCreationTime(FullPath);
 
       return subject.Replace("%input-path%", FullPath)
                     .Replace("%input-relative-path%", RelativePath)
@@ -63,9 +63,9 @@ namespace mFileMonitorService {
                     .Replace("%input-file%", System.IO.Path.GetFileName(FullPath))
                     .Replace("%input-file-no-ext%", System.IO.Path.GetFileNameWithoutExtension(FullPath))
                     .Replace("%input-extension%", System.IO.Path.GetExtension(FullPath))
-                    .Replace("%input-date%", string.Format("{0:0000}", cd.Year) + string.Format("{0:00}", cd.Month) + string.Format("{0:00}", cd.Day))
+                    .Replace("%input-date%", string.Format("{0:0000}", created.Year) + string.Format("{0:00}", created.Month) + string.Format("{0:00}", created.Day))
                     .Replace("%date%", string.Format("{0:0000}", DateTime.Now.Year) + string.Format("{0:00}", DateTime.Now.Month) + string.Format("{0:00}", DateTime.Now.Day))
-                    .Replace("%input-time%", string.Format("{0:00}", cd.Hour) + string.Format("{0:00}", cd.Minute) + string.Format("{0:00}", cd.Second))
+                    .Replace("%input-time%", string.Format("{0:00}", created.Hour) + string.Format("{0:00}", created.Minute) + string.Format("{0:00}", created.Second))
                     .Replace("%time%", string.Format("{0:00}", DateTime.Now.Hour) + string.Format("{0:00}", DateTime.Now.Minute) + string.Format("{0:00}", DateTime.Now.Second));
     }
 
@@ -93,17 +93,17 @@ namespace mFileMonitorService {
             string ProcessArguments = string.Empty;
             string ProcessOutputFilePath = string.Empty;
 
-            int p = output.Path.IndexOf("://") + 3;
+            int commandStart = output.Path.IndexOf("://") + 3;
 
             if (output.Path.StartsWith("process://")) {
-              string[] parts = output.Path.Substring(p).Split(new char[] { ' ' }, 2);
+              string[] parts = output.Path.Substring(commandStart).Split(new char[] { ' ' }, 2);
 
               ProcessPath = parts[0];
 
               if (parts.Length > 1)
                 ProcessArguments = PathReplacePlaceholders(parts[1], RelativePath, FullPath);
             } else {
-              string[] parts = output.Path.Substring(p).Split(new char[] { ' ' }, 3);
+              string[] parts = output.Path.Substring(commandStart).Split(new char[] { ' ' }, 3);
 
               if (parts.Length < 2)
                 throw new ArgumentException("process-output-to-file:// and process-error-to-file:// expects at elast two arguments");
@@ -122,27 +122,27 @@ namespace mFileMonitorService {
             if (OnInputFileProcessing != null)
               OnInputFileProcessing(FullPath, ProcessPath, ProcessArguments);
 
-            Process pr = new Process();
+            Process process = new Process();
 
-            pr.StartInfo.FileName = ProcessPath;
-            pr.StartInfo.Arguments = ProcessArguments;
-            pr.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            pr.StartInfo.UseShellExecute = false;
-            pr.StartInfo.RedirectStandardError = true;
-            pr.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.FileName = ProcessPath;
+            process.StartInfo.Arguments = ProcessArguments;
+            process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.RedirectStandardError = true;
+            process.StartInfo.RedirectStandardOutput = true;
 
-            pr.Start();
+            process.Start();
 
             // Standard error is read alongside, so a process filling either pipe never waits on us.
-            System.Threading.Tasks.Task<string> errorRead = pr.StandardError.ReadToEndAsync();
-            string outputProcess = pr.StandardOutput.ReadToEnd();
+            System.Threading.Tasks.Task<string> errorRead = process.StandardError.ReadToEndAsync();
+            string outputProcess = process.StandardOutput.ReadToEnd();
             string errorProcess = errorRead.Result;
 
-            pr.WaitForExit();
+            process.WaitForExit();
 
-            int exitCode = pr.ExitCode;
+            int exitCode = process.ExitCode;
 
-            pr.Close();
+            process.Close();
 
             if (output.Path.StartsWith("process-output-to-file://") || output.Path.StartsWith("process-error-to-file://")) {
               Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ProcessOutputFilePath));
@@ -166,7 +166,7 @@ namespace mFileMonitorService {
           }
         } else {
           try {
-            string path = string.Empty;
+            string path;
 
             if (output.CopyTree)
               path = System.IO.Path.Combine(output.Path, RelativePath);

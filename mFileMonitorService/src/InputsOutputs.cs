@@ -6,8 +6,7 @@ namespace mFileMonitorService {
     [ConfigurationCollection (typeof(InputCollection), AddItemName = "add", ClearItemsName = "clear", RemoveItemName = "remove")]
     public InputCollection Inputs {
       get {
-        InputCollection inputCollection = (InputCollection) base["inputs"];
-        return inputCollection;
+        return (InputCollection) base["inputs"];
       }
     }
 
@@ -15,8 +14,7 @@ namespace mFileMonitorService {
     [ConfigurationCollection (typeof(OutputCollection), AddItemName = "add", ClearItemsName = "clear", RemoveItemName = "remove")]
     public OutputCollection Outputs {
       get {
-        OutputCollection outputCollection = (OutputCollection) base["outputs"];
-        return outputCollection;
+        return (OutputCollection) base["outputs"];
       }
     }
   }
