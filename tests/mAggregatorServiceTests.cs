@@ -154,7 +154,7 @@ namespace Tests
                 try
                 {
                     using (MonoProcess status = new MonoProcess(MonoProcess.Exe("mAggregatorStatus", "mAggregatorStatus")))
-                    using (MonoService service = new MonoService("002_mAggregatorService", "mAggregatorService"))
+                    using (MonoService service = new MonoService("mAggregatorService", "mAggregatorService"))
                     {
                         Assert.True(status.WaitFor("SavedArticles       :"), status.Output);
                         Assert.True(status.WaitFor("ThreadDownload      :    20"), status.Output);
