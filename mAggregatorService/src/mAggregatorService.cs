@@ -65,7 +65,7 @@ namespace mAggregatorService {
     {
         #region Default service variables
 
-        public const int defaultNumdownloaders = 20;
+        public const int defaultNumDownloaders = 20;
         public const int defaultNumSavers = 5;
         /// <summary>
         /// Milliseconds.
@@ -356,29 +356,29 @@ namespace mAggregatorService {
                                 Counters.Increment("ParsedArticles", nParsedArticles);
                                 EnqueueSaveRequest(currFeed);
                             }
-                            catch (UriFormatException f)
+                            catch (UriFormatException ex)
                             {
-                                exFull = f.ToString();
-                                exType = f.GetType().Name;
-                                exMessage = f.Message;
+                                exFull = ex.ToString();
+                                exType = ex.GetType().Name;
+                                exMessage = ex.Message;
                             }
-                            catch (WebException f)
+                            catch (WebException ex)
                             {
-                                exFull = f.ToString();
-                                exType = f.GetType().Name;
-                                exMessage = f.Message;
+                                exFull = ex.ToString();
+                                exType = ex.GetType().Name;
+                                exMessage = ex.Message;
                             }
-                            catch (InvalidOperationException f)
+                            catch (InvalidOperationException ex)
                             {
-                                exFull = f.ToString();
-                                exType = f.GetType().Name;
-                                exMessage = f.Message;
+                                exFull = ex.ToString();
+                                exType = ex.GetType().Name;
+                                exMessage = ex.Message;
                             }
-                            catch (XmlException f)
+                            catch (XmlException ex)
                             {
-                                exFull = f.ToString();
-                                exType = f.GetType().Name;
-                                exMessage = f.Message;
+                                exFull = ex.ToString();
+                                exType = ex.GetType().Name;
+                                exMessage = ex.Message;
                             }
                             finally
                             {
@@ -454,7 +454,7 @@ namespace mAggregatorService {
                             Counters.Decrement("SaveRequest");
 
                             // For some reason some article items have empty links
-                            currFeed.Articles = currFeed.Articles.Where(f => f.Link != null).ToArray();
+                            currFeed.Articles = currFeed.Articles.Where(article => article.Link != null).ToArray();
 
                             try
                             {
@@ -582,7 +582,7 @@ namespace mAggregatorService {
             this.cfgUseProxy = System.Configuration.ConfigurationSettings.AppSettings["proxyHost"] != null && System.Configuration.ConfigurationSettings.AppSettings["proxyHost"].Length != 0;
             // A value present but not numeric makes Convert.ToInt32 throw, so OnStart fails before
             // any thread is started. The same applies to the other numeric keys.
-            this.cfgNumDownloaders = System.Configuration.ConfigurationSettings.AppSettings["maxDownloaders"] == null ? defaultNumdownloaders : Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["maxDownloaders"]);
+            this.cfgNumDownloaders = System.Configuration.ConfigurationSettings.AppSettings["maxDownloaders"] == null ? defaultNumDownloaders : Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["maxDownloaders"]);
             this.cfgNumSavers = System.Configuration.ConfigurationSettings.AppSettings["maxSavers"] == null ? defaultNumSavers : Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["maxSavers"]);
             this.cfgHttpRequestTimeout = System.Configuration.ConfigurationSettings.AppSettings["httpTimeout"] == null ? defaultHttpRequestTimeout : Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["httpTimeout"]);
             this.cfgBytesToReadAtOnce = System.Configuration.ConfigurationSettings.AppSettings["defaultBufferSize"] == null ? defaultBytesToReadAtOnce : Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["defaultBufferSize"]);
@@ -655,7 +655,6 @@ namespace mAggregatorService {
         public Feed(MySqlDataReader reader) {
             for (int i = 0; i < reader.FieldCount; i++)
             {
-                string typeName = reader.GetDataTypeName(i);
                 string name = reader.GetName(i);
                 bool wasNull = reader.IsDBNull(i);
 
@@ -721,8 +720,7 @@ namespace mAggregatorService {
         /// <param name="settings"></param>
         /// <returns>The number of parsed articles.</returns>
         public int Download(mWebDocumentRequestSettings settings) {
-            int numArticles = ParseFeed(mWebDocument.httpGet(this.Url, settings));
-            return numArticles;
+            return ParseFeed(mWebDocument.httpGet(this.Url, settings));
         }
 
         public int ParseFeed(mWebDocument document) {
@@ -739,15 +737,15 @@ namespace mAggregatorService {
 
             List<Article> Articles = new List<Article>();
             try {
-                byte[] rawStream = new byte[0];
+                byte[] rawStream;
                 bool shouldUTF8 = false;
 
                 // Content is treated as markup only if its first non-whitespace, non-null
                 // character is '<'. Otherwise the raw bytes are decoded again as UTF-8.
                 if (!document.ContentString.StartsWith("<") && !document.ContentString.TrimStart(' ', '\r', '\n', '\0', '\t', '\f').StartsWith("<")) {
                     // Hack for Korean RSS feeds: reread the content as UTF-8
-                    string tmp = Encoding.UTF8.GetString(document.ContentBytes);
-                    rawStream = Encoding.Unicode.GetBytes(tmp);
+                    string utf8Text = Encoding.UTF8.GetString(document.ContentBytes);
+                    rawStream = Encoding.Unicode.GetBytes(utf8Text);
                     shouldUTF8 = true;
                 }
                 else {
@@ -768,7 +766,7 @@ namespace mAggregatorService {
                     rawStream = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, rawStream);
 
                 XPathDocument doc;
-                XDocument ydoc;
+                XDocument simplifiedDoc;
                 using (MemoryStream rawStreamMS = new System.IO.MemoryStream(rawStream))
                 {
                     XmlReaderSettings readerSettings = new XmlReaderSettings();
@@ -780,48 +778,48 @@ namespace mAggregatorService {
                     {
                         doc = new XPathDocument(reader);
                     }
-                    ydoc = mXslTools.LinqTransformXml(
+                    simplifiedDoc = mXslTools.LinqTransformXml(
                         CompiledXslFiles.RSSParser
                         , doc);
                     rawStreamMS.Close();
                 }
 
-                Title = ydoc.XPathSelectElement("/rss/channel/title").Value;
+                Title = simplifiedDoc.XPathSelectElement("/rss/channel/title").Value;
                 // The feed's Url is replaced by the final response address, so a redirect target
                 // is stored from now on.
                 Url = document.ResponseUri;
-                Description = ydoc.XPathSelectElement("/rss/channel/description").Value;
+                Description = simplifiedDoc.XPathSelectElement("/rss/channel/description").Value;
 
-                XElement xeTest = ydoc.XPathSelectElement("/rss/channel/image/url");
-                if (null != xeTest && !String.IsNullOrEmpty(xeTest.Value))
-                    Picture = new Uri(xeTest.Value);
+                XElement element = simplifiedDoc.XPathSelectElement("/rss/channel/image/url");
+                if (null != element && !String.IsNullOrEmpty(element.Value))
+                    Picture = new Uri(element.Value);
 
-                xeTest = ydoc.XPathSelectElement("/rss/channel/image/link");
-                if (null != xeTest && !String.IsNullOrEmpty(xeTest.Value))
-                    PictureLink = new Uri(xeTest.Value);
+                element = simplifiedDoc.XPathSelectElement("/rss/channel/image/link");
+                if (null != element && !String.IsNullOrEmpty(element.Value))
+                    PictureLink = new Uri(element.Value);
 
-                IEnumerable<XElement> items = ydoc.XPathSelectElements("/rss/channel/item");
+                IEnumerable<XElement> items = simplifiedDoc.XPathSelectElements("/rss/channel/item");
                 foreach (XElement item in items) {
-                    Article a = new Article();
-                    a.FeedId = this.FeedId;
-                    a.Title = item.XPathSelectElement("title").Value;
+                    Article article = new Article();
+                    article.FeedId = this.FeedId;
+                    article.Title = item.XPathSelectElement("title").Value;
 
-                    xeTest = item.XPathSelectElement("link");
-                    if (null != xeTest && !String.IsNullOrEmpty(xeTest.Value))
-                        a.Link = new Uri(xeTest.Value);
+                    element = item.XPathSelectElement("link");
+                    if (null != element && !String.IsNullOrEmpty(element.Value))
+                        article.Link = new Uri(element.Value);
 
-                    a.Description = item.XPathSelectElement("description").Value;
+                    article.Description = item.XPathSelectElement("description").Value;
                     // Times are taken in UTC. Date starts equal to LoadDate and is overwritten
                     // only when a pubDate element with text is present.
-                    a.LoadDate = DateTime.UtcNow;
-                    a.Date = a.LoadDate;
+                    article.LoadDate = DateTime.UtcNow;
+                    article.Date = article.LoadDate;
 
-                    xeTest = item.XPathSelectElement("pubDate");
-                    if (xeTest != null && xeTest.Value.Length > 0) {
-                        mXslTools.TryParseDateTime(xeTest.Value, out a.Date);
+                    element = item.XPathSelectElement("pubDate");
+                    if (element != null && element.Value.Length > 0) {
+                        mXslTools.TryParseDateTime(element.Value, out article.Date);
                     }
 
-                    Articles.Add(a);
+                    Articles.Add(article);
                 }
                 this.Articles = Articles.ToArray();
             }
@@ -853,7 +851,6 @@ namespace mAggregatorService {
 
         public Article(MySqlDataReader reader) {
             for (int i = 0; i < reader.FieldCount; i++) {
-                string typeName = reader.GetDataTypeName(i);
                 string name = reader.GetName(i);
                 bool wasNull = reader.IsDBNull(i);
 
