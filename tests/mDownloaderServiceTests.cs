@@ -26,7 +26,7 @@ namespace Tests
             Server.Add("/latin.xml", "text/xml; charset=iso-8859-1", Encoding.GetEncoding("iso-8859-1").GetBytes("<?xml version='1.0' encoding='iso-8859-1'?><a>caf\u00e9</a>"));
             Server.Add("/form", "text/plain; charset=utf-8", "posted");
             Server.Add("/utf8.html", "text/html; charset=utf-8", "caf\u00e9");
-            Service = new MonoService("005_mDownloaderService", "mDownloaderService");
+            Service = new MonoService("mDownloaderService", "mDownloaderService");
             Assert.True(MonoProcess.Wait(() =>
             {
                 try { new TcpClient("127.0.0.1", 1234).Close(); return true; }
