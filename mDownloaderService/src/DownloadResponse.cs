@@ -69,21 +69,21 @@ namespace mDownloaderService
 
                 if (data.Length > 1)
                 {
-                    String[] tmp;
+                    String[] parameter;
                     // Index 0 is the media type itself, so only the parameters after it are
                     // checked.
                     foreach (string sp in data.Where<string>((string sp, int index) => 0 != index))
                     {
                         // Split at the first '=' only, so a value that itself holds '=' stays
                         // whole.
-                        tmp = sp.Trim().Split(new char[] { '=' }, 2);
+                        parameter = sp.Trim().Split(new char[] { '=' }, 2);
                         // The key comparison ignores case, and only the first charset parameter is
                         // used.
-                        if (2 == tmp.Length && "charset" == tmp[0].Trim().ToLower())
+                        if (2 == parameter.Length && "charset" == parameter[0].Trim().ToLower())
                         {
                             // An unknown charset name makes GetEncoding throw, and nothing here
                             // catches it.
-                            CharacterSet = Encoding.GetEncoding(tmp[1]);
+                            CharacterSet = Encoding.GetEncoding(parameter[1]);
                             break;
                         }
                     }

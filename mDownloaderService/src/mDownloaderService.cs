@@ -46,12 +46,10 @@ namespace mDownloaderService
         {
             get
             {
-                int activeClients;
                 lock (lockActiveClients)
                 {
-                    activeClients = _activeClients;
+                    return _activeClients;
                 }
-                return activeClients;
             }
             set
             {
@@ -69,12 +67,10 @@ namespace mDownloaderService
         {
             get
             {
-                int receivedRequests;
                 lock (lockReceivedRequests)
                 {
-                    receivedRequests = _receivedRequests;
+                    return _receivedRequests;
                 }
-                return receivedRequests;
             }
             set
             {
@@ -169,9 +165,9 @@ namespace mDownloaderService
             busySavers = new bool[cfgResponseWriterCount];
 
             //ThreadPoolSize
-            int wt, cp;
-            ThreadPool.GetMaxThreads(out wt, out cp);
-            ThreadPool.SetMaxThreads(Math.Min(256, wt + cfgThreadPoolSize), cp);
+            int workerThreads, completionPortThreads;
+            ThreadPool.GetMaxThreads(out workerThreads, out completionPortThreads);
+            ThreadPool.SetMaxThreads(Math.Min(256, workerThreads + cfgThreadPoolSize), completionPortThreads);
             
             // Start several download threads
             downloaderThreads = new Thread[cfgRequestHandlerCount];
@@ -247,7 +243,7 @@ namespace mDownloaderService
                 tcpListener = new TcpListener(IPAddress.Loopback, cfgPort);
                 tcpListener.Start();
 
-                while (!stopService.WaitOne((int)threadYieldTime))
+                while (!stopService.WaitOne(threadYieldTime))
                 {
                     if ((activeDownloads == 0) || (activeSaves == 0))
                     {

@@ -42,7 +42,7 @@ namespace mDownloaderService
                 thparamDownload thparam = (thparamDownload)threadParam;
                 thLogHeader = String.Format("{0} {1} DownloadThread({2}): ", DateTime.Now.ToShortDateString(), DateTime.Now.ToShortTimeString(), thparam.instanceNumber.ToString());
 
-                while (!stopService.WaitOne((int)threadYieldTime))
+                while (!stopService.WaitOne(threadYieldTime))
                 {
                     ClientRequest request = dequeueClientRequest();
                     if (request != null)
@@ -70,32 +70,32 @@ namespace mDownloaderService
 
         private mWebDocument Download(ClientRequest request)
         {
-            mWebDocumentRequestSettings rs = new mWebDocumentRequestSettings();
-            rs.AllowAutoRedirect = true;
-            rs.MaximumAutomaticRedirections = cfgHttpMaxRedirects;
-            rs.Timeout = cfgHttpRequestTimeout;
+            mWebDocumentRequestSettings settings = new mWebDocumentRequestSettings();
+            settings.AllowAutoRedirect = true;
+            settings.MaximumAutomaticRedirections = cfgHttpMaxRedirects;
+            settings.Timeout = cfgHttpRequestTimeout;
 
             if (cfgUseProxy && request.request.throughProxy)
             {
-                rs.Proxy = new WebProxy();
-                rs.Proxy.Address = new Uri(System.Configuration.ConfigurationSettings.AppSettings["proxyHost"]);
+                settings.Proxy = new WebProxy();
+                settings.Proxy.Address = new Uri(System.Configuration.ConfigurationSettings.AppSettings["proxyHost"]);
                 
                 if (System.Configuration.ConfigurationSettings.AppSettings["proxyUser"] != null)
                 {
-                    rs.Proxy.Credentials = new NetworkCredential(System.Configuration.ConfigurationSettings.AppSettings["proxyUser"], System.Configuration.ConfigurationSettings.AppSettings["proxyPassword"]);
+                    settings.Proxy.Credentials = new NetworkCredential(System.Configuration.ConfigurationSettings.AppSettings["proxyUser"], System.Configuration.ConfigurationSettings.AppSettings["proxyPassword"]);
                 }
                 if (System.Configuration.ConfigurationSettings.AppSettings["proxyBypass"] != null)
                 {
-                    rs.Proxy.BypassList = System.Configuration.ConfigurationSettings.AppSettings["proxyBypass"].Split(new char[] { ';' });
+                    settings.Proxy.BypassList = System.Configuration.ConfigurationSettings.AppSettings["proxyBypass"].Split(new char[] { ';' });
                 }
             }
 
-            mWebDocument response = null;
+            mWebDocument response;
 
             if( DownloadRequest.HttpMethod.post == request.request.method ) {
-                response = mWebDocument.httpPost(request.request.url, request.request.data, rs);
+                response = mWebDocument.httpPost(request.request.url, request.request.data, settings);
             } else {
-                response = mWebDocument.httpGet(request.request.url, rs);
+                response = mWebDocument.httpGet(request.request.url, settings);
             }
 
             return response;
@@ -141,12 +141,10 @@ namespace mDownloaderService
         {
             get
             {
-                int rC;
                 lock (lockDownloadQueue)
                 {
-                    rC = downloadQueue.Count();
+                    return downloadQueue.Count();
                 }
-                return rC;
             }
         }
 
@@ -157,12 +155,10 @@ namespace mDownloaderService
         {
             get
             {
-                int activeDownloads;
                 lock (lockActiveDownloads)
                 {
-                    activeDownloads = _activeDownloads;
+                    return _activeDownloads;
                 }
-                return activeDownloads;
             }
             set
             {
@@ -180,12 +176,10 @@ namespace mDownloaderService
         {
             get
             {
-                int initiatedDownloads;
                 lock (lockInitiatedDownloads)
                 {
-                    initiatedDownloads = _initiatedDownloads;
+                    return _initiatedDownloads;
                 }
-                return initiatedDownloads;
             }
             set
             {

@@ -40,7 +40,7 @@ namespace mDownloaderService
                     thparamSave thparam = (thparamSave)threadParam;
                     thLogHeader = String.Format("{0} {1} SaveThread({2}): ", DateTime.Now.ToShortDateString(), DateTime.Now.ToShortTimeString(), thparam.instanceNumber.ToString());
 
-                    while (!stopService.WaitOne((int)threadYieldTime))
+                    while (!stopService.WaitOne(threadYieldTime))
                     {
                         SaveRequest request = dequeueSaveRequest();
                         if (request != null)
@@ -105,12 +105,10 @@ namespace mDownloaderService
         {
             get
             {
-                int rC;
                 lock (lockSaveQueue)
                 {
-                    rC = saveQueue.Count();
+                    return saveQueue.Count();
                 }
-                return rC;
             }
         }
 
@@ -121,12 +119,10 @@ namespace mDownloaderService
         {
             get
             {
-                int activeSaves;
                 lock (lockActiveSaves)
                 {
-                    activeSaves = _activeSaves;
+                    return _activeSaves;
                 }
-                return activeSaves;
             }
             set
             {
@@ -144,12 +140,10 @@ namespace mDownloaderService
         {
             get
             {
-                int initiatedSaves;
                 lock (lockInitiatedSaves)
                 {
-                    initiatedSaves = _initiatedSaves;
+                    return _initiatedSaves;
                 }
-                return initiatedSaves;
             }
             set
             {
