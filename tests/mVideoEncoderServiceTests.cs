@@ -278,7 +278,7 @@ namespace Tests
             string root = Path.Combine(Path.GetTempPath(), "venc" + Guid.NewGuid().ToString("N"));
             string captures = Path.Combine(root, "captures");
             Directory.CreateDirectory(captures);
-            string bin = Path.GetDirectoryName(MonoProcess.Exe("012_mVideoEncoderService", "mVideoEncoderService"));
+            string bin = Path.GetDirectoryName(MonoProcess.Exe("mVideoEncoderService", "mVideoEncoderService"));
             foreach (string file in Directory.GetFiles(bin))
                 File.Copy(file, Path.Combine(root, Path.GetFileName(file)));
             int mailPort = 40090;
