@@ -31,7 +31,7 @@ namespace mVideoEncoderService
 
             // Connects at construction time, so OnWarning has no subscribers yet and a failed
             // first connect is reported to nobody.
-            crestron = new ActiveCNX(System.Configuration.ConfigurationManager.AppSettings["crestron_host"], 41794, 8);
+            crestron = new ActiveCNX(System.Configuration.ConfigurationManager.AppSettings["crestron_host"], ActiveCNX.defaultCnxPort, 8);
             crestron.OnCnxError += new ActiveCNX.CnxErrorHandler(crestron_OnCnxError);
 
             eCrestronConn = new AutoResetEvent(false);
@@ -57,14 +57,14 @@ namespace mVideoEncoderService
             crestron.Pulse(100);
         }
 
-        private void RemoteControl(Input i, RemoteControlCode[] codes)
+        private void RemoteControl(Input input, RemoteControlCode[] codes)
         {
             List<int> list = new List<int>();
             // The first pulse selects which input's remote the following codes go to; join 30 plus
             // the input number.
-            list.Add(30 + (int)i);
-            foreach (RemoteControlCode rcc in codes)
-                list.Add((int)rcc);
+            list.Add(30 + (int)input);
+            foreach (RemoteControlCode code in codes)
+                list.Add((int)code);
 
 
             lock (lockCrestronObject)
@@ -76,12 +76,12 @@ namespace mVideoEncoderService
                 UnlockTouchScreen();
             }
         }
-        private void RemoteControl(Input i, RemoteControlCode code)
+        private void RemoteControl(Input input, RemoteControlCode code)
         {
             lock (lockCrestronObject)
             {
                 LockTouchScreen();
-                crestron.Pulse(30 + (int)i);
+                crestron.Pulse(30 + (int)input);
                 crestron.Pulse((int)code);
                 UnlockTouchScreen();
 
@@ -156,20 +156,20 @@ namespace mVideoEncoderService
                 crestron.Pulse(102);
             }
         }
-        public void LockIRControls(Input i)
+        public void LockIRControls(Input input)
         {
             lock (lockCrestronObject)
             {
                 // IR lock joins start at 110 and unlock joins at 130, each offset by the input
                 // number.
-                crestron.Pulse(110 + (int)i);
+                crestron.Pulse(110 + (int)input);
             }
         }
-        public void UnlockIRControls(Input i)
+        public void UnlockIRControls(Input input)
         {
             lock (lockCrestronObject)
             {
-                crestron.Pulse(130 + (int)i);            
+                crestron.Pulse(130 + (int)input);            
             }
         }
     }

@@ -57,13 +57,13 @@ namespace mVideoEncoderService
                 // Takes the last dot-separated part of the full type name, so
                 // "WMEncoderLib.WMENC_ARCHIVE_STATE" becomes "WMENC_ARCHIVE_STATE".
                 string pattern = "^[^\\.]*\\.*([^\\.]*)$";
-                Regex r = new Regex(pattern);
+                Regex regex = new Regex(pattern);
                 // Throws a NullReferenceException when value is null.
-                string s = r.Replace(value.GetType().ToString(), "$1");
+                string typeName = regex.Replace(value.GetType().ToString(), "$1");
 
-                this.p_type = s;
+                this.p_type = typeName;
 
-                switch (s)
+                switch (typeName)
                 {
                     case "WMENC_ARCHIVE_STATE":
                         p_ArchiveState = (WMENC_ARCHIVE_STATE)value;
@@ -104,7 +104,6 @@ namespace mVideoEncoderService
 
         public static bool operator != (EncoderState e1, WMENC_ENCODER_STATE e2)
         {
-            WMENC_ENCODER_STATE s = (WMENC_ENCODER_STATE)e1.State;
             return ((WMENC_ENCODER_STATE)e1.State != e2);
         }
 

@@ -121,8 +121,6 @@ namespace mVideoEncoderService
         {
             try
             {
-                string dsn = (string)connectionString;
-
                 StreamsSection streamSection =
                     (StreamsSection)ConfigurationManager.GetSection("StreamsSection");
 
@@ -212,12 +210,12 @@ namespace mVideoEncoderService
                                 }
                                 else
                                 {
-                                    CaptureDelayed sl = new CaptureDelayed();
-                                    sl.inputDevice = satellite.number;
-                                    sl.outputDevice = card.number;
-                                    sl.scheduleLine = schedule;
-                                    sl.date = schedule.date;
-                                    capturesDelayed.Add(sl);
+                                    CaptureDelayed delayed = new CaptureDelayed();
+                                    delayed.inputDevice = satellite.number;
+                                    delayed.outputDevice = card.number;
+                                    delayed.scheduleLine = schedule;
+                                    delayed.date = schedule.date;
+                                    capturesDelayed.Add(delayed);
                                 }
                                 
                             }
@@ -246,13 +244,13 @@ namespace mVideoEncoderService
                         int index = 0;
                         while (index < capturesDelayed.Count)
                         {
-                            CaptureDelayed sl = capturesDelayed[index];
-                            if (sl.date <= System.DateTime.Now)
+                            CaptureDelayed delayed = capturesDelayed[index];
+                            if (delayed.date <= System.DateTime.Now)
                             {
                                 // Removed first, so a start that throws is not tried again every
                                 // second.
-                                capturesDelayed.Remove(sl);
-                                OnStartCapturing(sl.inputDevice, sl.outputDevice, sl.scheduleLine);
+                                capturesDelayed.Remove(delayed);
+                                OnStartCapturing(delayed.inputDevice, delayed.outputDevice, delayed.scheduleLine);
                             }
                             else
                             {

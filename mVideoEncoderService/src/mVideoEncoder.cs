@@ -276,7 +276,7 @@ namespace mVideoEncoderService
             recipientsString += (recipientsString == "" ? "" : "&") + "subject=" + subject + "&body=" + body;
             // The HTTP/1.1 POST is written by hand over a raw socket. Content-Length is the
             // character count of the form body.
-            string spacket = "POST /modules/mail/ HTTP/1.1\n" +
+            string packet = "POST /modules/mail/ HTTP/1.1\n" +
                 "Host: " + settings["mailScript_host"] + ":" + settings["mailScript_port"] + "\n" +
                 "Connection: keep-alive\n" +
                 "User-Agent: Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US) AppleWebKit/533.2 (KHTML, like Gecko) Chrome/5.0.342.9 Safari/533.2\n" +
@@ -293,7 +293,7 @@ namespace mVideoEncoderService
                 StreamWriter sw = new StreamWriter(ns);
                 StreamReader sr = new StreamReader(ns);
 
-                sw.Write(spacket);
+                sw.Write(packet);
                 sw.Flush();
                 // Lines are read until the blank line that ends the HTTP headers, or until the
                 // script closes the connection. The next line is the first body line, which the

@@ -13,10 +13,9 @@ namespace ObleNo
     {
         private System.ComponentModel.IContainer components = null;
         /// <summary>
-        /// Despite its name, this is the process installer: it runs the service under LocalSystem,
-        /// so the user name and password stay null.
+        /// Runs the service under LocalSystem, so the user name and password stay null.
         /// </summary>
-        private System.ServiceProcess.ServiceProcessInstaller mVideoEncoderServiceInstaller;
+        private System.ServiceProcess.ServiceProcessInstaller processInstaller;
         private System.ServiceProcess.ServiceInstaller serviceInstaller;
 
         public ProjectInstaller()
@@ -25,7 +24,7 @@ namespace ObleNo
             InitializeComponent();
         }
 
-        private void mVideoEncoderServiceInstaller_AfterInstall(object sender, InstallEventArgs e)
+        private void processInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
 
         }
@@ -50,15 +49,15 @@ namespace ObleNo
         /// </summary>
         private void InitializeComponent()
         {
-            this.mVideoEncoderServiceInstaller = new System.ServiceProcess.ServiceProcessInstaller();
+            this.processInstaller = new System.ServiceProcess.ServiceProcessInstaller();
             this.serviceInstaller = new System.ServiceProcess.ServiceInstaller();
             // 
-            // mVideoEncoderServiceInstaller
+            // processInstaller
             // 
-            this.mVideoEncoderServiceInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
-            this.mVideoEncoderServiceInstaller.Password = null;
-            this.mVideoEncoderServiceInstaller.Username = null;
-            this.mVideoEncoderServiceInstaller.AfterInstall += new InstallEventHandler(mVideoEncoderServiceInstaller_AfterInstall);
+            this.processInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            this.processInstaller.Password = null;
+            this.processInstaller.Username = null;
+            this.processInstaller.AfterInstall += new InstallEventHandler(processInstaller_AfterInstall);
             // 
             // serviceInstaller
             // 
@@ -71,7 +70,7 @@ namespace ObleNo
             // ProjectInstaller
             // 
             this.Installers.AddRange(new System.Configuration.Install.Installer[] { 
-                                        this.mVideoEncoderServiceInstaller, 
+                                        this.processInstaller, 
                                         this.serviceInstaller});
 
         }
