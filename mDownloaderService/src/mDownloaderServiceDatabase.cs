@@ -112,11 +112,11 @@ namespace mDownloaderService
             /// <returns>ClientRequest, or null.</returns>
             public ClientRequest DownloadRequestToClientRequest(DownloadRequest request)
             {
-                ClientRequest[] cReqArr = DownloadRequestToClientRequest(new DownloadRequest[] { request });
+                ClientRequest[] clientRequests = DownloadRequestToClientRequest(new DownloadRequest[] { request });
 
-                if ((cReqArr != null) && (cReqArr.Length == 1))
+                if ((clientRequests != null) && (clientRequests.Length == 1))
                 {
-                    return cReqArr[0];
+                    return clientRequests[0];
                 }
 
                 return null;
