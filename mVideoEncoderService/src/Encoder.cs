@@ -224,13 +224,13 @@ namespace mVideoEncoderService
                     processIds.Add(process.Id);
                 }
                 
-#region findNewInstanceOfTwmenc
+#region findNewInstanceOfWmenc
                 // start new instance of wmenc.exe - which will create new windows with the menu
                 // then try to find it and remember its pid
                 int newPid = -1;
 
                 // set our started date
-                System.DateTime myStart = new System.DateTime(1970, 1, 1);
+                System.DateTime latestStart = new System.DateTime(1970, 1, 1);
 
                 // Creating the COM app starts a new wmenc.exe, which is why the process list is
                 // compared before and after this line.
@@ -249,13 +249,13 @@ namespace mVideoEncoderService
                 foreach (Process process in oldProcesses)
                 {
                     // new process with later start time then previous
-                    if (!processIds.Contains(process.Id) && process.StartTime > myStart)
+                    if (!processIds.Contains(process.Id) && process.StartTime > latestStart)
                     {
                         // remember .. its id and its start date
                         newPid = process.Id;
                         // If several new processes appear, the one that started last wins. If none
                         // appears, p_pid stays -1 and kill will fail.
-                        myStart = process.StartTime;
+                        latestStart = process.StartTime;
                     }
                 }
 
