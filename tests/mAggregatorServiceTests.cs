@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using mAggregatorService;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -136,6 +137,35 @@ namespace Tests
             finally
             {
                 DeleteFeeds(never, old, fresh);
+            }
+        }
+
+        [Fact]
+        public void SaveFeedDoesNotDeadlockAnotherSaveHoldingTheAutoIncrementLock()
+        {
+            long id = InsertFeed("http://127.0.0.1/locked", "NULL");
+            try
+            {
+                using (FeedDatabase db = new FeedDatabase(ConnectionString, Encoding.UTF8))
+                using (MySqlConnection other = new MySqlConnection(ConnectionString))
+                {
+                    // Another saver's INSERT ... SELECT writes link z, which gives it the table's AUTO-INC lock
+                    // to the statement's end, then link b after a pause. SaveFeed writes link a meanwhile: a
+                    // NOT EXISTS that share-locks the gap before z blocks b while SaveFeed waits for AUTO-INC: a deadlock.
+                    other.Open();
+                    MySqlCommand insert = new MySqlCommand("INSERT INTO articles (feed_id, link) SELECT @id, link FROM " +
+                        "(SELECT 'http://127.0.0.1/z' link UNION ALL SELECT 'http://127.0.0.1/b') l WHERE SLEEP(IF(link LIKE '%b', 3, 0)) = 0", other);
+                    insert.Parameters.AddWithValue("@id", id);
+                    Task<int> otherSave = Task.Run(() => insert.ExecuteNonQuery());
+                    Assert.True(MonoProcess.Wait(() => Convert.ToInt64(Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE ID = @id AND STATE = 'User sleep'", other.ServerThread)) == 1));
+                    Feed feed = new Feed { FeedId = id, Url = new Uri("http://127.0.0.1/locked"), Articles = new[] { new Article { FeedId = id, Link = new Uri("http://127.0.0.1/a") } } };
+                    Assert.Equal(1, db.SaveFeed(feed));
+                    Assert.Equal(2, otherSave.Result);
+                }
+            }
+            finally
+            {
+                DeleteFeeds(id);
             }
         }
 

@@ -23,7 +23,13 @@ namespace mAggregatorService
         private MySqlCommand Command(string sql)
         {
             if (connection.State != System.Data.ConnectionState.Open)
+            {
                 connection.Open();
+                // Under REPEATABLE READ, SaveFeed's NOT EXISTS takes share locks on the index and
+                // deadlocks concurrent save threads waiting for the AUTO-INC lock; READ COMMITTED reads without them.
+                using (MySqlCommand isolation = new MySqlCommand("SET SESSION TRANSACTION ISOLATION LEVEL READ COMMITTED", connection))
+                    isolation.ExecuteNonQuery();
+            }
             return new MySqlCommand(sql, connection);
         }
 
